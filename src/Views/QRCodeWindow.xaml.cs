@@ -1,0 +1,34 @@
+/*
+ * Code-behind for a fixed-size dialog whose XAML holds one empty grid. It only loads that layout
+ * and sets no image or other content from code.
+ */
+using System.Windows;
+using System.Windows.Shell;
+using System.Windows.Controls;
+using System.Net.Mail;
+using System.Security.Cryptography;
+using System.Drawing.Imaging;
+using System.Windows.Resources;
+
+using WinMessageBox = System.Windows.MessageBox;
+using MessageBox = System.Windows.MessageBox;
+using Application = System.Windows.Application;
+
+namespace FancyInput.Views
+{
+    /// <summary>
+    /// 二维码窗口
+    /// 用于显示二维码
+    /// </summary>
+    public partial class QRCodeWindow : Window
+    {
+        /// <summary>
+        /// 构造函数
+        /// 初始化二维码窗口组件
+        /// </summary>
+        public QRCodeWindow()
+        {
+            InitializeComponent();
+        }
+    }
+}
