@@ -11,9 +11,10 @@ using FancyInput.Models;
 using FancyInput.Views;
 using FancyInput.ViewModels;
 using System.Runtime.Versioning;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using System.Windows.Input;
 using Image = FancyInput.Models.XImage;
+using InputDevice = FancyInput.Models.InputDevice;
 using Application = System.Windows.Application;
 using Button = System.Windows.Controls.Button;
 using MessageBox = System.Windows.MessageBox;
@@ -71,7 +72,7 @@ public partial class FancyInputMainWindow : Window
                     return false;
                 }
 
-                if (e.Flag.Value == FIPGamepadButtonflags.RS)
+                if (e.Flag.Value == FIPGamepadButtonflags.RightThumb)
                 {
                     var state = e.State.GetValueOrDefault();
                     InputGenerator.SendXInputButton(FIPGamepadButtonflags.A, state);
@@ -231,11 +232,11 @@ public partial class FancyInputMainWindow : Window
                     }
                 }
                 var window = new UpdatePromptWindow(
-                    UpdatePromptMode.UpdateAvailable,
+                    UpdatePromptMode.Available,
                     currentVersion: VersionInfo.CurrentVersion,
                     latestVersion: latestVersion,
-                    updateInfo: NormalizeUpdateInfo(updateInfo),
-                    allowIgnoreThisVersion: isLaunch)
+                    bodyText: NormalizeUpdateInfo(updateInfo),
+                    canIgnoreOnLaunch: isLaunch)
                 {
                     Owner = this,
                     WindowStartupLocation = WindowStartupLocation.CenterOwner
@@ -264,8 +265,8 @@ public partial class FancyInputMainWindow : Window
                         UpdatePromptMode.Latest,
                         currentVersion: VersionInfo.CurrentVersion,
                         latestVersion: latestVersion,
-                        updateInfo: string.Empty,
-                        allowIgnoreThisVersion: false)
+                        bodyText: string.Empty,
+                        canIgnoreOnLaunch: false)
                     {
                         Owner = this,
                         WindowStartupLocation = WindowStartupLocation.CenterOwner
@@ -282,8 +283,8 @@ public partial class FancyInputMainWindow : Window
                     UpdatePromptMode.Error,
                     currentVersion: VersionInfo.CurrentVersion,
                     latestVersion: "未知",
-                    updateInfo: ex.Message,
-                    allowIgnoreThisVersion: false)
+                    bodyText: ex.Message,
+                    canIgnoreOnLaunch: false)
                 {
                     Owner = this,
                     WindowStartupLocation = WindowStartupLocation.CenterOwner
@@ -518,8 +519,8 @@ public partial class FancyInputMainWindow : Window
         var entries = await FetchTimelineEntriesAsync();
         var window = new UpdateTimelineWindow(
             currentVersion: VersionInfo.CurrentVersion,
-            releaseDate: "2026-6-27",
-            entries: entries)
+            date: "2026-6-27",
+            timelineEntries: entries)
         {
             Owner = this,
             WindowStartupLocation = WindowStartupLocation.CenterOwner

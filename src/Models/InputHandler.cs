@@ -591,8 +591,8 @@ namespace FancyInput.Models
                                         throw new Exception("e.State should not be null for AnalogStick events");
                                     // A stick-click flag only changes the stick on its own side.
                                     // The frame is the button state's numeric value.
-                                    if ((e.Flag == FIPGamepadButtonflags.LS && elementViewModel.SelectedSide == Side.Left) ||
-                                        (e.Flag == FIPGamepadButtonflags.RS && elementViewModel.SelectedSide == Side.Right))
+                                    if ((e.Flag == FIPGamepadButtonflags.LeftThumb && elementViewModel.SelectedSide == Side.Left) ||
+                                        (e.Flag == FIPGamepadButtonflags.RightThumb && elementViewModel.SelectedSide == Side.Right))
                                         elementViewModel.CurrentSourceIdx = ((int)e.State);
                                     break;
                                 case ElementType.DPad:

@@ -1449,7 +1449,7 @@ namespace FancyInput.ViewModels
             }
         }
 
-        private MouseCodeType _selectedMouseButton = MouseCodeType.MOUSE_LEFT;
+        private MouseCodeType _selectedMouseButton = MouseCodeType.Left;
         public Array MouseButtonList => Enum.GetValues(typeof(MouseCodeType));
 
         public MouseCodeType SelectedMouseButton

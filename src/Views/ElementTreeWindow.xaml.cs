@@ -528,7 +528,7 @@ public partial class ElementTreeWindow : Window, IComponentConnector, IStyleConn
         {
             var dialogElementViewModel = dialog.ElementViewModel;
             //将对话框中的修改拷贝回原元素对象
-            vm.CopyFrom(dialogElementViewModel, preserveAssetResources: false);
+            vm.CopyFrom(dialogElementViewModel);
             dialogElementViewModel.Dispose();
         }
         dialog.InputParser = null;

@@ -24,7 +24,7 @@ namespace FancyInput.Views
 
         private void Window_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            Point pos = Cursor.Position;
+            Point pos = System.Windows.Forms.Cursor.Position;
             X = pos.X;
             Y = pos.Y;
             DialogResult = true;
@@ -33,7 +33,7 @@ namespace FancyInput.Views
 
         private void Window_MouseMove(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            Point pos = Cursor.Position;
+            Point pos = System.Windows.Forms.Cursor.Position;
             X = pos.X;
             Y = pos.Y;
             var dpi = VisualTreeHelper.GetDpi(this);

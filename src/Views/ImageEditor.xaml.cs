@@ -12,7 +12,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using FancyInput.Models;
-using FancyInput.Utils;
 using FancyInput.ViewModels;
 using FancyInput.Views.Windows;
 using Microsoft.Win32;
@@ -53,7 +52,7 @@ namespace FancyInput.Views
 
         private void Recover(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            ImageEditorViewModel.ImageSourceType = ImageSourceType.Main;
+            ImageEditorViewModel.ImageSourceType = ImageSourceType.MainImage;
         }
 
         private void BackGroundBorder_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)

@@ -11,8 +11,6 @@ using System.Windows;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
-using FancyInput.Controllers;
-using FancyInput.Utils;
 using FancyInput.ViewModels;
 using FancyInput.Views.Controls;
 
@@ -39,7 +37,7 @@ namespace FancyInput.Views
             Application.Current.Dispatcher.Invoke(() =>
             {
                 TerminalTabControl.SelectedIndex = 1;
-                OutputTerminal.Write(msg, level, autoLineFeed: true);
+                OutputTerminal.Write(msg, level);
             });
         }
 

@@ -4,7 +4,7 @@
  */
 using System.Drawing.Imaging;
 using System.Windows;
-using SDL3;
+using SDL;
 
 namespace FancyInput.Views
 {

@@ -17,6 +17,25 @@ using System.Windows.Media;
 
 namespace FancyInput.Views
 {
+    /// <summary>
+    /// 更新检查的结果：有新版本、已是最新，或检查失败。
+    /// </summary>
+    public enum UpdatePromptMode
+    {
+        Available,
+        Latest,
+        Error,
+    }
+
+    /// <summary>
+    /// 用户的选择；以其他方式关闭窗口时保持默认的 Close。
+    /// </summary>
+    public enum UpdatePromptAction
+    {
+        Close,
+        Download,
+    }
+
     public partial class UpdatePromptWindow : Window
     {
         /// <summary>

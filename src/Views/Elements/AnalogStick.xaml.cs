@@ -17,11 +17,11 @@ namespace FancyInput.Views.Elements {
             var flag = args.Flag;
             var side = args.Side;
             if (args.Device == InputDevice.XInputButton && flag.HasValue) {
-                if (flag.Value == FIPGamepadButtonflags.LS) {
+                if (flag.Value == FIPGamepadButtonflags.LeftThumb) {
                     ElementViewModel.SelectedSide = Side.Left;
                     OFFDetect();
                     return;
-                } else if (flag.Value == FIPGamepadButtonflags.RS) {
+                } else if (flag.Value == FIPGamepadButtonflags.RightThumb) {
                     ElementViewModel.SelectedSide = Side.Right;
                     OFFDetect();
                     return;

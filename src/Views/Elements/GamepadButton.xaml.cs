@@ -37,7 +37,7 @@ namespace FancyInput.Views.Elements
                         ElementViewModel.SelectedGamepadButton = result;
                     }
                     //按下摇杆
-                    else if (args.Flag == FIPGamepadButtonflags.LS || args.Flag == FIPGamepadButtonflags.RS)
+                    else if (args.Flag == FIPGamepadButtonflags.LeftThumb || args.Flag == FIPGamepadButtonflags.RightThumb)
                     {
                         AppMessageBox.Show("摇杆按下的输入请通过“手柄摇杆”元素来设置，此页面用于创建“手柄按键”。", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                     }
