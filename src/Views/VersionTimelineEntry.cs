@@ -1,7 +1,8 @@
 /*
  * Plain data holder for one entry in a version history: the version string, release notes text and
- * download count, plus flags for the running version and the expanded state. The version defaults
- * to empty and the notes to a placeholder line, and the class contains no logic.
+ * download count, plus flags for the running version and the expanded state, and the download-count
+ * and status texts the history list shows from them. The version defaults to empty and the notes
+ * to a placeholder line.
  */
 using FancyInput.Models;
 using System;
@@ -41,5 +42,15 @@ namespace FancyInput.Views
         public bool IsCurrent { get; set; }
         
         public bool IsExpanded { get; set; }
+
+        /// <summary>
+        /// 下载次数的显示文本
+        /// </summary>
+        public string DownloadCountText => $"下载 {DownloadCount} 次";
+
+        /// <summary>
+        /// 是否为当前版本的显示文本
+        /// </summary>
+        public string StatusText => IsCurrent ? "当前版本" : "其他版本";
     }
 }
