@@ -159,10 +159,9 @@ namespace FancyInput.Views.Elements {
         }
 
         protected void BackGroundBorder_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) {
-            // The dialog starts from ImageBackGround, which defaults to Black, but the picked
-            // colour goes to ElementViewModel.ImageBackGroundColor, the colour the header binds
-            // to.
-            var colorDialog = new RgbInputDialog(ImageBackGround) {
+            // The dialog starts from, and the picked colour goes to,
+            // ElementViewModel.ImageBackGroundColor, the colour the header binds to.
+            var colorDialog = new RgbInputDialog(ElementViewModel.ImageBackGroundColor) {
                 Owner = this,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner
             };
