@@ -282,12 +282,22 @@ namespace FancyInput.ViewModels
             get => _triggerBindingList;
             set => SetProperty(ref _triggerBindingList, value);
         }
+        /// <summary>
+        /// A button picked here is stored as the current device's remembered button, which is the
+        /// one the trigger matches; null, as when the list is swapped, leaves them unchanged.
+        /// </summary>
         public Enum? SelectedTriggerBinding
         {
             get => _selectedTriggerBinding;
             set
             {
                 SetProperty(ref _selectedTriggerBinding, value);
+                switch (value)
+                {
+                    case FipRawKeys key: SelectedTriggerKey = key; break;
+                    case MouseButtons button: SelectedMouseButton = button; break;
+                    case FIPGamepadButtonflags flag: SelectedGamepadButton = flag; break;
+                }
             }
         }
 

@@ -3,8 +3,9 @@
  * Log messages from the view model are marshalled to the UI thread and written to the output tab,
  * which is brought forward each time. The record button toggles recording on the selected track
  * and empties the track when recording starts. A raw input hook is added on load; on close it is
- * removed and the view model is disposed. Two converters turn IsRecording into the record button's
- * colour and label.
+ * removed, the log handler detached and any recording stopped, while the view model, which the
+ * main window keeps, lives on, so its macros stay listed and enabled ones keep listening. Two
+ * converters turn IsRecording into the record button's colour and label.
  */
 using System;
 using System.Windows;
@@ -58,7 +59,11 @@ namespace FancyInput.Views
 
         private void Window_Closed(object sender, EventArgs e)
         {
-            MacroWindowViewModel.Dispose();
+            MacroWindowViewModel.LogEvent -= StdOutHandler;
+            // The macros outlive the window, so a recording left running is stopped here.
+            foreach (var macro in MacroWindowViewModel.Macros)
+                foreach (var track in new[] { macro.PreMacroTrack, macro.OnMacroTrack, macro.PostMacroTrack })
+                    if (track.IsRecording) track.IsRecording = false;
             WindowHelper.TryRemoveRawInputHook(this);
         }
 
