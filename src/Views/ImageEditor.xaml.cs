@@ -364,9 +364,10 @@ namespace FancyInput.Views
 
         /// <summary>
         /// The wheel steps a numeric text box by 1, or by 10 with Shift held, then formats the
-        /// value to two decimals and pushes it to the source. Text that does not parse is left
-        /// untouched, and only the listed view-model types are handled. For example, "12.5" with
-        /// Shift and wheel down becomes "2.50".
+        /// value to two decimals, or a whole value with none so the int cut margins accept it, and
+        /// pushes it to the source. Text that does not parse is left untouched, and only the
+        /// listed view-model types are handled. For example, "12.5" with Shift and wheel down
+        /// becomes "2.50", and "12" becomes "2".
         /// </summary>
         private void ChangeBindDouble(object sender, MouseWheelEventArgs e)
         {
@@ -387,7 +388,7 @@ namespace FancyInput.Views
                                 currentValue += step;
                             else
                                 currentValue -= step;
-                            textBox.Text = currentValue.ToString("F2");
+                            textBox.Text = currentValue.ToString(currentValue % 1 == 0 ? "F0" : "F2");
                             binding.UpdateSource();
                         }
                     }
