@@ -539,10 +539,11 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
     /// <param name="idx"></param>
     public void RemoveAt(int idx)
     {
-        // Out-of-range indexes are ignored. The element is disposed before removal, and the
-        // remaining elements are renumbered.
+        // Out-of-range indexes are ignored. The element leaves the selection and is disposed
+        // before removal, and the remaining elements are renumbered.
         if (idx < 0 || idx >= _elementViewModels.Count)
             return;
+        _selectedElementViewModels.Remove(_elementViewModels[idx]);
         _elementViewModels[idx].Dispose();
         _elementViewModels.RemoveAt(idx);
         ReIndexing();
@@ -554,13 +555,11 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
     /// <param name="idx"></param>
     public void UpMoveAt(int idx)
     {
-        // Index 0 is already on top and is ignored. Swapping through the indexer raises two
-        // Replace notifications; for example, idx 2 swaps the items at 1 and 2.
+        // Index 0 is already on top and is ignored. Move raises one Move notification, which
+        // keeps the anchor boxes' selections; for example, idx 2 swaps the items at 1 and 2.
         if (idx <= 0 || idx >= _elementViewModels.Count)
             return;
-        var tmp = _elementViewModels[idx - 1];
-        _elementViewModels[idx - 1] = _elementViewModels[idx];
-        _elementViewModels[idx] = tmp;
+        _elementViewModels.Move(idx, idx - 1);
         ReIndexing();
     }
     /// <summary>
@@ -572,9 +571,7 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
         // The last index cannot move down and is ignored.
         if (idx < 0 || idx >= _elementViewModels.Count - 1)
             return;
-        var tmp = _elementViewModels[idx + 1];
-        _elementViewModels[idx + 1] = _elementViewModels[idx];
-        _elementViewModels[idx] = tmp;
+        _elementViewModels.Move(idx, idx + 1);
         ReIndexing();
     }
     /// <summary>
@@ -583,13 +580,11 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
     /// <param name="idx"></param>
     public void TopMoveAt(int idx)
     {
-        // Removes and reinserts at the front, shifting the others back by one; for example,
-        // [A,B,C] with idx 2 becomes [C,A,B].
+        // Moves the item to the front, shifting the others back by one; for example, [A,B,C]
+        // with idx 2 becomes [C,A,B].
         if (idx <= 0 || idx >= _elementViewModels.Count)
             return;
-        var tmp = _elementViewModels[idx];
-        _elementViewModels.RemoveAt(idx);
-        _elementViewModels.Insert(0, tmp);
+        _elementViewModels.Move(idx, 0);
         ReIndexing();
     }
     /// <summary>
@@ -602,9 +597,7 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
         // is ignored.
         if (idx < 0 || idx >= _elementViewModels.Count - 1)
             return;
-        var tmp = _elementViewModels[idx];
-        _elementViewModels.RemoveAt(idx);
-        _elementViewModels.Add(tmp);
+        _elementViewModels.Move(idx, _elementViewModels.Count - 1);
         ReIndexing();
     }
     #endregion

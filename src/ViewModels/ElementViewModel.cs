@@ -613,13 +613,12 @@ namespace FancyInput.ViewModels
         }
 
         /// <summary>
-        /// Considers only the counted slots. If none of them holds an image, LINQ Max on the empty
-        /// int sequence throws InvalidOperationException, so callers need at least one counted
-        /// image loaded.
+        /// Considers only the counted slots; an empty slot counts as 0, so an element with no
+        /// image gives 0.
         /// </summary>
-        public int MaxHeight => _images.Take(ImagesCount[ElementType]).Where(img => img!=null).Max(img => img?.Height ?? 0);
+        public int MaxHeight => _images.Take(ImagesCount[ElementType]).Max(img => img?.Height ?? 0);
 
-        public int MaxWidth => _images.Take(ImagesCount[ElementType]).Where(img => img!=null).Max(img => img?.Width ?? 0);
+        public int MaxWidth => _images.Take(ImagesCount[ElementType]).Max(img => img?.Width ?? 0);
 
         private int _radius = 0;
 
@@ -956,8 +955,7 @@ namespace FancyInput.ViewModels
         };
 
         /// <summary>
-        /// GetSegments takes the first min(titles length, ImagesCount) titles. Texture has no title
-        /// list, so Texture elements get no segments.
+        /// GetSegments takes the first min(titles length, ImagesCount) titles.
         /// </summary>
         private static readonly string[] DefaultTwoStateTitles = { "闲置", "按下" };
         private static readonly string[] DPadTitles = { "闲置", "左", "右", "上", "下", "左上", "右上", "左下", "右下" };
@@ -1934,6 +1932,7 @@ namespace FancyInput.ViewModels
                 ElementType.MouseWheel => MouseWheelTitles,
                 ElementType.GamepadPlayerId => GamepadPlayerIdTitles,
                 ElementType.MouseMovement => SingleTextureTitle,
+                ElementType.Texture => SingleTextureTitle,
                 _ => null
             };
 

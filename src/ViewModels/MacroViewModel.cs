@@ -1093,8 +1093,8 @@ namespace FancyInput.ViewModels
         /// <summary>
         /// Copies into this instance and keeps its existing tracks, parser and subscribers.
         /// Per-device buttons are assigned before SelectedTriggerDevice so the device setter shows
-        /// the loaded button. Timing and mode go through their setters, so the Hold checks apply
-        /// against whatever mode is held at each step.
+        /// the loaded button. The mode is set before the timing, so the Hold check on the timing
+        /// applies against the loaded mode.
         /// </summary>
         public void CopyFrom(MacroViewModelDto dto)
         {
@@ -1106,8 +1106,8 @@ namespace FancyInput.ViewModels
             this.SelectedMouseButton = dto.SelectedMouseButton;
             this.SelectedGamepadButton = dto.SelectedGamepadButton;
             this.SelectedTriggerDevice = dto.SelectedTriggerDevice;
-            this.SelectedTriggerTiming = dto.SelectedTriggerTiming;
             this.SelectedTriggerMode = dto.SelectedTriggerMode;
+            this.SelectedTriggerTiming = dto.SelectedTriggerTiming;
             this.ShortTimeThreshold = dto.ShortTimeThreshold;
             this.EnableLog = dto.EnableLog;
 
@@ -1149,8 +1149,9 @@ namespace FancyInput.ViewModels
         public static MacroViewModel FromDto(MacroViewModelDto dto)
         {
             // The constructor runs first and selects Keyboard. The initializer then assigns in the
-            // listed order, with buttons before the device as in CopyFrom. The default tracks are
-            // replaced by new ones built from the DTOs, and no InputParser is attached.
+            // listed order, with buttons before the device and the mode before the timing as in
+            // CopyFrom. The default tracks are replaced by new ones built from the DTOs, and no
+            // InputParser is attached.
             return new MacroViewModel
             {
                 Name = dto.Name,
@@ -1162,8 +1163,8 @@ namespace FancyInput.ViewModels
                 SelectedMouseButton = dto.SelectedMouseButton,
                 SelectedGamepadButton = dto.SelectedGamepadButton,
                 SelectedTriggerDevice = dto.SelectedTriggerDevice,
-                SelectedTriggerTiming = dto.SelectedTriggerTiming,
                 SelectedTriggerMode = dto.SelectedTriggerMode,
+                SelectedTriggerTiming = dto.SelectedTriggerTiming,
 
                 ShortTimeThreshold = dto.ShortTimeThreshold,
                 EnableLog = dto.EnableLog,

@@ -1,7 +1,7 @@
 /*
  * Declares the bindable values of a labelled input row as dependency properties: label width,
- * label text, field text and an integer-only flag. The row's markup and its callers both bind to
- * them.
+ * label text, field text, an integer-only flag and whether that integer may be negative. The
+ * row's markup and its callers both bind to them.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -87,6 +87,19 @@ namespace FancyInput.Views.Controls
         {
             get => (bool)GetValue(IsIntegerOnlyProperty);
             set => SetValue(IsIntegerOnlyProperty, value);
+        }
+        // 整数是否可为负（坐标偏移等）
+        public static readonly DependencyProperty AllowNegativeProperty =
+            DependencyProperty.Register(
+                nameof(AllowNegative),
+                typeof(bool),
+                typeof(FormRow),
+                new PropertyMetadata(false)); // 默认不允许负数
+
+        public bool AllowNegative
+        {
+            get => (bool)GetValue(AllowNegativeProperty);
+            set => SetValue(AllowNegativeProperty, value);
         }
     }
 }
