@@ -967,7 +967,8 @@ namespace FancyInput.ViewModels
         /// Returns without changes unless this is a trigger and slots 0 and 1 both hold images. For
         /// each of Direction values 1 to 4, it merges frameRange + 1 steps at level step /
         /// frameRange. For example, frameRange 4 gives levels 0, 0.25, 0.5, 0.75 and 1 per
-        /// direction, 20 frames in all. No property notification is raised here.
+        /// direction, 20 frames in all. The mapping size and the displayed image are then refreshed
+        /// from the new frames.
         /// </summary>
         public void MakeCache(int frameRange) // from 0 to N inclusive
         {
@@ -998,6 +999,8 @@ namespace FancyInput.ViewModels
                     _triggerCacheImages.Add(img);
                 }
             }
+            // Re-running the setter refreshes MappingW/H and CurrentImageSource from the new frames.
+            CurrentSourceIdx = _currentSourceIdx;
         }
 
         public ElementViewModel Copy()

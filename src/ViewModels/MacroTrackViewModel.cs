@@ -722,7 +722,8 @@ namespace FancyInput.ViewModels
             RecordMouseMove = dto.RecordMouseMove;
 
             // Existing steps are replaced rather than merged, and they are rebuilt in their saved
-            // order.
+            // order. The selection is cleared first, as none of the old steps stays.
+            SelectedAction = null;
             MacroActions.Clear();
             foreach (var actionDto in dto.MacroActionDtos)
             {

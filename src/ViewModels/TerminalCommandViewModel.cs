@@ -239,9 +239,9 @@ namespace FancyInput.ViewModels
         }
 
         /// <summary>
-        /// Strips the cd/chdir word and an optional "/D " switch, expands environment variables,
-        /// and resolves the result against WorkingDirectory when that is fully qualified, otherwise
-        /// against the process's current directory. Example: WorkingDirectory "C:\a" with "cd /d
+        /// Strips the cd/chdir word, an optional "/D " switch and surrounding quotes, expands
+        /// environment variables, and resolves the result against WorkingDirectory when that is
+        /// fully qualified, otherwise against the process's current directory. Example: WorkingDirectory "C:\a" with "cd /d
         /// ..\b" gives "..\b" and then "C:\b". The directory changes only when the target exists;
         /// otherwise, or on an invalid path, a message goes to StdErr and WorkingDirectory is kept.
         /// </summary>
@@ -274,6 +274,8 @@ namespace FancyInput.ViewModels
             {
                 targetPath = targetPath.Substring(3).TrimStart();
             }
+            // As with cmd's cd, the quotes around a path such as "C:\Program Files" are dropped.
+            targetPath = targetPath.Trim('"');
 
             // A bare cd or chdir prints the current directory instead of changing it.
             if (string.IsNullOrEmpty(targetPath))

@@ -3,8 +3,8 @@
  * one takes the next command. Each entry is wired here through three events. When an entry raises
  * CommandExecuted, AddNewCommand detaches it and appends a fresh entry that starts in the finished
  * entry's working directory with the current BackEnd. Every stdout or stderr line is re-raised as
- * StdOutErrUpdated. ClearCommand cancels the current entry, empties the list and starts again in
- * the user profile directory.
+ * StdOutErrUpdated. ClearCommand detaches and cancels the current entry, empties the list and
+ * starts again in the user profile directory.
  */
 using FancyInput.Common;
 using FancyInput.Models;
@@ -66,6 +66,11 @@ namespace FancyInput.ViewModels
                 // 1. 取消当前命令
                 if (_currentCommandViewModel != null)
                 {
+                    // Its handlers come off first, so its cancellation, when it completes, does not
+                    // append a second entry after the fresh one.
+                    _currentCommandViewModel.CommandExecuted -= AddNewCommand;
+                    _currentCommandViewModel.StdoutUpdated -= StdOutErrUpdatedHanler;
+                    _currentCommandViewModel.StdErrUpdated -= StdOutErrUpdatedHanler;
                     _currentCommandViewModel.CancelCommand();
                 }
                 // 2. 清空所有命令

@@ -1143,10 +1143,12 @@ public partial class ElementTreeWindow : Window, IComponentConnector, IStyleConn
             AppMessageBox.Show("InputParser 或 ElementViewModel 未正确初始化。", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }
-        // The dialog is shown modally and disposed as soon as it closes.
+        // The dialog is shown modally and disposed as soon as it closes. Saving rewrites the
+        // images, so the responders are rebuilt afterwards, as ChangeElement does.
         var dialog = new Elements.ElementTest(ElementTreeViewModel.InputParser, vm);
         dialog.ShowDialog();
         dialog.Dispose();
+        ElementTreeViewModel.InputHandler.ResetRespondersAndDictionaries();
     }
     
     private void Window_Loaded(object sender, RoutedEventArgs e) {

@@ -103,10 +103,11 @@ namespace FancyInput.Views
         {
             if (MacroWindowViewModel.SelectedMacro?.SelectedTrack == null) return;
             var track = MacroWindowViewModel.SelectedMacro.SelectedTrack;
-            // Starting a recording empties the track first; stopping it keeps what was recorded.
-            // Both paths reset RecordStartIdx to 0.
+            // Starting a recording empties the track first, and its selection with it; stopping it
+            // keeps what was recorded. Both paths reset RecordStartIdx to 0.
             if (!track.IsRecording)
             {
+                track.SelectedAction = null;
                 track.MacroActions.Clear();
             }
             // Clearing focus means later key presses are not delivered to the button that was just

@@ -368,8 +368,10 @@ namespace FancyInput.Views.Controls
             if (action != null)
             {
                 // The selected flag is cleared before removal so the removed action does not keep
-                // it.
+                // it, and the step panel lets go of it when it was the selected step.
                 action.IsSelected = false;
+                if (DataContext is MacroTrackViewModel viewModel && viewModel.SelectedAction == action)
+                    viewModel.SelectedAction = null;
                 MacroActions.Remove(action);
             }
         }
