@@ -241,9 +241,10 @@ namespace FancyInput.ViewModels
         /// <summary>
         /// Strips the cd/chdir word, an optional "/D " switch and surrounding quotes, expands
         /// environment variables, and resolves the result against WorkingDirectory when that is
-        /// fully qualified, otherwise against the process's current directory. Example: WorkingDirectory "C:\a" with "cd /d
-        /// ..\b" gives "..\b" and then "C:\b". The directory changes only when the target exists;
-        /// otherwise, or on an invalid path, a message goes to StdErr and WorkingDirectory is kept.
+        /// fully qualified, otherwise against the process's current directory. Example:
+        /// WorkingDirectory "C:\a" with "cd /d ..\b" gives "..\b" and then "C:\b". The directory
+        /// changes only when the target exists; otherwise, or on an invalid path, a message goes to
+        /// StdErr and WorkingDirectory is kept.
         /// </summary>
         private void HandleCdCommand(string rawCommand)
         {
