@@ -4,8 +4,9 @@
  * and exits before any window is created. The first instance claims the mutex, then starts a
  * background listener that reads one line per connection and acts on it on the UI thread. It can
  * open a project file, bring the main window forward, or hand over to an elevated copy of the
- * program. For the elevated copy, it closes the window, frees the pipe and releases the mutex, so
- * the new process can become the first instance.
+ * program. For the elevated copy, it frees the pipe and releases the mutex, so the new process can
+ * become the first instance, and closes the window once the copy has started; if the launch fails,
+ * it takes the mutex back and keeps listening.
  */
 using System;
 using System.IO;
@@ -158,16 +159,10 @@ namespace FancyInput
                             if (args[0] == "--restart-as-admin")
                             {
                                 // Cleared before the handover so this is the last pass of the
-                                // loop.
+                                // loop, unless the launch fails and sets it again.
                                 _pipeServerRunning = false;
                                 Current.Dispatcher.Invoke(new Action(() =>
                                 {
-                                    // 告诉主窗口允许退出
-                                    if (Current.MainWindow is FancyInputMainWindow mw)
-                                    {
-                                        mw.AllowExit();
-                                        mw.Close();
-                                    }
                                     // 以管理员权限启动新实例
                                     var fi = args.Skip(1).ToArray();
                                     // Each remaining argument is wrapped in quotes, e.g.
@@ -176,8 +171,7 @@ namespace FancyInput
                                     // empty.
                                     var argsStr = string.Join(" ", fi.Select(a => "\"" + a + "\""));
                                     // UseShellExecute must be true for the "runas" verb to ask for
-                                    // elevation; if the user declines, Process.Start throws and
-                                    // the catch swallows it.
+                                    // elevation; if the user declines, Process.Start throws.
                                     var psi = new System.Diagnostics.ProcessStartInfo
                                     {
                                         FileName = System.Diagnostics.Process.GetCurrentProcess().MainModule!.FileName!,
@@ -194,7 +188,19 @@ namespace FancyInput
                                     _mutex?.Dispose();
                                     _mutex = null;
                                     try { System.Diagnostics.Process.Start(psi); }
-                                    catch { }
+                                    catch
+                                    {
+                                        // 用户拒绝提权：本实例继续运行，重新持有互斥体，监听循环继续
+                                        _mutex = new Mutex(true, MutexName, out bool isFirst);
+                                        _pipeServerRunning = isFirst;
+                                        return;
+                                    }
+                                    // 告诉主窗口允许退出
+                                    if (Current.MainWindow is FancyInputMainWindow mw)
+                                    {
+                                        mw.AllowExit();
+                                        mw.Close();
+                                    }
                                 }));
                             }
 

@@ -195,7 +195,7 @@ public partial class FancyInputMainWindow : Window
         {
             using var httpClient = new HttpClient();
 
-            const string txtUrl = "http://vendor.example/api/fancyinput/latest-download-url";
+            const string txtUrl = "https://vendor.example/api/fancyinput/latest-download-url";
             var txtResponse = await httpClient.GetAsync(txtUrl);
 
             txtResponse.EnsureSuccessStatusCode();
@@ -205,7 +205,7 @@ public partial class FancyInputMainWindow : Window
             var latestVersion = jsonElement.GetProperty("version").GetString()!;
             var downloadlink = jsonElement.GetProperty("url").GetString()!;
             if (!Uri.TryCreate(downloadlink.Trim(), UriKind.Absolute, out var downloadUri) ||
-                (downloadUri.Scheme != Uri.UriSchemeHttp && downloadUri.Scheme != Uri.UriSchemeHttps))
+                downloadUri.Scheme != Uri.UriSchemeHttps)
             {
                 throw new FormatException("下载地址无效");
             }
@@ -533,7 +533,7 @@ public partial class FancyInputMainWindow : Window
         try
         {
             using var httpClient = new HttpClient();
-            const string url = "http://vendor.example/api/fancyinput/download-count/all";
+            const string url = "https://vendor.example/api/fancyinput/download-count/all";
             var response = await httpClient.GetAsync(url);
             response.EnsureSuccessStatusCode();
 
@@ -605,7 +605,7 @@ public partial class FancyInputMainWindow : Window
     {
         try
         {
-            var url = "http://vendor.example/api/fancyinput/update-info/" + Uri.EscapeDataString(version);
+            var url = "https://vendor.example/api/fancyinput/update-info/" + Uri.EscapeDataString(version);
             var response = await httpClient.GetAsync(url);
             if (!response.IsSuccessStatusCode)
             {

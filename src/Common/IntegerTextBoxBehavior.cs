@@ -1,10 +1,12 @@
 /*
  * Attached properties that make a TextBox accept only integers. Setting IsEnabled to true turns
  * off the input method and subscribes three static handlers. Typed text and pasted text are
- * checked by building the text the edit would produce and rejecting it unless int.TryParse accepts
- * it. The mouse wheel steps the parsed value by SpinIncrement. AllowNegative is read inside each
- * handler when the event fires, so it can change after the behaviour is enabled.
+ * checked by building the text the edit would produce and rejecting it unless it is digits with at
+ * most a leading minus sign. The mouse wheel steps the parsed value by SpinIncrement, held within
+ * the int range. AllowNegative and AllowZero are read inside each handler when the event fires, so
+ * they can change after the behaviour is enabled.
  */
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -158,7 +160,7 @@ namespace FancyInput.Common
                     return;
                 }
 
-                if (int.TryParse(newText, out int value) && (allowNegative || value >= 0)) // 允许的输入
+                if (TryParseInteger(newText, out int value) && (allowNegative || value >= 0) && (value != 0 || GetAllowZero(tb))) // 允许的输入
                 {
                     return;
                 }
@@ -193,7 +195,7 @@ namespace FancyInput.Common
                         return;
                     }
 
-                    if (int.TryParse(newText, out int value) && (allowNegative || value >= 0)) // 允许的输入（输入是合法整数，且负数合法 or 结果非负 0 or 正数都合法）
+                    if (TryParseInteger(newText, out int value) && (allowNegative || value >= 0) && (value != 0 || GetAllowZero(tb))) // 允许的输入（输入是合法整数，且负数合法 or 结果非负 0 or 正数都合法）
                     {
                         return;
                     }
@@ -203,10 +205,20 @@ namespace FancyInput.Common
         }
 
         /// <summary>
+        /// 只接受数字和可选的前导负号：空白和正号都不算整数
+        /// </summary>
+        private static bool TryParseInteger(string text, out int value)
+        {
+            value = 0;
+            return !text.StartsWith('+') && int.TryParse(text, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out value);
+        }
+
+        /// <summary>
         /// The wheel does nothing while the text is not an integer, such as an empty box or a lone
         /// "-". Example: value 0, increment 1, AllowNegative false; scrolling down gives -1, which
         /// is floored to 0 and equals the old value. Nothing changes, and the event is left
-        /// unhandled so it can still reach other elements.
+        /// unhandled so it can still reach other elements. With AllowZero false, a step onto 0 is
+        /// left out the same way.
         /// </summary>
         private static void OnPreviewMouseWheel(object sender, MouseWheelEventArgs e)
         {
@@ -219,7 +231,7 @@ namespace FancyInput.Common
             }
 
             var inc = GetSpinIncrement(textBox);
-            var newValue = value + (e.Delta > 0 ? inc : -inc);// 计算新值
+            var newValue = (int)Math.Clamp((long)value + (e.Delta > 0 ? inc : -inc), int.MinValue, int.MaxValue);// 计算新值
 
             // 非负数输入的话，负数返回 0
             if (newValue < 0 && !GetAllowNegative(textBox))
@@ -227,7 +239,7 @@ namespace FancyInput.Common
                 newValue = 0;
             }
 
-            if (newValue == value)
+            if (newValue == value || (newValue == 0 && !GetAllowZero(textBox)))
             {
                 return;
             }

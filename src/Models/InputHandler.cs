@@ -425,6 +425,8 @@ namespace FancyInput.Models
             if (responders.Count == 0)
                 return;
             // STEP 1: UPDATE STATE
+            // One mouse movement sample per event, however many elements respond to it.
+            bool mouseMoveSampled = false;
             // STEP 1.1: UPDATE CURRENT SOURCE INDEX FOR ALL RESPONDING ELEMENTS (responders);
             for (int i = 0; i < responders.Count; i++)
             {
@@ -509,9 +511,13 @@ namespace FancyInput.Models
                             var AdjustedDeltaY = mouseX / RawInputParser.ScreenCenterX - 1;
                             var AdjustedDeltaX = mouseY / RawInputParser.ScreenCenterY - 1;
                             
-                            // Every movement sample is recorded, even in center mode, and the
-                            // queue is trimmed to MOUSEMOVE_DEADZONE + 2 entries right after.
-                            _mouseMoveHistory.Enqueue((rawDeltaX, rawDeltaY));
+                            // Every movement sample is recorded once, even in center mode, and
+                            // the queue is trimmed to MOUSEMOVE_DEADZONE + 2 entries right after.
+                            if (!mouseMoveSampled)
+                            {
+                                _mouseMoveHistory.Enqueue((rawDeltaX, rawDeltaY));
+                                mouseMoveSampled = true;
+                            }
 
                             while (_mouseMoveHistory.Count > MOUSEMOVE_DEADZONE + 2)
                             {

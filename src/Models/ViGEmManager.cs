@@ -80,6 +80,8 @@ namespace FancyInput.Models
                 Type? clientType = ResolveViGEmClientType();
                 if (clientType == null) return false;
 
+                // A client left by Unplug or a failed attempt is disposed before it is replaced.
+                (_client as IDisposable)?.Dispose();
                 // Uses the client's public parameterless constructor; an exception thrown inside
                 // it reaches the catch below as a TargetInvocationException, and Initialize
                 // returns false.
@@ -360,10 +362,11 @@ namespace FancyInput.Models
 
         public void Dispose()
         {
-            // Disconnects first, while the controller reference is still held. Because the
-            // references are then dropped and the flag is cleared, a later Initialize creates a
-            // new client and controller.
+            // Disconnects first, while the controller reference is still held. The client is then
+            // disposed, which closes its driver handle, and the references are dropped; the flag
+            // is cleared, so a later Initialize creates a new client and controller.
             Disconnect();
+            (_client as IDisposable)?.Dispose();
             _client = null;
             _controller = null;
         }

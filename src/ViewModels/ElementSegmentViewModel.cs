@@ -1,10 +1,10 @@
 /*
  * Holds the editing state of one image layer and keeps its scale, offset and opacity inside ranges
  * derived from the canvas and image sizes. A host calls ConfigureEditorRanges with the canvas
- * size. That call and an image change both run RecalculateEditorRanges, which sets the limits and
- * wheel steps and then reassigns each value through its own setter so the new limits apply. The
- * setters for scale, offset and opacity do nothing while the layer is locked. Scale and offset
- * changes raise SegmentChanged; opacity changes do not.
+ * size. That call and an image of another size both run RecalculateEditorRanges, which sets the
+ * limits and wheel steps and then reassigns each value through its own setter so the new limits
+ * apply. The setters for scale, offset and opacity do nothing while the layer is locked. Scale and
+ * offset changes raise SegmentChanged; opacity changes do not.
  */
 using System;
 using System.Windows.Media;
@@ -57,11 +57,12 @@ namespace FancyInput.ViewModels
             get => _image;
             set
             {
+                var oldImage = _image;
                 SetProperty(ref _image, value);
                 OnPropertyChanged(nameof(ImageSource));
                 OnPropertyChanged(nameof(Width));
                 OnPropertyChanged(nameof(Height));
-                if (_image == null || value == null || _image.Width != value.Width || _image.Height != value.Height)
+                if (oldImage == null || value == null || oldImage.Width != value.Width || oldImage.Height != value.Height)
                 {
                     RecalculateEditorRanges();
                 }

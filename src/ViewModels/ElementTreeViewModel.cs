@@ -410,7 +410,8 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
     #region 图集和项目名字路径
     private XImage? _atlas;
     /// <summary>
-    /// Export reuses any atlas already assigned and calls GenerateAtlas only when this is null.
+    /// Export clears it and calls GenerateAtlas, so the atlas and the mappings follow the current
+    /// elements.
     /// </summary>
     public XImage? Atlas
     {
@@ -468,8 +469,8 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
 
     public ElementTreeViewModel(string pngPath, string jsonPath)
     {
-        // Elements are cropped from this image, but Atlas is left null, so a later JSON export
-        // regenerates the atlas.
+        // Elements are cropped from this image, but Atlas is left null; a JSON export regenerates
+        // the atlas.
         var atlas = new XImage(pngPath);
         var root = OverlayParser.Parse(jsonPath);
         for (int i = 0; i < root.elements.Count; i++)
@@ -486,7 +487,8 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
     /// <param name="image"></param>
     public ElementTreeViewModel(OverlayRoot overlayRoot, XImage image)
     {
-        // Unlike the png/json constructor, this one keeps the given image as the current atlas.
+        // Unlike the png/json constructor, this one keeps the given image as the current atlas
+        // until an export regenerates it.
         Atlas = image;
         // 将每个元素添加到ELementViewModels中，获取相关图片并进行子图裁剪
 
@@ -704,8 +706,9 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
                 return;
             }
 
-            // 先尝试生成图集
-            if (Atlas == null) this.GenerateAtlas();
+            // 先按当前元素重新生成图集
+            Atlas = null;
+            this.GenerateAtlas();
 
             // Checked again because GenerateAtlas returns early, leaving Atlas null, when an
             // element lacks its default image.

@@ -853,9 +853,9 @@ namespace FancyInput.ViewModels
                     if (value < 0 || value >= _triggerCacheImages.Count)
                         return;
                 }
-                else if (ElementType is not ElementType.GamepadTrigger)
+                else
                 {
-                    // 普通模式：使用原始图片
+                    // 普通模式（以及尚未生成缓存的扳机）：使用原始图片
                     if (value < 0 || value >= MAX_IAMGE_NUM)
                         return;
                 }
@@ -2032,7 +2032,8 @@ namespace FancyInput.ViewModels
             {
                 return _modifiedTriggerCacheImages[index].BitmapSource;
             }
-            return _modifiedImages[index]?.BitmapSource;
+            // A trigger frame index above 8 has no composited slot until the frames are built.
+            return index < MAX_IAMGE_NUM ? _modifiedImages[index]?.BitmapSource : null;
         }
 
         public BitmapSource? CurrentModifiedImageSource => GetModifiedImageSource(_currentSourceIdx);
@@ -2151,8 +2152,9 @@ namespace FancyInput.ViewModels
         /// </summary>
         public void ResetModifiedImageSources(AlignRegionMode mode = AlignRegionMode.Union)
         {
-            // 1. 把所有槽位先清空，避免旧缓存遗留导致 UI 拿到上一轮的图
+            // 1. 把所有槽位和扳机帧缓存先清空，避免旧缓存遗留导致 UI 拿到上一轮的图
             Array.Clear(_modifiedImages, 0, _modifiedImages.Length);
+            _modifiedTriggerCacheImages = null;
 
             int count = ImagesCount[ElementType];
 

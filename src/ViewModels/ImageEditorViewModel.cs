@@ -141,8 +141,9 @@ namespace FancyInput.ViewModels
                 if (double.TryParse(value, out double newScale))
                 {
                     // Typing 3 stores log 0.477 and the scale reads back as 3.00; re-raising the
-                    // string afterwards makes the box show the clamped, formatted value.
-                    newScale = Math.Clamp(newScale, ActualMinScale, ActualMaxScale);
+                    // string afterwards makes the box show the clamped, formatted value. The clamp
+                    // is the image scale's own range, 10^MinLogImageScale to 10^MaxLogImageScale.
+                    newScale = Math.Clamp(newScale, MinScale, MaxScale);
                     LogImageScale = Math.Log10(newScale);
                     OnPropertyChanged(nameof(ImageScaleString));
                 }

@@ -850,7 +850,12 @@ namespace FancyInput.ViewModels
                     }
                     else if (_isMacroRunning && command == TriggerCommand.Stop)
                     {
-                        _macroCts?.Cancel();
+                        // The playback task may have just ended and disposed its source.
+                        try
+                        {
+                            _macroCts?.Cancel();
+                        }
+                        catch (ObjectDisposedException) { }
                     }
                     else if (_isMacroRunning && command == TriggerCommand.Start)
                     {
@@ -967,7 +972,7 @@ namespace FancyInput.ViewModels
                         catch (OperationCanceledException)
                         {
                             shouldStop = true;
-                            resultCode = MacroActionPlayer.EMPTY_ACTIONS_EXIT;
+                            resultCode = MacroActionPlayer.CANCELLED;
                         }
                     }
                     break;
@@ -1047,9 +1052,9 @@ namespace FancyInput.ViewModels
         /// <summary>
         /// Reads the whole file and deserializes a DTO. A null result is logged as an error and
         /// leaves the macro unchanged. Read, parse and copy exceptions are logged rather than
-        /// thrown.
+        /// thrown. Returns whether the macro was loaded.
         /// </summary>
-        public void LoadFromFile(string filePath)
+        public bool LoadFromFile(string filePath)
         {
             try
             {
@@ -1059,15 +1064,17 @@ namespace FancyInput.ViewModels
                 if (macro == null)
                 {
                     LogEventHandler("加载失败: 文件内容为空或格式不正确", OutputLevel.Error);
-                    return;
+                    return false;
                 }
                 CopyFrom(macro);
 
                 LogEventHandler($"宏 \"{Name}\" 已从 {filePath} 加载", OutputLevel.Success);
+                return true;
             }
             catch (Exception ex)
             {
                 LogEventHandler("加载宏失败: " + ex.Message, OutputLevel.Error);
+                return false;
             }
         }
         /// <summary>

@@ -112,8 +112,8 @@ public class MacroWindowViewModel : ViewModelBase, IDisposable
 
     /// <summary>
     /// Files are taken in the order Directory.GetFiles returns them. A macro is added to the list
-    /// before LoadFromFile runs, so if loading throws, that macro stays in the list, the remaining
-    /// files are skipped, and the catch logs the error.
+    /// before LoadFromFile runs; a file that does not load takes its macro out of the list again,
+    /// and the remaining files are still loaded.
     /// </summary>
     public void LoadMacroFromFolder(string folderPath)
     {
@@ -126,7 +126,12 @@ public class MacroWindowViewModel : ViewModelBase, IDisposable
                 Macros.Add(m);
                 m.LogEvent += StdOutHandler;
                 m.InputParser = InputParser;
-                m.LoadFromFile(file);
+                if (!m.LoadFromFile(file))
+                {
+                    Macros.Remove(m);
+                    m.Dispose();
+                    continue;
+                }
                 StdOutHandler(m, $"已加载宏 {m.Name} 从 {file}", OutputLevel.Info);
             }
             if (files.Length == 0)
@@ -157,11 +162,15 @@ public class MacroWindowViewModel : ViewModelBase, IDisposable
         if (dialog.ShowDialog() == DialogResult.OK)
         {
             string folderPath = dialog.SelectedPath;
+            var usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var macro in Macros)
             {
-                // Macros with the same Name map to the same path, so the later one overwrites the
-                // earlier one.
-                string filePath = Path.Combine(folderPath, $"{macro.Name}.fipm");
+                // A Name already saved in this pass gets a number, e.g. 宏1(2), so no macro
+                // overwrites another one's file.
+                var fileName = macro.Name;
+                for (int n = 2; !usedNames.Add(fileName); n++)
+                    fileName = $"{macro.Name}({n})";
+                string filePath = Path.Combine(folderPath, $"{fileName}.fipm");
                 macro.SaveToFile(filePath);
                 StdOutHandler(macro, $"已保存宏 {macro.Name} 到 {filePath}", OutputLevel.Info);
             }

@@ -291,11 +291,11 @@ public partial class ElementTreeWindow : Window, IComponentConnector, IStyleConn
               // The new visual top-left is turned back into a stored position by subtracting the
               // element's offset, since PosX/PosY exclude OffsetX/OffsetY.
               var actualPosition = new Point(newElementTopLeft.X - vm.OffsetX, newElementTopLeft.Y - vm.OffsetY);
-              // Example: canvas width 800 and MappingW 100 give a maximum of 700, so a computed X
-              // of -20 becomes 0 and 750 becomes 700; a canvas narrower than the element gives a
-              // maximum of 0.
-              var canvasMaxX = Math.Max(0, MainCanvas.ActualWidth - vm.MappingW);
-              var canvasMaxY = Math.Max(0, MainCanvas.ActualHeight - vm.MappingH);
+              // Example: canvas width 800 and a visual width of 100 (MappingW times Scale) give a
+              // maximum of 700, so a computed X of -20 becomes 0 and 750 becomes 700; a canvas
+              // narrower than the element gives a maximum of 0.
+              var canvasMaxX = Math.Max(0, MainCanvas.ActualWidth - GetVisualWidth(vm));
+              var canvasMaxY = Math.Max(0, MainCanvas.ActualHeight - GetVisualHeight(vm));
               vm.PosX = (int)Math.Round(Math.Max(0, Math.Min(actualPosition.X, canvasMaxX)));
               vm.PosY = (int)Math.Round(Math.Max(0, Math.Min(actualPosition.Y, canvasMaxY)));
           }

@@ -324,6 +324,8 @@ namespace FancyInput.Views
             double oldOffsetY = scrollViewer.VerticalOffset;
             
             vm.CanvasScale = newScale; 
+            // Lays the canvas out at the new scale now, so the clamp below uses the new extent.
+            scrollViewer.UpdateLayout();
             
             double viewportMouseX = mousePos.X * oldScale - oldOffsetX;
             double viewportMouseY = mousePos.Y * oldScale - oldOffsetY;

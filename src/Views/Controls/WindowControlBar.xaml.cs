@@ -67,8 +67,10 @@ namespace FancyInput.Views.Controls
             }
             else if (newResizeMode == ResizeMode.CanResize)
             {
-                control.MaximizeButton.Visibility = Visibility.Visible;
-                control.NormalmizeButton.Visibility = Visibility.Visible;
+                // Only the button for the other window state shows, as the click handlers leave it.
+                bool maximized = control.ParentWindow?.WindowState == WindowState.Maximized;
+                control.MaximizeButton.Visibility = maximized ? Visibility.Collapsed : Visibility.Visible;
+                control.NormalmizeButton.Visibility = maximized ? Visibility.Visible : Visibility.Collapsed;
                 // Minimise is moved to grid column 1 only in the CanResize branch; NoResize leaves
                 // its column unchanged.
                 Grid.SetColumn(control.MinimizeButton, 1);

@@ -2,9 +2,10 @@
  * Base window for element editors: it edits a copy of the given view model, runs the shared image
  * slot actions, background colour and stopwatch controls, and checks the images on close.
  * Detection attaches DetectInputHandler to the InputParser's GetInput event and forwards inputs to
- * the GetInputWhenDetecting event that subclasses handle, until OFFDetect detaches it. SaveConfig
- * and CloseWindow set CloseType before calling Close, and OnClosing reads it to choose between
- * discarding and running the image checks that set DialogResult.
+ * the GetInputWhenDetecting event that subclasses handle, until OFFDetect detaches it, at the
+ * latest when the window closes. SaveConfig and CloseWindow set CloseType before calling Close,
+ * and OnClosing reads it to choose between discarding and running the image checks that set
+ * DialogResult.
  */
 using FancyInput.Models;
 using FancyInput.Views.Controls;
@@ -51,6 +52,8 @@ namespace FancyInput.Views.Elements {
             ElementViewModel = elementViewModel.Copy();
             DataContext = ElementViewModel;
             Loaded += ElementBase_Loaded;
+            // Whichever way the window closes, detection stops with it.
+            Closed += (s, e) => OFFDetect();
         }
 
         private void ElementBase_Loaded(object sender, RoutedEventArgs e) {

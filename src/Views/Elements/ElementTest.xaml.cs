@@ -923,8 +923,8 @@ namespace FancyInput.Views.Elements
         }
 
         /// <summary>
-        /// Opens a modal colour dialog owned by this window and applies the chosen colour only when
-        /// the dialog returns true.
+        /// Opens a modal colour dialog owned by this window and applies the chosen colour, marking
+        /// the window unsaved, only when the dialog returns true.
         /// </summary>
         private void ChangeBackground(object sender, MouseButtonEventArgs e)
         {
@@ -936,7 +936,10 @@ namespace FancyInput.Views.Elements
             inputDialog.ShowDialog();
 
             if (inputDialog.DialogResult == true)
+            {
                 ElementViewModel.ImageBackGroundColor = inputDialog.SelectedColor;
+                MarkUnsaved();
+            }
         }
 
         /// <summary>
