@@ -135,7 +135,7 @@ namespace FancyInput.ViewModels
         /// Fixed size of _images, _modifiedImages and the three Segments* arrays. DPad uses all
         /// nine slots; other types use the first ImagesCount entries.
         /// </summary>
-        public const int MAX_IAMGE_NUM = 9;
+        public const int MAX_IMAGE_NUM = 9;
 
         private bool _isVisible = true;
 
@@ -666,7 +666,7 @@ namespace FancyInput.ViewModels
         /// Slot 0 is the main image. The count of meaningful slots for the current type comes from
         /// ImagesCount; later slots may still hold images from an earlier type.
         /// </summary>
-        private readonly XImage[] _images = new XImage[MAX_IAMGE_NUM];
+        private readonly XImage[] _images = new XImage[MAX_IMAGE_NUM];
 
         public XImage[] Images => _images;
 
@@ -856,7 +856,7 @@ namespace FancyInput.ViewModels
                 else
                 {
                     // 普通模式（以及尚未生成缓存的扳机）：使用原始图片
-                    if (value < 0 || value >= MAX_IAMGE_NUM)
+                    if (value < 0 || value >= MAX_IMAGE_NUM)
                         return;
                 }
                 SetProperty(ref _currentSourceIdx , value);
@@ -1039,7 +1039,7 @@ namespace FancyInput.ViewModels
                 SelectedMouseMoveType = SelectedMouseMoveType
             };
 
-            for (int i = 0; i < MAX_IAMGE_NUM; i++)
+            for (int i = 0; i < MAX_IMAGE_NUM; i++)
             {
                 // Image assignment resets the copy's MappingW and MappingH from its displayed
                 // slot, overriding the mapping values set above.
@@ -1080,7 +1080,7 @@ namespace FancyInput.ViewModels
             SelectedMouseButton = viewModel.SelectedMouseButton;
             SelectedMouseMoveType = viewModel.SelectedMouseMoveType;
 
-            for (int i = 0; i < MAX_IAMGE_NUM; i++)
+            for (int i = 0; i < MAX_IMAGE_NUM; i++)
             {
                 this[i] = viewModel[i]?.Copy();
                 SegmentsScales[i] = viewModel.SegmentsScales[i];
@@ -1282,7 +1282,7 @@ namespace FancyInput.ViewModels
 
             // Both lists always get exactly nine entries, with a null in whichever list does not
             // apply, so a slot's position in each list stays its slot number.
-            for (int i = 0; i < MAX_IAMGE_NUM; i++)
+            for (int i = 0; i < MAX_IMAGE_NUM; i++)
             {
                 var image = vm[i];
                 if (image == null)
@@ -1354,7 +1354,7 @@ namespace FancyInput.ViewModels
                 SelectedMouseMoveType = dto.SelectedMouseMoveType
             };
 
-            for (int i = 0; i < MAX_IAMGE_NUM; i++)
+            for (int i = 0; i < MAX_IMAGE_NUM; i++)
             {
                 // GIF bytes win over PNG bytes for the same slot. Empty arrays are treated as
                 // missing.
@@ -1494,9 +1494,9 @@ namespace FancyInput.ViewModels
         /// <summary>
         /// SegmentsScales[Idx]: Segments[Idx] 的scale
         /// </summary>
-        public double[] SegmentsScales = Enumerable.Repeat(1.0, MAX_IAMGE_NUM).ToArray();
-        public double[] SegmentsOffsetX = Enumerable.Repeat(0.0, MAX_IAMGE_NUM).ToArray();
-        public double[] SegmentsOffsetY = Enumerable.Repeat(0.0, MAX_IAMGE_NUM).ToArray();
+        public double[] SegmentsScales = Enumerable.Repeat(1.0, MAX_IMAGE_NUM).ToArray();
+        public double[] SegmentsOffsetX = Enumerable.Repeat(0.0, MAX_IMAGE_NUM).ToArray();
+        public double[] SegmentsOffsetY = Enumerable.Repeat(0.0, MAX_IMAGE_NUM).ToArray();
         public ObservableCollection<ElementSegmentViewModel> Segments { get; } = new();
         /// <summary>
         /// Selection order matters: the first entry is the primary segment that
@@ -1987,7 +1987,7 @@ namespace FancyInput.ViewModels
         /// Composited results of ResetModifiedImageSources, indexed like _images. Slots are null
         /// when their segment has no image or when no composite could be formed.
         /// </summary>
-        private readonly XImage?[] _modifiedImages = new XImage?[MAX_IAMGE_NUM];
+        private readonly XImage?[] _modifiedImages = new XImage?[MAX_IMAGE_NUM];
 
         public XImage?[] ModifiedImages => _modifiedImages;
         private List<XImage>? _modifiedTriggerCacheImages;
@@ -2033,7 +2033,7 @@ namespace FancyInput.ViewModels
                 return _modifiedTriggerCacheImages[index].BitmapSource;
             }
             // A trigger frame index above 8 has no composited slot until the frames are built.
-            return index < MAX_IAMGE_NUM ? _modifiedImages[index]?.BitmapSource : null;
+            return index < MAX_IMAGE_NUM ? _modifiedImages[index]?.BitmapSource : null;
         }
 
         public BitmapSource? CurrentModifiedImageSource => GetModifiedImageSource(_currentSourceIdx);
