@@ -87,7 +87,7 @@ namespace FancyInput.Models
         /// Holds the elements shown in their pressed frame whose hold time is still running. It is
         /// a set, so a repeated press only restarts the stopwatch instead of adding a second entry.
         /// </summary>
-        private HashSet<ElementViewModel> _buttonRuning = new HashSet<ElementViewModel>();
+        private HashSet<ElementViewModel> _buttonRunning = new HashSet<ElementViewModel>();
 
         /// <summary>
         /// These button lookup tables map a key, raw key, gamepad flag or mouse button to the
@@ -131,14 +131,14 @@ namespace FancyInput.Models
         /// </summary>
         private void ButtonTimer_Tick(object? sender, EventArgs e)
         {
-            foreach (var kv in _buttonRuning.ToList()) // _buttonRuning items will be removed, so we make a copy.
+            foreach (var kv in _buttonRunning.ToList()) // _buttonRunning items will be removed, so we make a copy.
             {
                 if (kv.Stopwatch.ElapsedMilliseconds >= kv.StopwatchMilliseconds)
                 {
                     kv.CurrentSourceIdx = 0;
                     kv.Stopwatch.Stop();
                     kv.Stopwatch.Reset();
-                    _buttonRuning.Remove(kv);
+                    _buttonRunning.Remove(kv);
                 }
             }
         }
@@ -813,7 +813,7 @@ namespace FancyInput.Models
                 if (state == ButtonState.Pressed)
                 {
                     elementViewModel.CurrentSourceIdx = 1;
-                    _buttonRuning.Add(elementViewModel);
+                    _buttonRunning.Add(elementViewModel);
                     // Restart rather than Start, so a new press during an active hold measures
                     // from this press.
                     elementViewModel.Stopwatch.Restart();
