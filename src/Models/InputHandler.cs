@@ -131,14 +131,14 @@ namespace FancyInput.Models
         /// </summary>
         private void ButtonTimer_Tick(object? sender, EventArgs e)
         {
-            foreach (var kv in _buttonRunning.ToList()) // _buttonRunning items will be removed, so we make a copy.
+            foreach (var elementViewModel in _buttonRunning.ToList()) // _buttonRunning items will be removed, so we make a copy.
             {
-                if (kv.Stopwatch.ElapsedMilliseconds >= kv.StopwatchMilliseconds)
+                if (elementViewModel.Stopwatch.ElapsedMilliseconds >= elementViewModel.StopwatchMilliseconds)
                 {
-                    kv.CurrentSourceIdx = 0;
-                    kv.Stopwatch.Stop();
-                    kv.Stopwatch.Reset();
-                    _buttonRunning.Remove(kv);
+                    elementViewModel.CurrentSourceIdx = 0;
+                    elementViewModel.Stopwatch.Stop();
+                    elementViewModel.Stopwatch.Reset();
+                    _buttonRunning.Remove(elementViewModel);
                 }
             }
         }
@@ -505,11 +505,11 @@ namespace FancyInput.Models
                             double mouseY = e.ValueVector[3];
 
                             // Calculate the smoothed Mouse Displacement
-                            double centerAdjustedDeltaX = 0;
-                            double centerAdjustedDeltaY = 0;
+                            double smoothedDeltaX = 0;
+                            double smoothedDeltaY = 0;
                             // Calculate the Direction from Mouse Position to Window Center
-                            var AdjustedDeltaY = mouseX / RawInputParser.ScreenCenterX - 1;
-                            var AdjustedDeltaX = mouseY / RawInputParser.ScreenCenterY - 1;
+                            var centerOffsetX = mouseX / RawInputParser.ScreenCenterX - 1;
+                            var centerOffsetY = mouseY / RawInputParser.ScreenCenterY - 1;
                             
                             // Every movement sample is recorded once, even in center mode, and
                             // the queue is trimmed to MOUSEMOVE_DEADZONE + 2 entries right after.
@@ -541,13 +541,13 @@ namespace FancyInput.Models
                                 yList.RemoveAt(0);
                                 yList.RemoveAt(yList.Count - 1);
 
-                                centerAdjustedDeltaX = xList.Average();
-                                centerAdjustedDeltaY = yList.Average();
+                                smoothedDeltaX = xList.Average();
+                                smoothedDeltaY = yList.Average();
                             }
                             else
                             {
-                                centerAdjustedDeltaX = items.Average(item => item.Item1);
-                                centerAdjustedDeltaY = items.Average(item => item.Item2);
+                                smoothedDeltaX = items.Average(item => item.Item1);
+                                smoothedDeltaY = items.Average(item => item.Item2);
                             }
 
                             switch (elementViewModel.SelectedMouseMoveType)
@@ -558,7 +558,7 @@ namespace FancyInput.Models
                                     // cursor straight right of center gives 0 + 90 = 90, and one
                                     // straight above gives -90 + 90 = 0. In delta mode the same
                                     // formula uses the smoothed deltas.
-                                    var mouseAngle = ((USE_CENTER_MOUSEMOVE ? Math.Atan2(AdjustedDeltaX, AdjustedDeltaY) : Math.Atan2(centerAdjustedDeltaY, centerAdjustedDeltaX)) * 180 / Math.PI) + 90;
+                                    var mouseAngle = ((USE_CENTER_MOUSEMOVE ? Math.Atan2(centerOffsetY, centerOffsetX) : Math.Atan2(smoothedDeltaY, smoothedDeltaX)) * 180 / Math.PI) + 90;
                                     elementViewModel.RotateAngle = mouseAngle;
                                     break;
                                 case MouseMoveType.Ball:
@@ -568,8 +568,8 @@ namespace FancyInput.Models
                                     // with MOUSE_SENSE 20: a horizontal value of 0.5 and a radius
                                     // of 40 give offsetX 20, which is then multiplied by Scale and
                                     // truncated to an int.
-                                    var offsetX = USE_CENTER_MOUSEMOVE ? Math.Clamp(AdjustedDeltaY / (MOUSE_SENSE / 20.0), -1, 1) * radius : Math.Clamp(centerAdjustedDeltaX / MOUSE_SENSE, -1, 1) * radius;
-                                    var offsetY = USE_CENTER_MOUSEMOVE ? Math.Clamp(AdjustedDeltaX / (MOUSE_SENSE / 20.0), -1, 1) * radius : Math.Clamp(centerAdjustedDeltaY / MOUSE_SENSE, -1, 1) * radius;
+                                    var offsetX = USE_CENTER_MOUSEMOVE ? Math.Clamp(centerOffsetX / (MOUSE_SENSE / 20.0), -1, 1) * radius : Math.Clamp(smoothedDeltaX / MOUSE_SENSE, -1, 1) * radius;
+                                    var offsetY = USE_CENTER_MOUSEMOVE ? Math.Clamp(centerOffsetY / (MOUSE_SENSE / 20.0), -1, 1) * radius : Math.Clamp(smoothedDeltaY / MOUSE_SENSE, -1, 1) * radius;
                                     elementViewModel.OffsetX = (int)(offsetX * elementViewModel.Scale);
                                     elementViewModel.OffsetY = (int)(offsetY * elementViewModel.Scale);
                                     break;
