@@ -254,8 +254,7 @@ namespace FancyInput.Models
                         {
                             if (!_keyboardDictionary.ContainsKey(fipKeys))
                             {
-                                List<int> elementIdxs = new List<int> { i };
-                                _keyboardDictionary[fipKeys] = elementIdxs;
+                                _keyboardDictionary[fipKeys] = new List<int> { i };
                             }
                             else
                             {
@@ -264,14 +263,13 @@ namespace FancyInput.Models
                         }
                         else
                         {
-                            throw new Exception($"{keyBoardCodeType.ToString()} is not a valid enum name for Type: FipKeys");
+                            throw new Exception($"{keyBoardCodeType} is not a valid enum name for Type: FipKeys");
                         }
                         if (Enum.TryParse(keyBoardCodeType.ToString(), out FipRawKeys fipRawKeys))
                         {
                             if (!_rawKeyboardDictionary.ContainsKey(fipRawKeys))
                             {
-                                List<int> elementIdxs = new List<int> { i };
-                                _rawKeyboardDictionary[fipRawKeys] = elementIdxs;
+                                _rawKeyboardDictionary[fipRawKeys] = new List<int> { i };
                             }
                             else
                             {
@@ -289,8 +287,7 @@ namespace FancyInput.Models
                         {
                             if (!_mouseDictionary.ContainsKey(mouseButton))
                             {
-                                List<int> elementIdxs = new List<int> { i };
-                                _mouseDictionary[mouseButton] = elementIdxs;
+                                _mouseDictionary[mouseButton] = new List<int> { i };
                             }
                             else
                             {
@@ -321,8 +318,7 @@ namespace FancyInput.Models
                         {
                             if (!_gamepadButtonDictionary.ContainsKey(gamepadButtonFlag))
                             {
-                                List<int> elementIdxs = new List<int> { i };
-                                _gamepadButtonDictionary[gamepadButtonFlag] = elementIdxs;
+                                _gamepadButtonDictionary[gamepadButtonFlag] = new List<int> { i };
                             }
                             else
                             {
@@ -331,7 +327,7 @@ namespace FancyInput.Models
                         }
                         else
                         {
-                            throw new Exception($"{gamepadCodeType.ToString()} is not a valid enum name for Type: GamepadButtonFlags");
+                            throw new Exception($"{gamepadCodeType} is not a valid enum name for Type: GamepadButtonFlags");
                         }
                         break;
 
@@ -607,8 +603,7 @@ namespace FancyInput.Models
                                     // Without Flags, the frame is left as it was.
                                     if (e.Flags != null)
                                     {
-                                        var shift = DPadShift((FIPGamepadButtonflags)e.Flags);
-                                        elementViewModel.CurrentSourceIdx = shift;
+                                        elementViewModel.CurrentSourceIdx = DPadShift((FIPGamepadButtonflags)e.Flags);
                                     }
                                     break;
                             }
