@@ -1994,8 +1994,8 @@ namespace FancyInput.ViewModels
 
         /// <summary>
         /// Same frame layout as MakeCache, but built from composited slots 0 and 1.
-        /// ResetModifiedImageSources calls it with 9, giving 10 levels for each of four directions,
-        /// 40 frames in all.
+        /// ResetModifiedImageSources calls it with TRIGGER_CACHE_RANGE (9), giving 10 levels for each
+        /// of four directions, 40 frames in all.
         /// </summary>
         public void MakeModifiedCache(int frameRange)
         {
@@ -2263,7 +2263,7 @@ namespace FancyInput.ViewModels
 
             // Trigger frames are rebuilt from the new composites. This does nothing for other
             // element types.
-            MakeModifiedCache(9);
+            MakeModifiedCache(InputHandler.TRIGGER_CACHE_RANGE);
         }
     }
 }
