@@ -739,7 +739,7 @@ namespace FancyInput.Models
                 var sourceRect = new Int32Rect(0, 0, bmp.PixelWidth, bmp.PixelHeight);
 
                 // 获取源图像的像素数据
-                int stride = (int)bmp.PixelWidth * (bmp.Format.BitsPerPixel / 8);
+                int stride = bmp.PixelWidth * (bmp.Format.BitsPerPixel / 8);
                 byte[] pixels = new byte[bmp.PixelHeight * stride];
                 bmp.CopyPixels(sourceRect, pixels, stride, 0);
 

@@ -994,7 +994,7 @@ namespace FancyInput.ViewModels
                 var d = (Direction)direction;
                 for (int i = 0; i < UpCount; i++)
                 {
-                    double level = (double)(i) / (double)frameRange;
+                    double level = (double)i / frameRange;
                     var img = XImage.Merge(img0, img1, d, level);
                     _triggerCacheImages.Add(img);
                 }
@@ -2019,7 +2019,7 @@ namespace FancyInput.ViewModels
                 var d = (Direction)direction;
                 for (int i = 0; i < UpCount; i++)
                 {
-                    double level = (double)(i) / (double)frameRange;
+                    double level = (double)i / frameRange;
                     var img = XImage.Merge(img0, img1, d, level);
                     _modifiedTriggerCacheImages.Add(img);
                 }
