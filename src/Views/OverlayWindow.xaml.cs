@@ -92,7 +92,7 @@ namespace FancyInput.Views
             OverlayWindowViewModel.WindowWidth = logicalScreenWidth;
             OverlayWindowViewModel.WindowHeight = logicalScreenHeight;
 
-            OverlayWindowViewModel.Margin = 10;
+            OverlayWindowViewModel.Margin = OverlayWindowViewModel.DEFAULT_MARGIN;
             OverlayWindowViewModel.InitialHeight = bestHeight;
             OverlayWindowViewModel.InitialWidth = bestWidth;
             OverlayWindowViewModel.Scale = 0;
