@@ -215,8 +215,8 @@ namespace FancyInput.Views
         {
             // The tight canvas size is truncated to int before dividing. If one side is zero, its
             // scale becomes infinite and Math.Min picks the other axis.
-            int Width = (int)viewModel.TightCanvasWidth;
-            int Height = (int)viewModel.TightCanvasHeight;
+            int tightWidth = (int)viewModel.TightCanvasWidth;
+            int tightHeight = (int)viewModel.TightCanvasHeight;
             (double logicalScreenWidth, double logicalScreenHeight) = FindScreenLogicalSize();
 
             //计算可用的逻辑空间
@@ -224,15 +224,15 @@ namespace FancyInput.Views
             double availableHeight = logicalScreenHeight / 4;
 
             //计算缩放比例
-            double scaleX = availableWidth / Width;
-            double scaleY = availableHeight / Height;
+            double scaleX = availableWidth / tightWidth;
+            double scaleY = availableHeight / tightHeight;
 
             //选择较小的缩放比例以保持比例
             double scale = Math.Min(scaleX, scaleY);
 
             //应用缩放到Canvas大小
-            double bestWidth = Width * scale;
-            double bestHeight = Height * scale;
+            double bestWidth = tightWidth * scale;
+            double bestHeight = tightHeight * scale;
 
             return (bestWidth, bestHeight);
         }
