@@ -322,10 +322,10 @@ namespace FancyInput.ViewModels
 
             // Allows the layer to move 20% beyond the larger of canvas and image on each side, so
             // it can be pushed fully off the canvas.
-            var translationBound = Math.Max(canvasW, imageW) * 1.2;
+            var translationBoundX = Math.Max(canvasW, imageW) * 1.2;
             var translationBoundY = Math.Max(canvasH, imageH) * 1.2;
-            OffsetXMin = -translationBound;
-            OffsetXMax = translationBound;
+            OffsetXMin = -translationBoundX;
+            OffsetXMax = translationBoundX;
             OffsetYMin = -translationBoundY;
             OffsetYMax = translationBoundY;
 
@@ -336,7 +336,7 @@ namespace FancyInput.ViewModels
             LocalScaleWheelFactor = fitScale < 0.75 ? 1.035 : 1.03;
             // One wheel notch moves 1/200 of the bound, never less than one unit; a bound of 960
             // gives 4.8.
-            OffsetXWheelStep = Math.Max(1.0, translationBound / 200.0);
+            OffsetXWheelStep = Math.Max(1.0, translationBoundX / 200.0);
             OffsetYWheelStep = Math.Max(1.0, translationBoundY / 200.0);
             AlphaWheelStep = 0.02;
 
