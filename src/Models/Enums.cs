@@ -518,7 +518,7 @@ namespace FancyInput.Models
     /// <summary>
     /// Absolute：起点与终点是屏幕坐标；Relative：相对开始时光标位置的偏移。
     /// </summary>
-    public enum MousMoveMode
+    public enum MouseMoveMode
     {
         Absolute,
         Relative,

@@ -17,7 +17,7 @@ namespace FancyInput.ViewModels
     /// </summary>
     public class MacroActionMouseMove : MacroAction
     {
-        private MousMoveMode _moveMode;
+        private MouseMoveMode _moveMode;
         private int _fromX = 0;
         private int _fromY = 0;
         private int _toX = 0;
@@ -29,10 +29,10 @@ namespace FancyInput.ViewModels
 
         public Array AvailableMoveModes
         {
-            get { return Enum.GetValues(typeof(MousMoveMode)); }
+            get { return Enum.GetValues(typeof(MouseMoveMode)); }
         }
 
-        public MousMoveMode MoveMode
+        public MouseMoveMode MoveMode
         {
             get { return _moveMode; }
             set
