@@ -658,7 +658,7 @@ namespace FancyInput.ViewModels
         /// Down for Press, Up for Release. Only keyboard and mouse-button actions are examined, so
         /// gamepad triggers never match.
         /// </summary>
-        private bool IsTriggerMactchAction(MacroAction action)
+        private bool IsTriggerMatchAction(MacroAction action)
         {
             // The switched string is not used. Each case is chosen by its exact-type guard, so
             // subclasses of these action types fall through to default and return false.
@@ -687,21 +687,21 @@ namespace FancyInput.ViewModels
         {
             foreach (var action in PreMacroTrack.MacroActions)
             {
-                if (IsTriggerMactchAction(action))
+                if (IsTriggerMatchAction(action))
                 {
                     return true;
                 }
             }
             foreach (var action in OnMacroTrack.MacroActions)
             {
-                if (IsTriggerMactchAction(action))
+                if (IsTriggerMatchAction(action))
                 {
                     return true;
                 }
             }
             foreach (var action in PostMacroTrack.MacroActions)
             {
-                if (IsTriggerMactchAction(action))
+                if (IsTriggerMatchAction(action))
                 {
                     return true;
                 }
