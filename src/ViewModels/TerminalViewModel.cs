@@ -69,8 +69,8 @@ namespace FancyInput.ViewModels
                     // Its handlers come off first, so its cancellation, when it completes, does not
                     // append a second entry after the fresh one.
                     _currentCommandViewModel.CommandExecuted -= AddNewCommand;
-                    _currentCommandViewModel.StdoutUpdated -= StdOutErrUpdatedHanler;
-                    _currentCommandViewModel.StdErrUpdated -= StdOutErrUpdatedHanler;
+                    _currentCommandViewModel.StdoutUpdated -= StdOutErrUpdatedHandler;
+                    _currentCommandViewModel.StdErrUpdated -= StdOutErrUpdatedHandler;
                     _currentCommandViewModel.CancelCommand();
                 }
                 // 2. 清空所有命令
@@ -91,8 +91,8 @@ namespace FancyInput.ViewModels
             commandViewModel.WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             commandViewModel.BackEnd = BackEnd;
             commandViewModel.CommandExecuted += AddNewCommand;
-            commandViewModel.StdoutUpdated += StdOutErrUpdatedHanler;
-            commandViewModel.StdErrUpdated += StdOutErrUpdatedHanler;
+            commandViewModel.StdoutUpdated += StdOutErrUpdatedHandler;
+            commandViewModel.StdErrUpdated += StdOutErrUpdatedHandler;
             CurrentCommandViewModel = commandViewModel;
             Commands.Add(commandViewModel);
         }
@@ -105,15 +105,15 @@ namespace FancyInput.ViewModels
         private void AddNewCommand(TerminalCommandViewModel sender)
         {
             CurrentCommandViewModel!.CommandExecuted -= AddNewCommand;
-            CurrentCommandViewModel!.StdoutUpdated -= StdOutErrUpdatedHanler;
-            CurrentCommandViewModel!.StdErrUpdated -= StdOutErrUpdatedHanler;
+            CurrentCommandViewModel!.StdoutUpdated -= StdOutErrUpdatedHandler;
+            CurrentCommandViewModel!.StdErrUpdated -= StdOutErrUpdatedHandler;
             TerminalCommandViewModel newCommandViewModel = new();
             var workingDirectory = sender.WorkingDirectory ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             newCommandViewModel.WorkingDirectory = workingDirectory;
             newCommandViewModel.BackEnd = BackEnd;
             newCommandViewModel.CommandExecuted += AddNewCommand;
-            newCommandViewModel.StdoutUpdated += StdOutErrUpdatedHanler;
-            newCommandViewModel.StdErrUpdated += StdOutErrUpdatedHanler;
+            newCommandViewModel.StdoutUpdated += StdOutErrUpdatedHandler;
+            newCommandViewModel.StdErrUpdated += StdOutErrUpdatedHandler;
             CurrentCommandViewModel = newCommandViewModel;
             Commands.Add(newCommandViewModel);
         }
@@ -123,7 +123,7 @@ namespace FancyInput.ViewModels
         /// entry.
         /// </summary>
         public event Action<TerminalCommandViewModel>? StdOutErrUpdated;
-        private void StdOutErrUpdatedHanler(TerminalCommandViewModel sender)
+        private void StdOutErrUpdatedHandler(TerminalCommandViewModel sender)
         {
             StdOutErrUpdated?.Invoke(sender);
         }
