@@ -77,15 +77,15 @@ namespace FancyInput.Views.Controls
         }
 
         /// <summary>
-        /// Registered under the name MacroActions even though the field is ActionsProperty, so XAML
-        /// refers to it as MacroActions; it has no default, so it must be set before the popup
-        /// handlers run, since they call Add, Insert and IndexOf on it directly.
+        /// Registered under the name MacroActions, so XAML refers to it as MacroActions; it has no
+        /// default, so it must be set before the popup handlers run, since they call Add, Insert and
+        /// IndexOf on it directly.
         /// </summary>
-        public static readonly DependencyProperty ActionsProperty = DependencyProperty.Register(nameof(MacroActions), typeof(ObservableCollection<MacroAction>), typeof(MacroTrack));
+        public static readonly DependencyProperty MacroActionsProperty = DependencyProperty.Register(nameof(MacroActions), typeof(ObservableCollection<MacroAction>), typeof(MacroTrack));
         public ObservableCollection<MacroAction> MacroActions
         {
-            get => (ObservableCollection<MacroAction>)GetValue(ActionsProperty);
-            set => SetValue(ActionsProperty, value);
+            get => (ObservableCollection<MacroAction>)GetValue(MacroActionsProperty);
+            set => SetValue(MacroActionsProperty, value);
         }
 
         #endregion
