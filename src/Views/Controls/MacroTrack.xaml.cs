@@ -100,12 +100,12 @@ namespace FancyInput.Views.Controls
         void AnimateScale(double targetScale)
         {
 
-            var animationDoubleAnimation = new DoubleAnimation(targetScale, TimeSpan.FromMilliseconds(300))
+            var scaleAnimation = new DoubleAnimation(targetScale, TimeSpan.FromMilliseconds(300))
             {
                 EasingFunction = new QuadraticEase() { EasingMode = EasingMode.EaseOut }
             };
-            TrackScale.BeginAnimation(ScaleTransform.ScaleXProperty, animationDoubleAnimation);
-            TrackScale.BeginAnimation(ScaleTransform.ScaleYProperty, animationDoubleAnimation);
+            TrackScale.BeginAnimation(ScaleTransform.ScaleXProperty, scaleAnimation);
+            TrackScale.BeginAnimation(ScaleTransform.ScaleYProperty, scaleAnimation);
         }
 
         /// <summary>
@@ -362,9 +362,7 @@ namespace FancyInput.Views.Controls
         {
             ClosePopUp();
 
-            var actionCtrl = (MacroButton)_rightClickedButton;
-
-            var action = actionCtrl?.DataContext as MacroAction;
+            var action = _rightClickedButton?.DataContext as MacroAction;
             if (action != null)
             {
                 // The selected flag is cleared before removal so the removed action does not keep
@@ -441,8 +439,7 @@ namespace FancyInput.Views.Controls
         {
             ClosePopUp();
 
-            var actionCtrl = (MacroButton)_rightClickedButton;
-            var action = actionCtrl?.DataContext as MacroAction;
+            var action = _rightClickedButton?.DataContext as MacroAction;
             if (action != null)
             {
 
@@ -496,8 +493,7 @@ namespace FancyInput.Views.Controls
         {
             ClosePopUp();
 
-            var actionCtrl = (MacroButton)_rightClickedButton;
-            var action = actionCtrl?.DataContext as MacroAction;
+            var action = _rightClickedButton?.DataContext as MacroAction;
             if (action != null)
             {
                 int index = MacroActions.IndexOf(action);
@@ -535,9 +531,7 @@ namespace FancyInput.Views.Controls
 
             // Appending starts recording at the current count, so with 4 actions RecordStartIdx
             // becomes 4, the slot after the last item.
-            var newIdx = viewmodel.MacroActions.Count;
-
-            viewmodel.RecordStartIdx = newIdx;
+            viewmodel.RecordStartIdx = viewmodel.MacroActions.Count;
 
             IsRecording = true;
 
@@ -553,8 +547,7 @@ namespace FancyInput.Views.Controls
                 AppMessageBox.Show("正在录制中，请先停止当前录制");
                 return;
             }
-            var actionCtrl = (MacroButton)_rightClickedButton;
-            var action = actionCtrl?.DataContext as MacroAction;
+            var action = _rightClickedButton?.DataContext as MacroAction;
             if (action != null)
             {
                 int index = MacroActions.IndexOf(action);
@@ -569,9 +562,7 @@ namespace FancyInput.Views.Controls
 
                 // Mirrors InsertMacroAction: with the clicked action at index 2, Right gives a
                 // start index of 3 and Left gives 2.
-                var newIdx = index + (isRight ? 1 : 0);
-
-                viewmodel.RecordStartIdx = newIdx;
+                viewmodel.RecordStartIdx = index + (isRight ? 1 : 0);
 
                 IsRecording = true;
 
