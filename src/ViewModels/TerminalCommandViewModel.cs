@@ -212,10 +212,10 @@ namespace FancyInput.ViewModels
                         WorkingDirectory,
                         _cts.Token,
                         BackEnd
-                    )).Item1;
-                    // An exit code of -2 is reported as a user cancellation and any other non-zero
+                    )).ExitCode;
+                    // COMMAND_CANCELLED is reported as a user cancellation and any other non-zero
                     // code is printed as-is; 0 adds nothing.
-                    if (exitCode == -2)
+                    if (exitCode == MacroActionPlayer.COMMAND_CANCELLED)
                     {
                         StdErrWriteLine("命令已被用户取消。");
                     }
