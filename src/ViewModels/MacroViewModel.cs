@@ -900,7 +900,7 @@ namespace FancyInput.ViewModels
             }
 
             // 执行动作序列
-            int resultCode = 0;
+            int resultCode = MacroActionPlayer.SUCCESS;
             switch (triggerMode)
             {
                 // Runs each action once and stops at the first nonzero result. Only successful
@@ -913,7 +913,7 @@ namespace FancyInput.ViewModels
                         var startTime = DateTime.Now;
                         resultCode = await MacroActionPlayer.Run(macroAction, StdOutEventHandler, StdErrEventHandler, workingDirectory, cancellationToken);
                         var duration = DateTime.Now - startTime;
-                        if (resultCode != 0)
+                        if (resultCode != MacroActionPlayer.SUCCESS)
                         {
                             break;
                         }
@@ -949,7 +949,7 @@ namespace FancyInput.ViewModels
                             var startTime = DateTime.Now;
                             resultCode = await MacroActionPlayer.Run(macroAction, StdOutEventHandler, StdErrEventHandler, workingDirectory, cancellationToken);
                             var duration = DateTime.Now - startTime;
-                            if (resultCode == 0)
+                            if (resultCode == MacroActionPlayer.SUCCESS)
                             {
                                 LogEventHandler($"第{iterCount}次循环,({macroAction.Name})已执行,耗时 {duration.TotalMilliseconds} ms", OutputLevel.Success);
                             }
