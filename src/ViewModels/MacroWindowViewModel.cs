@@ -100,8 +100,7 @@ public class MacroWindowViewModel : ViewModelBase, IDisposable
             dialog.Description = "选择宏文件夹";
             if (dialog.ShowDialog() == DialogResult.OK)
             {
-                string folderPath = dialog.SelectedPath;
-                LoadMacroFromFolder(folderPath);
+                LoadMacroFromFolder(dialog.SelectedPath);
             }
         }
         catch (Exception ex)
@@ -140,8 +139,7 @@ public class MacroWindowViewModel : ViewModelBase, IDisposable
             }
             // Selects the last macro in the whole list, which is a pre-existing one when the
             // folder held no files.
-            var lastMacro = Macros.LastOrDefault();
-            SelectedMacro = lastMacro;
+            SelectedMacro = Macros.LastOrDefault();
         }
         catch (Exception ex)
         {

@@ -108,8 +108,7 @@ namespace FancyInput.ViewModels
             CurrentCommandViewModel!.StdoutUpdated -= StdOutErrUpdatedHandler;
             CurrentCommandViewModel!.StdErrUpdated -= StdOutErrUpdatedHandler;
             TerminalCommandViewModel newCommandViewModel = new();
-            var workingDirectory = sender.WorkingDirectory ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            newCommandViewModel.WorkingDirectory = workingDirectory;
+            newCommandViewModel.WorkingDirectory = sender.WorkingDirectory ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             newCommandViewModel.BackEnd = BackEnd;
             newCommandViewModel.CommandExecuted += AddNewCommand;
             newCommandViewModel.StdoutUpdated += StdOutErrUpdatedHandler;

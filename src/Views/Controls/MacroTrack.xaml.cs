@@ -499,8 +499,7 @@ namespace FancyInput.Views.Controls
                 int index = MacroActions.IndexOf(action);
                 // The clone is placed directly after its source, so copying the action at index 1
                 // puts the copy at index 2.
-                var newAction = action.Clone();
-                MacroActions.Insert(index + 1, newAction);
+                MacroActions.Insert(index + 1, action.Clone());
             }
 
         }
