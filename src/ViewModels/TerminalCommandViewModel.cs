@@ -47,10 +47,10 @@ namespace FancyInput.ViewModels
             {
                 if (WorkingDirectory.Length > 20)
                 {
-                    string p = this.WorkingDirectory.Substring(0, 5);
+                    string head = this.WorkingDirectory.Substring(0, 5);
                     // ReSharper disable once StringLiteralTypo
-                    string q = this.WorkingDirectory.Substring(WorkingDirectory.Length - 15);
-                    return "FIP " + p + "..." + q + _prompt + " ";
+                    string tail = this.WorkingDirectory.Substring(WorkingDirectory.Length - 15);
+                    return "FIP " + head + "..." + tail + _prompt + " ";
                 }
                 else
                 {
