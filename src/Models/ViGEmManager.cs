@@ -293,10 +293,10 @@ namespace FancyInput.Models
             // Tries three lookups in order: types already loaded in the AppDomain, then loading
             // the assembly by name, then loading the DLL from the application folder. The first
             // lookup that yields the type wins.
-            const string clientType = "Nefarius.ViGEm.Client.ViGEmClient";
+            const string clientTypeName = "Nefarius.ViGEm.Client.ViGEmClient";
             var t = AppDomain.CurrentDomain.GetAssemblies()
                 .SelectMany(a => a.GetTypesSafe())
-                .FirstOrDefault(x => x.FullName == clientType);
+                .FirstOrDefault(x => x.FullName == clientTypeName);
             if (t != null) return t;
 
             try
@@ -304,7 +304,7 @@ namespace FancyInput.Models
                 // Load failures, such as the assembly not being found, are ignored so the next
                 // lookup is tried.
                 var asm = Assembly.Load("Nefarius.ViGEm.Client");
-                var t2 = asm.GetType(clientType);
+                var t2 = asm.GetType(clientTypeName);
                 if (t2 != null)
                     return t2;
             }
@@ -321,7 +321,7 @@ namespace FancyInput.Models
                 if (System.IO.File.Exists(path))
                 {
                     var asm = Assembly.LoadFrom(path);
-                    var t3 = asm.GetType(clientType);
+                    var t3 = asm.GetType(clientTypeName);
                     if (t3 != null)
                         return t3;
                 }
