@@ -658,7 +658,7 @@ namespace FancyInput.ViewModels
         /// Down for Press, Up for Release. Only keyboard and mouse-button actions are examined, so
         /// gamepad triggers never match.
         /// </summary>
-        private bool IsTriggerMactchAction(MacroAction action)
+        private bool IsTriggerMatchAction(MacroAction action)
         {
             // The switched string is not used. Each case is chosen by its exact-type guard, so
             // subclasses of these action types fall through to default and return false.
@@ -687,21 +687,21 @@ namespace FancyInput.ViewModels
         {
             foreach (var action in PreMacroTrack.MacroActions)
             {
-                if (IsTriggerMactchAction(action))
+                if (IsTriggerMatchAction(action))
                 {
                     return true;
                 }
             }
             foreach (var action in OnMacroTrack.MacroActions)
             {
-                if (IsTriggerMactchAction(action))
+                if (IsTriggerMatchAction(action))
                 {
                     return true;
                 }
             }
             foreach (var action in PostMacroTrack.MacroActions)
             {
-                if (IsTriggerMactchAction(action))
+                if (IsTriggerMatchAction(action))
                 {
                     return true;
                 }
@@ -900,7 +900,7 @@ namespace FancyInput.ViewModels
             }
 
             // 执行动作序列
-            int resultCode = 0;
+            int resultCode = MacroActionPlayer.SUCCESS;
             switch (triggerMode)
             {
                 // Runs each action once and stops at the first nonzero result. Only successful
@@ -913,7 +913,7 @@ namespace FancyInput.ViewModels
                         var startTime = DateTime.Now;
                         resultCode = await MacroActionPlayer.Run(macroAction, StdOutEventHandler, StdErrEventHandler, workingDirectory, cancellationToken);
                         var duration = DateTime.Now - startTime;
-                        if (resultCode != 0)
+                        if (resultCode != MacroActionPlayer.SUCCESS)
                         {
                             break;
                         }
@@ -949,7 +949,7 @@ namespace FancyInput.ViewModels
                             var startTime = DateTime.Now;
                             resultCode = await MacroActionPlayer.Run(macroAction, StdOutEventHandler, StdErrEventHandler, workingDirectory, cancellationToken);
                             var duration = DateTime.Now - startTime;
-                            if (resultCode == 0)
+                            if (resultCode == MacroActionPlayer.SUCCESS)
                             {
                                 LogEventHandler($"第{iterCount}次循环,({macroAction.Name})已执行,耗时 {duration.TotalMilliseconds} ms", OutputLevel.Success);
                             }

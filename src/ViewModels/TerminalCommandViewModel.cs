@@ -47,10 +47,10 @@ namespace FancyInput.ViewModels
             {
                 if (WorkingDirectory.Length > 20)
                 {
-                    string p = this.WorkingDirectory.Substring(0, 5);
+                    string head = this.WorkingDirectory.Substring(0, 5);
                     // ReSharper disable once StringLiteralTypo
-                    string q = this.WorkingDirectory.Substring(WorkingDirectory.Length - 15);
-                    return "FIP " + p + "..." + q + _prompt + " ";
+                    string tail = this.WorkingDirectory.Substring(WorkingDirectory.Length - 15);
+                    return "FIP " + head + "..." + tail + _prompt + " ";
                 }
                 else
                 {
@@ -212,10 +212,10 @@ namespace FancyInput.ViewModels
                         WorkingDirectory,
                         _cts.Token,
                         BackEnd
-                    )).Item1;
-                    // An exit code of -2 is reported as a user cancellation and any other non-zero
+                    )).ExitCode;
+                    // COMMAND_CANCELLED is reported as a user cancellation and any other non-zero
                     // code is printed as-is; 0 adds nothing.
-                    if (exitCode == -2)
+                    if (exitCode == MacroActionPlayer.COMMAND_CANCELLED)
                     {
                         StdErrWriteLine("命令已被用户取消。");
                     }

@@ -77,15 +77,15 @@ namespace FancyInput.Views.Controls
         }
 
         /// <summary>
-        /// Registered under the name MacroActions even though the field is ActionsProperty, so XAML
-        /// refers to it as MacroActions; it has no default, so it must be set before the popup
-        /// handlers run, since they call Add, Insert and IndexOf on it directly.
+        /// Registered under the name MacroActions, so XAML refers to it as MacroActions; it has no
+        /// default, so it must be set before the popup handlers run, since they call Add, Insert and
+        /// IndexOf on it directly.
         /// </summary>
-        public static readonly DependencyProperty ActionsProperty = DependencyProperty.Register(nameof(MacroActions), typeof(ObservableCollection<MacroAction>), typeof(MacroTrack));
+        public static readonly DependencyProperty MacroActionsProperty = DependencyProperty.Register(nameof(MacroActions), typeof(ObservableCollection<MacroAction>), typeof(MacroTrack));
         public ObservableCollection<MacroAction> MacroActions
         {
-            get => (ObservableCollection<MacroAction>)GetValue(ActionsProperty);
-            set => SetValue(ActionsProperty, value);
+            get => (ObservableCollection<MacroAction>)GetValue(MacroActionsProperty);
+            set => SetValue(MacroActionsProperty, value);
         }
 
         #endregion
@@ -100,12 +100,12 @@ namespace FancyInput.Views.Controls
         void AnimateScale(double targetScale)
         {
 
-            var animationDoubleAnimation = new DoubleAnimation(targetScale, TimeSpan.FromMilliseconds(300))
+            var scaleAnimation = new DoubleAnimation(targetScale, TimeSpan.FromMilliseconds(300))
             {
                 EasingFunction = new QuadraticEase() { EasingMode = EasingMode.EaseOut }
             };
-            TrackScale.BeginAnimation(ScaleTransform.ScaleXProperty, animationDoubleAnimation);
-            TrackScale.BeginAnimation(ScaleTransform.ScaleYProperty, animationDoubleAnimation);
+            TrackScale.BeginAnimation(ScaleTransform.ScaleXProperty, scaleAnimation);
+            TrackScale.BeginAnimation(ScaleTransform.ScaleYProperty, scaleAnimation);
         }
 
         /// <summary>
@@ -362,9 +362,7 @@ namespace FancyInput.Views.Controls
         {
             ClosePopUp();
 
-            var actionCtrl = (MacroButton)_rightClickedButton;
-
-            var action = actionCtrl?.DataContext as MacroAction;
+            var action = _rightClickedButton?.DataContext as MacroAction;
             if (action != null)
             {
                 // The selected flag is cleared before removal so the removed action does not keep
@@ -441,8 +439,7 @@ namespace FancyInput.Views.Controls
         {
             ClosePopUp();
 
-            var actionCtrl = (MacroButton)_rightClickedButton;
-            var action = actionCtrl?.DataContext as MacroAction;
+            var action = _rightClickedButton?.DataContext as MacroAction;
             if (action != null)
             {
 
@@ -496,15 +493,13 @@ namespace FancyInput.Views.Controls
         {
             ClosePopUp();
 
-            var actionCtrl = (MacroButton)_rightClickedButton;
-            var action = actionCtrl?.DataContext as MacroAction;
+            var action = _rightClickedButton?.DataContext as MacroAction;
             if (action != null)
             {
                 int index = MacroActions.IndexOf(action);
                 // The clone is placed directly after its source, so copying the action at index 1
                 // puts the copy at index 2.
-                var newAction = action.Clone();
-                MacroActions.Insert(index + 1, newAction);
+                MacroActions.Insert(index + 1, action.Clone());
             }
 
         }
@@ -535,9 +530,7 @@ namespace FancyInput.Views.Controls
 
             // Appending starts recording at the current count, so with 4 actions RecordStartIdx
             // becomes 4, the slot after the last item.
-            var newIdx = viewmodel.MacroActions.Count;
-
-            viewmodel.RecordStartIdx = newIdx;
+            viewmodel.RecordStartIdx = viewmodel.MacroActions.Count;
 
             IsRecording = true;
 
@@ -553,8 +546,7 @@ namespace FancyInput.Views.Controls
                 AppMessageBox.Show("正在录制中，请先停止当前录制");
                 return;
             }
-            var actionCtrl = (MacroButton)_rightClickedButton;
-            var action = actionCtrl?.DataContext as MacroAction;
+            var action = _rightClickedButton?.DataContext as MacroAction;
             if (action != null)
             {
                 int index = MacroActions.IndexOf(action);
@@ -569,9 +561,7 @@ namespace FancyInput.Views.Controls
 
                 // Mirrors InsertMacroAction: with the clicked action at index 2, Right gives a
                 // start index of 3 and Left gives 2.
-                var newIdx = index + (isRight ? 1 : 0);
-
-                viewmodel.RecordStartIdx = newIdx;
+                viewmodel.RecordStartIdx = index + (isRight ? 1 : 0);
 
                 IsRecording = true;
 
