@@ -57,11 +57,11 @@ namespace FancyInput.Common
         #region AllowZero
 
         // 附加属性：是否允许0
-        public static readonly DependencyProperty AllowZroProperty =
+        public static readonly DependencyProperty AllowZeroProperty =
             DependencyProperty.RegisterAttached("AllowZero", typeof(bool), typeof(IntegerTextBoxBehavior), new PropertyMetadata(true));
 
-        public static bool GetAllowZero(DependencyObject obj) => (bool)obj.GetValue(AllowZroProperty);
-        public static void SetAllowZero(DependencyObject obj, bool value) => obj.SetValue(AllowZroProperty, value);
+        public static bool GetAllowZero(DependencyObject obj) => (bool)obj.GetValue(AllowZeroProperty);
+        public static void SetAllowZero(DependencyObject obj, bool value) => obj.SetValue(AllowZeroProperty, value);
 
         #endregion AllowZero
 
