@@ -109,7 +109,7 @@ namespace FancyInput.Common
                 InputMethod.SetIsInputMethodEnabled(tb, false);
 
                 // 键盘输入控制
-                tb.PreviewTextInput += OnpPreviewTextInput;        // 阻止非法字符输入
+                tb.PreviewTextInput += OnPreviewTextInput;        // 阻止非法字符输入
 
                 // 滚轮控制
                 tb.PreviewMouseWheel += OnPreviewMouseWheel;           // 滚轮增减数值
@@ -123,7 +123,7 @@ namespace FancyInput.Common
                 InputMethod.SetIsInputMethodEnabled(tb, true);
 
                 // 键盘输入控制
-                tb.PreviewTextInput -= OnpPreviewTextInput;
+                tb.PreviewTextInput -= OnPreviewTextInput;
 
                 // 滚轮控制
                 tb.PreviewMouseWheel -= OnPreviewMouseWheel;
@@ -139,7 +139,7 @@ namespace FancyInput.Common
         /// to parse, so the character is dropped. Numbers beyond the int range also fail TryParse
         /// and are dropped.
         /// </summary>
-        private static void OnpPreviewTextInput(object sender, TextCompositionEventArgs e)
+        private static void OnPreviewTextInput(object sender, TextCompositionEventArgs e)
         {
             if (sender is TextBox tb)
             {
