@@ -63,14 +63,14 @@ namespace FancyInput.Views.Controls
             if (newResizeMode == ResizeMode.NoResize)
             {
                 control.MaximizeButton.Visibility = Visibility.Collapsed;
-                control.NormalmizeButton.Visibility = Visibility.Collapsed;
+                control.RestoreButton.Visibility = Visibility.Collapsed;
             }
             else if (newResizeMode == ResizeMode.CanResize)
             {
                 // Only the button for the other window state shows, as the click handlers leave it.
                 bool maximized = control.ParentWindow?.WindowState == WindowState.Maximized;
                 control.MaximizeButton.Visibility = maximized ? Visibility.Collapsed : Visibility.Visible;
-                control.NormalmizeButton.Visibility = maximized ? Visibility.Visible : Visibility.Collapsed;
+                control.RestoreButton.Visibility = maximized ? Visibility.Visible : Visibility.Collapsed;
                 // Minimise is moved to grid column 1 only in the CanResize branch; NoResize leaves
                 // its column unchanged.
                 Grid.SetColumn(control.MinimizeButton, 1);
@@ -98,18 +98,18 @@ namespace FancyInput.Views.Controls
             if (ParentWindow is not null)
             {
                 // The two buttons swap, so the one for the opposite action is shown.
-                this.NormalmizeButton.Visibility = Visibility.Visible;
+                this.RestoreButton.Visibility = Visibility.Visible;
                 this.MaximizeButton.Visibility = Visibility.Collapsed;
 
                 ParentWindow.WindowState = WindowState.Maximized;
             }
         }
 
-        private void NormalmizeButton_Click(object sender, RoutedEventArgs e)
+        private void RestoreButton_Click(object sender, RoutedEventArgs e)
         {
             if (ParentWindow is not null)
             {
-                this.NormalmizeButton.Visibility = Visibility.Collapsed;
+                this.RestoreButton.Visibility = Visibility.Collapsed;
                 this.MaximizeButton.Visibility = Visibility.Visible;
 
                 ParentWindow.WindowState = WindowState.Normal;
@@ -140,7 +140,7 @@ namespace FancyInput.Views.Controls
             {
                 if (ParentWindow.WindowState == WindowState.Maximized)
                 {
-                    this.NormalmizeButton.Visibility = Visibility.Visible;
+                    this.RestoreButton.Visibility = Visibility.Visible;
                     this.MaximizeButton.Visibility = Visibility.Collapsed;
                 }
             }
@@ -180,7 +180,7 @@ namespace FancyInput.Views.Controls
                     var prevWindowWidth = ParentWindow.ActualWidth;
 
                     //Restore Window
-                    this.NormalmizeButton.Visibility = Visibility.Collapsed;
+                    this.RestoreButton.Visibility = Visibility.Collapsed;
                     this.MaximizeButton.Visibility = Visibility.Visible;
                     ParentWindow.WindowState = WindowState.Normal;
 
