@@ -23,7 +23,7 @@ namespace FancyInput
         /// Clipboard format handed to SetClipboardData; the buffer written for it is UTF-16 with a
         /// two-byte terminator.
         /// </summary>
-        private const uint CfuNicodeText = 13;
+        private const uint CfUnicodeText = 13;
         private const uint GmemMoveable = 0x0002;
 
         [DllImport("user32.dll", SetLastError = true)]
@@ -260,7 +260,7 @@ namespace FancyInput
                     }
 
                     // On failure the block is still ours and is freed here before retrying.
-                    IntPtr result = SetClipboardData(CfuNicodeText, hMem);
+                    IntPtr result = SetClipboardData(CfUnicodeText, hMem);
                     if (result == IntPtr.Zero)
                     {
                         GlobalFree(hMem);
