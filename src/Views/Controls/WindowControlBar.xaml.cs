@@ -19,8 +19,6 @@ namespace FancyInput.Views.Controls
     /// </summary>
     public partial class WindowControlBar : UserControl
     {
-        public int i = 0;
-
         public WindowControlBar()
         {
             InitializeComponent();
