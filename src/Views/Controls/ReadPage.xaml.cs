@@ -27,7 +27,7 @@ public partial class ReadPage : UserControl
     /// <summary>
     /// PngFilePath 的依赖属性定义
     /// </summary>
-    public static readonly DependencyProperty PngPathProperty =
+    public static readonly DependencyProperty PngFilePathProperty =
         DependencyProperty.Register(
             nameof(PngFilePath),      // 属性名称
             typeof(string),             // 属性类型
@@ -39,17 +39,16 @@ public partial class ReadPage : UserControl
     /// </summary>
     public string PngFilePath
     {
-        // The property is registered under nameof(PngFilePath), so bindings find it by that name
-        // even though the field is called PngPathProperty. Its value is an empty string until a
-        // path is chosen.
-        get { return (string)GetValue(PngPathProperty); }
-        set { SetValue(PngPathProperty, value); }
+        // The property is registered under nameof(PngFilePath), so bindings find it by that name.
+        // Its value is an empty string until a path is chosen.
+        get { return (string)GetValue(PngFilePathProperty); }
+        set { SetValue(PngFilePathProperty, value); }
     }
 
     /// <summary>
     /// JsonFilePath 依赖属性
     /// </summary>
-    public static readonly DependencyProperty JsonPathProperty =
+    public static readonly DependencyProperty JsonFilePathProperty =
         DependencyProperty.Register(
             nameof(JsonFilePath),
             typeof(string),
@@ -61,8 +60,8 @@ public partial class ReadPage : UserControl
     /// </summary>
     public string JsonFilePath
     {
-        get => (string)GetValue(JsonPathProperty);
-        set => SetValue(JsonPathProperty, value);
+        get => (string)GetValue(JsonFilePathProperty);
+        set => SetValue(JsonFilePathProperty, value);
     }
 
     /// <summary>
