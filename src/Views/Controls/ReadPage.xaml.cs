@@ -244,7 +244,7 @@ public partial class ReadPage : UserControl
         }
     }
 
-    private void ChoseProjectFile(object sender, RoutedEventArgs e)
+    private void ChooseProjectFile(object sender, RoutedEventArgs e)
     {
         OpenFileDialog openFileDialog = new()
         {
