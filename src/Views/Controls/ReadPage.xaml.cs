@@ -224,8 +224,7 @@ public partial class ReadPage : UserControl
         // current path unchanged.
         if (openFileDialog.ShowDialog() == true)
         {
-            string filePath = openFileDialog.FileName;
-            this.PngFilePath = filePath;
+            this.PngFilePath = openFileDialog.FileName;
         }
     }
 
@@ -239,8 +238,7 @@ public partial class ReadPage : UserControl
         // As with the PNG picker, only a confirmed choice replaces the current JSON path.
         if (openFileDialog.ShowDialog() == true)
         {
-            string filePath = openFileDialog.FileName;
-            this.JsonFilePath = filePath;
+            this.JsonFilePath = openFileDialog.FileName;
         }
     }
 
@@ -254,8 +252,7 @@ public partial class ReadPage : UserControl
         // Limits the choice to .fip files; cancelling keeps the existing project path.
         if (openFileDialog.ShowDialog() == true)
         {
-            string filePath = openFileDialog.FileName;
-            this.ProjectFilePath = filePath;
+            this.ProjectFilePath = openFileDialog.FileName;
         }
     }
 

@@ -34,8 +34,7 @@ namespace FancyInput.Views.Controls
         private void About(object sender, RoutedEventArgs e)
         {
             // Raise the custom event
-            var eventArgs = new RoutedEventArgs(AboutClickEvent);
-            RaiseEvent(eventArgs);
+            RaiseEvent(new RoutedEventArgs(AboutClickEvent));
         }
     }
 }

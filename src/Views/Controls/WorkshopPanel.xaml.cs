@@ -35,8 +35,7 @@ namespace FancyInput.Views.Controls
                 if (folderBrowserDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
 
-                    string selectedPath = folderBrowserDialog.SelectedPath;
-                    MacroPathTextBox.Text = selectedPath;
+                    MacroPathTextBox.Text = folderBrowserDialog.SelectedPath;
                 }
             }
         }

@@ -30,12 +30,9 @@ namespace FancyInput.Views.Windows
         {
             // The picker sets only red, green and blue; the alpha box keeps whatever value it
             // already holds.
-            var r = color.R.ToString();
-            var g = color.G.ToString();
-            var b = color.B.ToString();
-            ForeGroundRedTextBox.Text = r;
-            ForeGroundGreenTextBox.Text = g;
-            ForeGroundBlueTextBox.Text = b;
+            ForeGroundRedTextBox.Text = color.R.ToString();
+            ForeGroundGreenTextBox.Text = color.G.ToString();
+            ForeGroundBlueTextBox.Text = color.B.ToString();
         }
 
         private void InitTextBox()
