@@ -30,25 +30,25 @@ namespace FancyInput.Views.Windows
         {
             // The picker sets only red, green and blue; the alpha box keeps whatever value it
             // already holds.
-            ForeGroundRedTextBox.Text = color.R.ToString();
-            ForeGroundGreenTextBox.Text = color.G.ToString();
-            ForeGroundBlueTextBox.Text = color.B.ToString();
+            RedTextBox.Text = color.R.ToString();
+            GreenTextBox.Text = color.G.ToString();
+            BlueTextBox.Text = color.B.ToString();
         }
 
         private void InitTextBox()
         {
-            ForeGroundAlphaTextBox.Text = SelectedColor.A.ToString();
-            ForeGroundRedTextBox.Text = SelectedColor.R.ToString();
-            ForeGroundGreenTextBox.Text = SelectedColor.G.ToString();
-            ForeGroundBlueTextBox.Text = SelectedColor.B.ToString();
-            UpdatePreview(ForeGroundAlphaTextBox, ForeGroundRedTextBox, ForeGroundGreenTextBox, ForeGroundBlueTextBox, PreViewForeGround);
+            AlphaTextBox.Text = SelectedColor.A.ToString();
+            RedTextBox.Text = SelectedColor.R.ToString();
+            GreenTextBox.Text = SelectedColor.G.ToString();
+            BlueTextBox.Text = SelectedColor.B.ToString();
+            UpdatePreview(AlphaTextBox, RedTextBox, GreenTextBox, BlueTextBox, PreviewLabel);
         }
 
         private void OnOkButtonClick(object sender, RoutedEventArgs e)
         {
             // SelectedColor changes only when all four boxes parse, so an invalid entry leaves the
             // starting colour in place and keeps the dialog open.
-            if (TryParseColor(ForeGroundAlphaTextBox.Text, ForeGroundRedTextBox.Text, ForeGroundGreenTextBox.Text, ForeGroundBlueTextBox.Text, out var color))
+            if (TryParseColor(AlphaTextBox.Text, RedTextBox.Text, GreenTextBox.Text, BlueTextBox.Text, out var color))
             {
                 SelectedColor = color;
                 DialogResult = true;
@@ -86,7 +86,7 @@ namespace FancyInput.Views.Windows
 
         private void OnColorChanged(object sender, TextChangedEventArgs e)
         {
-            UpdatePreview(ForeGroundAlphaTextBox, ForeGroundRedTextBox, ForeGroundGreenTextBox, ForeGroundBlueTextBox, PreViewForeGround);
+            UpdatePreview(AlphaTextBox, RedTextBox, GreenTextBox, BlueTextBox, PreviewLabel);
         }
 
         private void UpdatePreview(TextBox alphaTextBox, TextBox redTextBox, TextBox greenTextBox, TextBox blueTextBox, Label previewLabel)
