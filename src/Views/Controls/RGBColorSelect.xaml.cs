@@ -58,9 +58,6 @@ namespace FancyInput.Views.Controls
         {
             grid.Children.Clear();
 
-            double rectangleWidth = (grid.Width / _xNumber);
-            double rectangleHeight = (grid.Height / _yNumber);
-
             for (int x = 0; x < _xNumber; x++)
             {
                 ColumnDefinition column = new ColumnDefinition();
@@ -90,14 +87,13 @@ namespace FancyInput.Views.Controls
 
                     rectangle.HorizontalAlignment = HorizontalAlignment.Stretch;
                     rectangle.VerticalAlignment = VerticalAlignment.Stretch;
-                    Rectangle r = rectangle;
 
-                    r.MouseDown += Rectangle_MouseDown;
-                    r.MouseUp += Rectangle_MouseUp;
-                    r.MouseEnter += Rectangle_MouseEnter;
-                    r.MouseLeave += Rectangle_MouseLeave;
+                    rectangle.MouseDown += Rectangle_MouseDown;
+                    rectangle.MouseUp += Rectangle_MouseUp;
+                    rectangle.MouseEnter += Rectangle_MouseEnter;
+                    rectangle.MouseLeave += Rectangle_MouseLeave;
 
-                    rowRectangles.Add(r);
+                    rowRectangles.Add(rectangle);
                 }
 
                 rectangles.Add(rowRectangles);
@@ -124,9 +120,6 @@ namespace FancyInput.Views.Controls
         /// </summary>
         private void InitHueGrid(Grid grid)
         {
-            double rectangleWidth = (grid.Width);
-            double rectangleHeight = (grid.Height / _yNumber);
-
             for (int y = 0; y < _yNumber; y++)
             {
                 RowDefinition row = new RowDefinition();
@@ -144,15 +137,14 @@ namespace FancyInput.Views.Controls
 
                 rectangle.HorizontalAlignment = HorizontalAlignment.Stretch;
                 rectangle.VerticalAlignment = VerticalAlignment.Stretch;
-                Rectangle r = rectangle;
 
                 // The hue rectangles share the field's handlers, so pressing one also sets the
                 // drag flag that HueGrid_PreviewMouseMove needs, and it picks that rectangle's
                 // pure hue as SelectedColor.
-                r.MouseDown += Rectangle_MouseDown;
-                r.MouseUp += Rectangle_MouseUp;
-                r.MouseEnter += Rectangle_MouseEnter;
-                r.MouseLeave += Rectangle_MouseLeave;
+                rectangle.MouseDown += Rectangle_MouseDown;
+                rectangle.MouseUp += Rectangle_MouseUp;
+                rectangle.MouseEnter += Rectangle_MouseEnter;
+                rectangle.MouseLeave += Rectangle_MouseLeave;
 
                 grid.Children.Add(rectangle);
                 Grid.SetRow(rectangle, y);
@@ -298,8 +290,7 @@ namespace FancyInput.Views.Controls
                 }
             }
 
-            var brush = new SolidColorBrush(HsbToRgb((float)(_mainSlider.Value * 1.79), 1, 1));
-            this.SelectedColor = brush.Color;
+            this.SelectedColor = HsbToRgb((float)(_mainSlider.Value * 1.79), 1, 1);
             SelectedColorChanged?.Invoke(this, SelectedColor);
         }
 
