@@ -73,7 +73,7 @@ namespace FancyInput.Views.Controls
 
             for (int x = 0; x < _xNumber; x++)
             {
-                List<Rectangle> rowRectangles = new List<Rectangle>();
+                List<Rectangle> columnRectangles = new List<Rectangle>();
 
                 for (int y = 0; y < _yNumber; y++)
                 {
@@ -93,10 +93,10 @@ namespace FancyInput.Views.Controls
                     rectangle.MouseEnter += Rectangle_MouseEnter;
                     rectangle.MouseLeave += Rectangle_MouseLeave;
 
-                    rowRectangles.Add(rectangle);
+                    columnRectangles.Add(rectangle);
                 }
 
-                rectangles.Add(rowRectangles);
+                rectangles.Add(columnRectangles);
             }
 
             // Rectangles are placed in a second pass once the list is complete, at column x and
@@ -275,9 +275,9 @@ namespace FancyInput.Views.Controls
         /// </summary>
         private void MainSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
-            Slider? _mainSlider = sender as Slider;
+            Slider? slider = sender as Slider;
 
-            if (_mainSlider is null)
+            if (slider is null)
             {
                 return;
             }
@@ -286,11 +286,11 @@ namespace FancyInput.Views.Controls
             {
                 for (int y = 0; y < _yNumber; y++)
                 {
-                    rectangles[x][y].Fill = new SolidColorBrush(HsbToRgb((float)(_mainSlider.Value * 1.79), x / (float)_xNumber, (_yNumber - y) / (float)_yNumber));
+                    rectangles[x][y].Fill = new SolidColorBrush(HsbToRgb((float)(slider.Value * 1.79), x / (float)_xNumber, (_yNumber - y) / (float)_yNumber));
                 }
             }
 
-            this.SelectedColor = HsbToRgb((float)(_mainSlider.Value * 1.79), 1, 1);
+            this.SelectedColor = HsbToRgb((float)(slider.Value * 1.79), 1, 1);
             SelectedColorChanged?.Invoke(this, SelectedColor);
         }
 
