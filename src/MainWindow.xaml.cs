@@ -44,14 +44,14 @@ public partial class FancyInputMainWindow : Window
         Title = $"FancyInput v{VersionInfo.CurrentVersion}";
         
         ViewModel.PanelType = MainWindowPanelType.Read;
-        ViewModel.InputParser.GetInput += DebubTest;
+        ViewModel.InputParser.GetInput += ShowDetectedInput;
         ParseArgs();
 
         DataContext = ViewModel;
         Loaded += FancyInputMainWindow_Loaded;
     }
     
-    private void DebubTest(object? sender, InputArgs e)
+    private void ShowDetectedInput(object? sender, InputArgs e)
     {
         if (ViewModel.DetectInput)
         {
