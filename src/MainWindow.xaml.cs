@@ -504,7 +504,7 @@ public partial class FancyInputMainWindow : Window
 
     private void About(object sender, RoutedEventArgs e)
     {
-        var window = new AboutWindow(VersionInfo.CurrentVersion, "2026-6-27", "contact@vendor.example")
+        var window = new AboutWindow(VersionInfo.CurrentVersion, VersionInfo.Date, "contact@vendor.example")
         {
             Owner = this,
             WindowStartupLocation = WindowStartupLocation.CenterOwner
@@ -519,7 +519,7 @@ public partial class FancyInputMainWindow : Window
         var entries = await FetchTimelineEntriesAsync();
         var window = new UpdateTimelineWindow(
             currentVersion: VersionInfo.CurrentVersion,
-            date: "2026-6-27",
+            date: VersionInfo.Date,
             timelineEntries: entries)
         {
             Owner = this,
