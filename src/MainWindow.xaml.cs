@@ -484,7 +484,7 @@ public partial class FancyInputMainWindow : Window
     private void ChangePanel(object sender, RoutedEventArgs e)
     {
         if (sender is not Button button) return;
-        ViewModel.PanelType = (MainWindowPanelType)(button.Tag is MainWindowPanelType p ? p : 0);
+        ViewModel.PanelType = button.Tag is MainWindowPanelType p ? p : 0;
     }
 
     private void CreatePage_CreateFromEmptyClick(object sender, RoutedEventArgs e)
