@@ -211,7 +211,7 @@ public partial class FancyInputMainWindow : Window
             }
             var updateInfo = jsonElement.GetProperty("update_info").GetString()!;
             latestVersion= latestVersion.Trim();
-            // ③对比版本
+            // 对比版本
             if (IsNewerVersion(latestVersion, VersionInfo.CurrentVersion))
             {
                 if (isLaunch)
@@ -431,7 +431,7 @@ public partial class FancyInputMainWindow : Window
             ViewModel.OverlayWindowViewModels.Add(overlayWindow.OverlayWindowViewModel);
             ViewModel.RefreshOverlayIndices();
 
-            // ✅调试日志
+            // 调试日志
             var pngName = Path.GetFileName(ViewModel.PngFilePath)??string.Empty;
             var jsonName = Path.GetFileName(ViewModel.JsonFilePath)??string.Empty;
             var projectName = Path.GetFileName(ViewModel.ProjectFilePath)??string.Empty;
