@@ -661,7 +661,7 @@ public partial class FancyInputMainWindow : Window
         return "暂无本地更新说明。";
     }
 
-    #region SetMacro
+    #region ManagePage
     
     private void ManagePage_SaveGroupClick(object sender, RoutedEventArgs e)
     {
