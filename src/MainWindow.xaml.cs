@@ -195,16 +195,16 @@ public partial class FancyInputMainWindow : Window
         {
             using var httpClient = new HttpClient();
 
-            const string txtUrl = "https://vendor.example/api/fancyinput/latest-download-url";
-            var txtResponse = await httpClient.GetAsync(txtUrl);
+            const string url = "https://vendor.example/api/fancyinput/latest-download-url";
+            var response = await httpClient.GetAsync(url);
 
-            txtResponse.EnsureSuccessStatusCode();
+            response.EnsureSuccessStatusCode();
 
-            await using var jsonStream = await txtResponse.Content.ReadAsStreamAsync();
+            await using var jsonStream = await response.Content.ReadAsStreamAsync();
             var jsonElement = await JsonSerializer.DeserializeAsync<JsonElement>(jsonStream);
             var latestVersion = jsonElement.GetProperty("version").GetString()!;
-            var downloadlink = jsonElement.GetProperty("url").GetString()!;
-            if (!Uri.TryCreate(downloadlink.Trim(), UriKind.Absolute, out var downloadUri) ||
+            var downloadLink = jsonElement.GetProperty("url").GetString()!;
+            if (!Uri.TryCreate(downloadLink.Trim(), UriKind.Absolute, out var downloadUri) ||
                 downloadUri.Scheme != Uri.UriSchemeHttps)
             {
                 throw new FormatException("下载地址无效");
