@@ -74,7 +74,7 @@ namespace FancyInput
                 {
                     if (e.Args.Length > 0)
                     {
-                        // 带参数启动（从.fiproject文件关联打开等）→ 转发给已有实例
+                        // 带参数启动（从.fip文件关联打开等）→ 转发给已有实例
                         using var client = new NamedPipeClientStream(".", PipeName, PipeDirection.Out);
                         client.Connect(1000);
                         using var writer = new StreamWriter(client);
@@ -142,7 +142,7 @@ namespace FancyInput
                             // to read.
                             var args = line.Split('|');
 
-                            // 打开 .fiproject 文件
+                            // 打开 .fip 文件
                             if (File.Exists(args[0]))
                             {
                                 // The file check runs on the listener thread, and the window work
@@ -166,8 +166,8 @@ namespace FancyInput
                                     // 以管理员权限启动新实例
                                     var fi = args.Skip(1).ToArray();
                                     // Each remaining argument is wrapped in quotes, e.g.
-                                    // ["--restart-as-admin", "a.fiproject"] becomes
-                                    // "\"a.fiproject\""; with no extra arguments Arguments is
+                                    // ["--restart-as-admin", "a.fip"] becomes
+                                    // "\"a.fip\""; with no extra arguments Arguments is
                                     // empty.
                                     var argsStr = string.Join(" ", fi.Select(a => "\"" + a + "\""));
                                     // UseShellExecute must be true for the "runas" verb to ask for
