@@ -121,9 +121,9 @@ namespace FancyInput
                 {
                     // The access rule is rebuilt every pass and grants full control to the current
                     // user's SID only.
-                    var sec = WindowsIdentity.GetCurrent().User;
+                    var userSid = WindowsIdentity.GetCurrent().User;
                     var ps = new PipeSecurity();
-                    ps.AddAccessRule(new PipeAccessRule(sec!, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+                    ps.AddAccessRule(new PipeAccessRule(userSid!, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
                     using var pipe = NamedPipeServerStreamAcl.Create(
                         PipeName, PipeDirection.In, 1,
                         PipeTransmissionMode.Byte, PipeOptions.None, 0, 0, ps);
@@ -164,12 +164,12 @@ namespace FancyInput
                                 Current.Dispatcher.Invoke(new Action(() =>
                                 {
                                     // 以管理员权限启动新实例
-                                    var fi = args.Skip(1).ToArray();
+                                    var forwardedArgs = args.Skip(1).ToArray();
                                     // Each remaining argument is wrapped in quotes, e.g.
                                     // ["--restart-as-admin", "a.fip"] becomes
                                     // "\"a.fip\""; with no extra arguments Arguments is
                                     // empty.
-                                    var argsStr = string.Join(" ", fi.Select(a => "\"" + a + "\""));
+                                    var argsStr = string.Join(" ", forwardedArgs.Select(a => "\"" + a + "\""));
                                     // UseShellExecute must be true for the "runas" verb to ask for
                                     // elevation; if the user declines, Process.Start throws.
                                     var psi = new System.Diagnostics.ProcessStartInfo
