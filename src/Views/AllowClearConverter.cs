@@ -4,9 +4,7 @@
  */
 using System;
 using System.Globalization;
-using System.Windows;
 using System.Windows.Data;
-using System.Windows.Threading;
 
 namespace FancyInput.Views
 {

@@ -7,16 +7,8 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using System.Windows.Media;
-using System.Windows.Shell;
-using System.Windows.Controls;
 using System.Windows.Navigation;
 using System.Diagnostics;
-
-using WinMessageBox = System.Windows.MessageBox;
-using MessageBox = System.Windows.MessageBox;
-using Application = System.Windows.Application;
-using Brushes = System.Windows.Media.Brushes;
 
 namespace FancyInput.Views
 {

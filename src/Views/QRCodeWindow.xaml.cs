@@ -3,16 +3,6 @@
  * and sets no image or other content from code.
  */
 using System.Windows;
-using System.Windows.Shell;
-using System.Windows.Controls;
-using System.Net.Mail;
-using System.Security.Cryptography;
-using System.Drawing.Imaging;
-using System.Windows.Resources;
-
-using WinMessageBox = System.Windows.MessageBox;
-using MessageBox = System.Windows.MessageBox;
-using Application = System.Windows.Application;
 
 namespace FancyInput.Views
 {

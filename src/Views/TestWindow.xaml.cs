@@ -2,9 +2,7 @@
  * Code-behind for an 800x600 window holding one empty Image named MainImage. It only loads the
  * XAML.
  */
-using System.Drawing.Imaging;
 using System.Windows;
-using SDL;
 
 namespace FancyInput.Views
 {

@@ -4,10 +4,7 @@
  * and status texts the history list shows from them. The version defaults to empty and the notes
  * to a placeholder line.
  */
-using FancyInput.Models;
 using System;
-using System.IO.Compression;
-using System.Text.Json;
 
 namespace FancyInput.Views
 {

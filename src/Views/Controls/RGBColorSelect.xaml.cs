@@ -13,7 +13,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using WpfAnimatedGif;
 
 namespace FancyInput.Views.Controls
 {
