@@ -99,7 +99,7 @@ public partial class FancyInputMainWindow : Window
                     return false;
                 }
                 
-                InputGenerator.SendXInpuTrigger(e.Value.Value, e.Side.Value);
+                InputGenerator.SendXInputTrigger(e.Value.Value, e.Side.Value);
                 return true;
             
             default:
