@@ -171,10 +171,10 @@ namespace FancyInput.Views.Controls
                     //Calculates how much of the App Window is covered by the mouse cursor along the X-Axis
                     //Calculated with:  The window coordinates from 0 (left window edge) to 1 (right window edge),
                     //                  followed by multiplication with the window's Width.
-                    var posXOnWindow = e.GetPosition(this);
+                    var posOnWindow = e.GetPosition(this);
                     // The pointer's screen position and the window width are read before
                     // restoring, while the window still has its maximised width.
-                    var pointOnScreen = PointToScreen(posXOnWindow);
+                    var pointOnScreen = PointToScreen(posOnWindow);
                     var prevWindowWidth = ParentWindow.ActualWidth;
 
                     //Restore Window
