@@ -120,7 +120,7 @@ public partial class FancyInputMainWindow : Window
 
     private void Exit_Click(object sender, RoutedEventArgs e)
     {
-        // 将 _isExit 设置为 true，让 Window_Closing 知道这是正常退出，而不是关闭到托盘
+        // 将 _isExit 设置为 true，让 OnClosing 知道这是正常退出，而不是关闭到托盘
         AllowExit();
         Close();
     }
