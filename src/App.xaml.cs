@@ -74,7 +74,7 @@ namespace FancyInput
                 {
                     if (e.Args.Length > 0)
                     {
-                        // 带参数启动（从.fiproject文件关联打开等）→ 转发给已有实例
+                        // 带参数启动（从.fip文件关联打开等）→ 转发给已有实例
                         using var client = new NamedPipeClientStream(".", PipeName, PipeDirection.Out);
                         client.Connect(1000);
                         using var writer = new StreamWriter(client);
@@ -121,9 +121,9 @@ namespace FancyInput
                 {
                     // The access rule is rebuilt every pass and grants full control to the current
                     // user's SID only.
-                    var sec = WindowsIdentity.GetCurrent().User;
+                    var userSid = WindowsIdentity.GetCurrent().User;
                     var ps = new PipeSecurity();
-                    ps.AddAccessRule(new PipeAccessRule(sec!, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+                    ps.AddAccessRule(new PipeAccessRule(userSid!, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
                     using var pipe = NamedPipeServerStreamAcl.Create(
                         PipeName, PipeDirection.In, 1,
                         PipeTransmissionMode.Byte, PipeOptions.None, 0, 0, ps);
@@ -142,7 +142,7 @@ namespace FancyInput
                             // to read.
                             var args = line.Split('|');
 
-                            // 打开 .fiproject 文件
+                            // 打开 .fip 文件
                             if (File.Exists(args[0]))
                             {
                                 // The file check runs on the listener thread, and the window work
@@ -164,12 +164,12 @@ namespace FancyInput
                                 Current.Dispatcher.Invoke(new Action(() =>
                                 {
                                     // 以管理员权限启动新实例
-                                    var fi = args.Skip(1).ToArray();
+                                    var forwardedArgs = args.Skip(1).ToArray();
                                     // Each remaining argument is wrapped in quotes, e.g.
-                                    // ["--restart-as-admin", "a.fiproject"] becomes
-                                    // "\"a.fiproject\""; with no extra arguments Arguments is
+                                    // ["--restart-as-admin", "a.fip"] becomes
+                                    // "\"a.fip\""; with no extra arguments Arguments is
                                     // empty.
-                                    var argsStr = string.Join(" ", fi.Select(a => "\"" + a + "\""));
+                                    var argsStr = string.Join(" ", forwardedArgs.Select(a => "\"" + a + "\""));
                                     // UseShellExecute must be true for the "runas" verb to ask for
                                     // elevation; if the user declines, Process.Start throws.
                                     var psi = new System.Diagnostics.ProcessStartInfo

@@ -44,14 +44,14 @@ public partial class FancyInputMainWindow : Window
         Title = $"FancyInput v{VersionInfo.CurrentVersion}";
         
         ViewModel.PanelType = MainWindowPanelType.Read;
-        ViewModel.InputParser.GetInput += DebubTest;
+        ViewModel.InputParser.GetInput += ShowDetectedInput;
         ParseArgs();
 
         DataContext = ViewModel;
         Loaded += FancyInputMainWindow_Loaded;
     }
     
-    private void DebubTest(object? sender, InputArgs e)
+    private void ShowDetectedInput(object? sender, InputArgs e)
     {
         if (ViewModel.DetectInput)
         {
@@ -120,7 +120,7 @@ public partial class FancyInputMainWindow : Window
 
     private void Exit_Click(object sender, RoutedEventArgs e)
     {
-        // 将 _isExit 设置为 true，让 Window_Closing 知道这是正常退出，而不是关闭到托盘
+        // 将 _isExit 设置为 true，让 OnClosing 知道这是正常退出，而不是关闭到托盘
         AllowExit();
         Close();
     }
@@ -195,23 +195,23 @@ public partial class FancyInputMainWindow : Window
         {
             using var httpClient = new HttpClient();
 
-            const string txtUrl = "https://vendor.example/api/fancyinput/latest-download-url";
-            var txtResponse = await httpClient.GetAsync(txtUrl);
+            const string url = "https://vendor.example/api/fancyinput/latest-download-url";
+            var response = await httpClient.GetAsync(url);
 
-            txtResponse.EnsureSuccessStatusCode();
+            response.EnsureSuccessStatusCode();
 
-            await using var jsonStream = await txtResponse.Content.ReadAsStreamAsync();
+            await using var jsonStream = await response.Content.ReadAsStreamAsync();
             var jsonElement = await JsonSerializer.DeserializeAsync<JsonElement>(jsonStream);
             var latestVersion = jsonElement.GetProperty("version").GetString()!;
-            var downloadlink = jsonElement.GetProperty("url").GetString()!;
-            if (!Uri.TryCreate(downloadlink.Trim(), UriKind.Absolute, out var downloadUri) ||
+            var downloadLink = jsonElement.GetProperty("url").GetString()!;
+            if (!Uri.TryCreate(downloadLink.Trim(), UriKind.Absolute, out var downloadUri) ||
                 downloadUri.Scheme != Uri.UriSchemeHttps)
             {
                 throw new FormatException("下载地址无效");
             }
             var updateInfo = jsonElement.GetProperty("update_info").GetString()!;
             latestVersion= latestVersion.Trim();
-            // ③对比版本
+            // 对比版本
             if (IsNewerVersion(latestVersion, VersionInfo.CurrentVersion))
             {
                 if (isLaunch)
@@ -431,7 +431,7 @@ public partial class FancyInputMainWindow : Window
             ViewModel.OverlayWindowViewModels.Add(overlayWindow.OverlayWindowViewModel);
             ViewModel.RefreshOverlayIndices();
 
-            // ✅调试日志
+            // 调试日志
             var pngName = Path.GetFileName(ViewModel.PngFilePath)??string.Empty;
             var jsonName = Path.GetFileName(ViewModel.JsonFilePath)??string.Empty;
             var projectName = Path.GetFileName(ViewModel.ProjectFilePath)??string.Empty;
@@ -484,7 +484,7 @@ public partial class FancyInputMainWindow : Window
     private void ChangePanel(object sender, RoutedEventArgs e)
     {
         if (sender is not Button button) return;
-        ViewModel.PanelType = (MainWindowPanelType)(button.Tag is MainWindowPanelType p ? p : 0);
+        ViewModel.PanelType = button.Tag is MainWindowPanelType p ? p : 0;
     }
 
     private void CreatePage_CreateFromEmptyClick(object sender, RoutedEventArgs e)
@@ -504,7 +504,7 @@ public partial class FancyInputMainWindow : Window
 
     private void About(object sender, RoutedEventArgs e)
     {
-        var window = new AboutWindow(VersionInfo.CurrentVersion, "2026-6-27", "contact@vendor.example")
+        var window = new AboutWindow(VersionInfo.CurrentVersion, VersionInfo.Date, "contact@vendor.example")
         {
             Owner = this,
             WindowStartupLocation = WindowStartupLocation.CenterOwner
@@ -519,7 +519,7 @@ public partial class FancyInputMainWindow : Window
         var entries = await FetchTimelineEntriesAsync();
         var window = new UpdateTimelineWindow(
             currentVersion: VersionInfo.CurrentVersion,
-            date: "2026-6-27",
+            date: VersionInfo.Date,
             timelineEntries: entries)
         {
             Owner = this,
@@ -661,7 +661,7 @@ public partial class FancyInputMainWindow : Window
         return "暂无本地更新说明。";
     }
 
-    #region SetMacro
+    #region ManagePage
     
     private void ManagePage_SaveGroupClick(object sender, RoutedEventArgs e)
     {

@@ -13,7 +13,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using WpfAnimatedGif;
 
 namespace FancyInput.Views.Controls
 {
@@ -58,9 +57,6 @@ namespace FancyInput.Views.Controls
         {
             grid.Children.Clear();
 
-            double rectangleWidth = (grid.Width / _xNumber);
-            double rectangleHeight = (grid.Height / _yNumber);
-
             for (int x = 0; x < _xNumber; x++)
             {
                 ColumnDefinition column = new ColumnDefinition();
@@ -76,7 +72,7 @@ namespace FancyInput.Views.Controls
 
             for (int x = 0; x < _xNumber; x++)
             {
-                List<Rectangle> rowRectangles = new List<Rectangle>();
+                List<Rectangle> columnRectangles = new List<Rectangle>();
 
                 for (int y = 0; y < _yNumber; y++)
                 {
@@ -90,17 +86,16 @@ namespace FancyInput.Views.Controls
 
                     rectangle.HorizontalAlignment = HorizontalAlignment.Stretch;
                     rectangle.VerticalAlignment = VerticalAlignment.Stretch;
-                    Rectangle r = rectangle;
 
-                    r.MouseDown += Rectangle_MouseDown;
-                    r.MouseUp += Rectangle_MouseUp;
-                    r.MouseEnter += Rectangle_MouseEnter;
-                    r.MouseLeave += Rectangle_MouseLeave;
+                    rectangle.MouseDown += Rectangle_MouseDown;
+                    rectangle.MouseUp += Rectangle_MouseUp;
+                    rectangle.MouseEnter += Rectangle_MouseEnter;
+                    rectangle.MouseLeave += Rectangle_MouseLeave;
 
-                    rowRectangles.Add(r);
+                    columnRectangles.Add(rectangle);
                 }
 
-                rectangles.Add(rowRectangles);
+                rectangles.Add(columnRectangles);
             }
 
             // Rectangles are placed in a second pass once the list is complete, at column x and
@@ -124,9 +119,6 @@ namespace FancyInput.Views.Controls
         /// </summary>
         private void InitHueGrid(Grid grid)
         {
-            double rectangleWidth = (grid.Width);
-            double rectangleHeight = (grid.Height / _yNumber);
-
             for (int y = 0; y < _yNumber; y++)
             {
                 RowDefinition row = new RowDefinition();
@@ -144,15 +136,14 @@ namespace FancyInput.Views.Controls
 
                 rectangle.HorizontalAlignment = HorizontalAlignment.Stretch;
                 rectangle.VerticalAlignment = VerticalAlignment.Stretch;
-                Rectangle r = rectangle;
 
                 // The hue rectangles share the field's handlers, so pressing one also sets the
                 // drag flag that HueGrid_PreviewMouseMove needs, and it picks that rectangle's
                 // pure hue as SelectedColor.
-                r.MouseDown += Rectangle_MouseDown;
-                r.MouseUp += Rectangle_MouseUp;
-                r.MouseEnter += Rectangle_MouseEnter;
-                r.MouseLeave += Rectangle_MouseLeave;
+                rectangle.MouseDown += Rectangle_MouseDown;
+                rectangle.MouseUp += Rectangle_MouseUp;
+                rectangle.MouseEnter += Rectangle_MouseEnter;
+                rectangle.MouseLeave += Rectangle_MouseLeave;
 
                 grid.Children.Add(rectangle);
                 Grid.SetRow(rectangle, y);
@@ -283,9 +274,9 @@ namespace FancyInput.Views.Controls
         /// </summary>
         private void MainSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
-            Slider? _mainSlider = sender as Slider;
+            Slider? slider = sender as Slider;
 
-            if (_mainSlider is null)
+            if (slider is null)
             {
                 return;
             }
@@ -294,12 +285,11 @@ namespace FancyInput.Views.Controls
             {
                 for (int y = 0; y < _yNumber; y++)
                 {
-                    rectangles[x][y].Fill = new SolidColorBrush(HsbToRgb((float)(_mainSlider.Value * 1.79), x / (float)_xNumber, (_yNumber - y) / (float)_yNumber));
+                    rectangles[x][y].Fill = new SolidColorBrush(HsbToRgb((float)(slider.Value * 1.79), x / (float)_xNumber, (_yNumber - y) / (float)_yNumber));
                 }
             }
 
-            var brush = new SolidColorBrush(HsbToRgb((float)(_mainSlider.Value * 1.79), 1, 1));
-            this.SelectedColor = brush.Color;
+            this.SelectedColor = HsbToRgb((float)(slider.Value * 1.79), 1, 1);
             SelectedColorChanged?.Invoke(this, SelectedColor);
         }
 
