@@ -192,7 +192,7 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
     /// computed tight size.
     /// </summary>
     public const double MIN_CANVAS_WIDTH = 800;
-    public const double MIN_CANVAS_Height = 600;
+    public const double MIN_CANVAS_HEIGHT = 600;
     public const int MIN_TIGHT_CANVAS = 100;
     #region 元素选中项显示绑定属性
     #region 框选一组元素属性
@@ -393,7 +393,7 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
         get
         {
             if (_elementViewModels.Count == 0)
-                return MIN_CANVAS_Height;
+                return MIN_CANVAS_HEIGHT;
             // 当前实际高：右下角 Y + Height
             var yMax = ElementViewModels.Max(ev => ev.PosY + ev.MaxHeight * ev.Scale);
             // 光标半径（UserRadius * Scale）全局取一次
