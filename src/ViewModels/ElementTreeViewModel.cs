@@ -780,7 +780,7 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
                     break;
                 // Button-like kinds combine two states, default and state 1. A missing state 1 is
                 // replaced by a copy of the default image and reported through
-                // ElementWARNingEvent.
+                // ElementWarningEvent.
                 case ElementType.KeyboardButton:
                 case ElementType.GamepadButton:
                 case ElementType.MouseButton:
@@ -792,7 +792,7 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
                     else
                     {
                         tmp.Add(img0.Copy());
-                        ElementWARNingEvent?.Invoke(_elementViewModels[i], "缺少按下状态图片，已使用默认图片代替！");
+                        ElementWarningEvent?.Invoke(_elementViewModels[i], "缺少按下状态图片，已使用默认图片代替！");
                     }
                     image = XImage.ConcatImages(tmp, 3, 0);// 横纵2种分别拼接为列向量
 
@@ -809,7 +809,7 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
                         else
                         {
                             tmp.Add(img0.Copy());
-                            ElementWARNingEvent?.Invoke(_elementViewModels[i], $"缺少状态{j}图片，已使用默认图片代替！");
+                            ElementWarningEvent?.Invoke(_elementViewModels[i], $"缺少状态{j}图片，已使用默认图片代替！");
                         }
                     }
                     image = XImage.ConcatImages(tmp, 3, 1);// 横纵分别拼接为列向量
@@ -823,7 +823,7 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
                         else
                         {
                             tmp.Add(img0.Copy());
-                            ElementWARNingEvent?.Invoke(_elementViewModels[i], $"缺少状态{j}图片，已使用默认图片代替！");
+                            ElementWarningEvent?.Invoke(_elementViewModels[i], $"缺少状态{j}图片，已使用默认图片代替！");
                         }
                     }
                     image = XImage.ConcatImages(tmp, 3, 1);// 横纵分别拼接为列向量
@@ -837,7 +837,7 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
                         else
                         {
                             tmp.Add(img0.Copy());
-                            ElementWARNingEvent?.Invoke(_elementViewModels[i], $"缺少状态{j}图片，已使用默认图片代替！");
+                            ElementWarningEvent?.Invoke(_elementViewModels[i], $"缺少状态{j}图片，已使用默认图片代替！");
                         }
                     }
                     image = XImage.ConcatImages(tmp, 3, 1);// 横纵分别拼接为列向量
@@ -847,7 +847,7 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
                 case ElementType.MouseMovement:
                     // 鼠标移动类型不支持图集
                     image = img0.Copy();
-                    ElementWARNingEvent?.Invoke(_elementViewModels[i], "该元素类型不支持生成图集！");
+                    ElementWarningEvent?.Invoke(_elementViewModels[i], "该元素类型不支持生成图集！");
                     break;
                 default:
                     // An unrecognised kind throws and aborts the whole generation, leaving Atlas
@@ -872,7 +872,7 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
             // stays as it was.
             if (placedImage==null)
             {
-                ElementWARNingEvent?.Invoke(_elementViewModels[i], "图集打包失败，元素位置未更新！");
+                ElementWarningEvent?.Invoke(_elementViewModels[i], "图集打包失败，元素位置未更新！");
                 continue;
             }
             var image2 = placedImage.Image;
@@ -893,7 +893,7 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
     /// Raised with the element and a message for problems that do not stop generation; having no
     /// handler is allowed.
     /// </summary>
-    public event Action<ElementViewModel, string>? ElementWARNingEvent;
+    public event Action<ElementViewModel, string>? ElementWarningEvent;
     /// <summary>
     /// The background color is stored as four bytes in A, R, G, B order, and the elements keep
     /// their collection order.
