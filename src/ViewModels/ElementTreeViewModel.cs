@@ -875,7 +875,6 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
                 ElementWarningEvent?.Invoke(_elementViewModels[i], "图集打包失败，元素位置未更新！");
                 continue;
             }
-            var image2 = placedImage.Image;
             var index = placedImage.Index;
             var x = placedImage.X;
             var y = placedImage.Y;
