@@ -258,25 +258,24 @@ namespace FancyInput.ViewModels
 
         #region 遮罩部分
 
-        bool _isDetectingInput;
+        bool _isEditingCutBorder;
         /// <summary>
-        /// Exposed under this name but stored in _isDetectingInput; the text and brush below are
-        /// derived from that same field.
+        /// DetectingString and DetectingColor below are derived from the same field.
         /// </summary>
         public bool IsEditingCutBorder
         {
-            get => _isDetectingInput;
+            get => _isEditingCutBorder;
             set
             {
-                SetProperty(ref _isDetectingInput, value);
+                SetProperty(ref _isEditingCutBorder, value);
                 OnPropertyChanged(nameof(DetectingString));
                 OnPropertyChanged(nameof(DetectingColor));
             }
         }
 
-        public string DetectingString => _isDetectingInput ? "绘制中..." : "手动";
+        public string DetectingString => _isEditingCutBorder ? "绘制中..." : "手动";
 
-        public SolidColorBrush DetectingColor => _isDetectingInput
+        public SolidColorBrush DetectingColor => _isEditingCutBorder
             ? new SolidColorBrush(Colors.Red)
             : new SolidColorBrush(Color.FromArgb(255, 101, 31, 101));
 
