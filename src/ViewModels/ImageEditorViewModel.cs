@@ -478,11 +478,11 @@ namespace FancyInput.ViewModels
             set
             {
                 SetProperty(ref _imageBackGroundColor, value);
-                OnPropertyChanged(nameof(ImageBackGround));
+                OnPropertyChanged(nameof(ImageBackground));
             }
         }
 
-        public SolidColorBrush ImageBackGround => new SolidColorBrush(_imageBackGroundColor);
+        public SolidColorBrush ImageBackground => new SolidColorBrush(_imageBackGroundColor);
         #endregion
         #region 框住蒙版
         /// <summary>
