@@ -85,8 +85,8 @@ namespace FancyInput.ViewModels
         /// Cropped size times the image scale, truncated and never below 1: original height 100,
         /// top cut 10, bottom cut 20 and scale 2 give 140.
         /// </summary>
-        public int H => Math.Max((int)((_originalH - _topCut - _bottomCut) * _imageScale), 1);
-        public int W => Math.Max((int)((_originalW - _leftCut - _rightCut) * _imageScale), 1);
+        public int H => Math.Max((int)((_originalH - _topCut - _bottomCut) * _imageScale), MIN_H);
+        public int W => Math.Max((int)((_originalW - _leftCut - _rightCut) * _imageScale), MIN_W);
 
         /// <summary>
         /// Cropped size before scaling; the cut clamps keep it at 1 or more.
