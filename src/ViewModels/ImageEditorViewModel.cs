@@ -841,8 +841,7 @@ namespace FancyInput.ViewModels
                         else
                         {
                             // Pixels outside the mask are copied unchanged.
-                            int shiftedValue = bytes[i];
-                            result[i] = (byte)shiftedValue;
+                            result[i] = bytes[i];
                             continue;
                         }
                     }
@@ -886,8 +885,7 @@ namespace FancyInput.ViewModels
                         else
                         {
                             // 超出遮蔽区域的，不作修改
-                            int shiftedValue = bytes[i];
-                            result[i] = (byte)shiftedValue;
+                            result[i] = bytes[i];
                             continue;
                         }
                     }
