@@ -192,13 +192,13 @@ namespace FancyInput.Views
             }
             if (!isDragging) return;
             // right and bottom
-            int rx = ImageEditorViewModel.OriginalW - xx;
-            int by = ImageEditorViewModel.OriginalH - yy;
-            // start right and bottom
-            int srx = (int)mouseDownPos.X;
-            int sby = (int)mouseDownPos.Y;
-            int rsx = ImageEditorViewModel.OriginalW - srx;
-            int rsy = ImageEditorViewModel.OriginalH - sby;
+            int right = ImageEditorViewModel.OriginalW - xx;
+            int bottom = ImageEditorViewModel.OriginalH - yy;
+            // start point, and its right and bottom
+            int startX = (int)mouseDownPos.X;
+            int startY = (int)mouseDownPos.Y;
+            int startRight = ImageEditorViewModel.OriginalW - startX;
+            int startBottom = ImageEditorViewModel.OriginalH - startY;
             // With Ctrl held, false is passed to the mask fills instead of true; the same check is
             // repeated on release.
             bool toWhite = !(Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl));
@@ -217,25 +217,25 @@ namespace FancyInput.Views
             {
                 // In rectangle mode the move only updates the red preview border; the mask itself
                 // is filled on release.
-                ImageEditorViewModel.MaskBorderX = Math.Min(xx, srx);
-                ImageEditorViewModel.MaskBorderY = Math.Min(yy, sby);
-                ImageEditorViewModel.MaskBorderW = Math.Abs(xx - srx);
-                ImageEditorViewModel.MaskBorderH = Math.Abs(yy - sby);
+                ImageEditorViewModel.MaskBorderX = Math.Min(xx, startX);
+                ImageEditorViewModel.MaskBorderY = Math.Min(yy, startY);
+                ImageEditorViewModel.MaskBorderW = Math.Abs(xx - startX);
+                ImageEditorViewModel.MaskBorderH = Math.Abs(yy - startY);
                 return;
             }
             if (ImageEditorViewModel.IsEditingCutBorder)
             {
                 // A drag with zero width or height is ignored, so a click without movement cannot
                 // shrink the cut to an empty area.
-                if (xx == srx || yy == sby) return;
+                if (xx == startX || yy == startY) return;
                 // Each margin takes the smaller of the start and current distances, so dragging in
                 // any direction gives the same rectangle. For a 200x100 image, a press at (30,20)
                 // dragged to (150,80) gives Left 30, Right min(50,170)=50, Top 20, Bottom
                 // min(20,80)=20.
-                ImageEditorViewModel.LeftCut = Math.Min(xx, srx);
-                ImageEditorViewModel.RightCut = Math.Min(rx, rsx);
-                ImageEditorViewModel.TopCut = Math.Min(yy, sby);
-                ImageEditorViewModel.BottomCut = Math.Min(by, rsy);
+                ImageEditorViewModel.LeftCut = Math.Min(xx, startX);
+                ImageEditorViewModel.RightCut = Math.Min(right, startRight);
+                ImageEditorViewModel.TopCut = Math.Min(yy, startY);
+                ImageEditorViewModel.BottomCut = Math.Min(bottom, startBottom);
             }
         }
 
