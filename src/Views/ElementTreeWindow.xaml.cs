@@ -16,7 +16,6 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Markup;
 using System.Windows.Threading;
 using FancyInput.Models;
 using FancyInput.ViewModels;
@@ -25,7 +24,7 @@ using FancyInput.Views.Windows;
 
 namespace FancyInput.Views;
 
-public partial class ElementTreeWindow : Window, IComponentConnector, IStyleConnector
+public partial class ElementTreeWindow : Window
 {
     //拖拽
     private AnimatedImage? draggingImage;
