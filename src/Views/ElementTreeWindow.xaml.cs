@@ -544,7 +544,7 @@ public partial class ElementTreeWindow : Window
     private void AddElement(object sender, RoutedEventArgs e) {
         if(sender is not MenuItem menuItem){ return; }
         // A menu item whose Tag is not an ElementType falls back to the enum value 0.
-        ElementType vmType = (ElementType)(menuItem.Tag is ElementType type ? type : 0);
+        ElementType vmType = menuItem.Tag is ElementType type ? type : 0;
         
         ElementViewModel vm = new ElementViewModel();
         vm.ElementType = vmType;
@@ -563,8 +563,8 @@ public partial class ElementTreeWindow : Window
     {
         try {
             if(sender is not MenuItem menuItem){ return; }
-            ExportType vmType = (ExportType)(menuItem.Tag is ExportType type ? type : 0);
-            ElementTreeViewModel.Export(vmType);
+            ExportType exportType = menuItem.Tag is ExportType type ? type : 0;
+            ElementTreeViewModel.Export(exportType);
             // The fingerprint is refreshed only after Export returns without throwing. A failed
             // export therefore leaves the window counting as unsaved, and closing will still
             // prompt.
