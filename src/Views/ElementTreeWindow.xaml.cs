@@ -404,13 +404,11 @@ public partial class ElementTreeWindow : Window
         // The same handler serves a list button and a context menu item. Both read the element's
         // Idx and pass it to the view model, which performs the reorder.
         if (sender is Button button && button.DataContext is ElementViewModel vm) {
-            var idx = vm.Idx;
-            ElementTreeViewModel.UpMoveAt(idx);
+            ElementTreeViewModel.UpMoveAt(vm.Idx);
         }
         if(sender is MenuItem menuItem && menuItem.DataContext is ElementViewModel vm2)
         {
-            var idx = vm2.Idx;
-            ElementTreeViewModel.UpMoveAt(idx);
+            ElementTreeViewModel.UpMoveAt(vm2.Idx);
         }
     }
 
@@ -419,13 +417,11 @@ public partial class ElementTreeWindow : Window
     /// </summary>
     private void DownMove(object sender, RoutedEventArgs e) {
         if (sender is Button button && button.DataContext is ElementViewModel vm) {
-            var idx = vm.Idx;
-            ElementTreeViewModel.DownMoveAt(idx);
+            ElementTreeViewModel.DownMoveAt(vm.Idx);
         }
         if(sender is MenuItem menuItem && menuItem.DataContext is ElementViewModel vm2)
         {
-            var idx = vm2.Idx;
-            ElementTreeViewModel.DownMoveAt(idx);
+            ElementTreeViewModel.DownMoveAt(vm2.Idx);
         }
     }
 
@@ -436,8 +432,7 @@ public partial class ElementTreeWindow : Window
         // Only the context menu offers sending to the bottom, so only MenuItem senders are
         // handled.
         if (sender is MenuItem menuItem && menuItem.DataContext is ElementViewModel vm) {
-            var idx = vm.Idx;
-            ElementTreeViewModel.BottomMoveAt(idx);
+            ElementTreeViewModel.BottomMoveAt(vm.Idx);
         }
     }
     
@@ -446,8 +441,7 @@ public partial class ElementTreeWindow : Window
     /// </summary>
     private void TopMove(object sender, RoutedEventArgs e) {
         if (sender is MenuItem menuItem && menuItem.DataContext is ElementViewModel vm) {
-            var idx = vm.Idx;
-            ElementTreeViewModel.TopMoveAt(idx);
+            ElementTreeViewModel.TopMoveAt(vm.Idx);
         }
     }
 
@@ -458,13 +452,11 @@ public partial class ElementTreeWindow : Window
         // Deletion goes through the view model by Idx, for both the list button and the context
         // menu.
         if (sender is Button button && button.DataContext is ElementViewModel vm) {
-            var idx = vm.Idx;
-            ElementTreeViewModel.RemoveAt(idx);
+            ElementTreeViewModel.RemoveAt(vm.Idx);
         }
         if(sender is MenuItem menuItem && menuItem.DataContext is ElementViewModel vm2)
         {
-            var idx = vm2.Idx;
-            ElementTreeViewModel.RemoveAt(idx);
+            ElementTreeViewModel.RemoveAt(vm2.Idx);
         }
     }
 
