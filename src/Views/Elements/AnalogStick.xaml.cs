@@ -19,11 +19,11 @@ namespace FancyInput.Views.Elements {
             if (args.Device == InputDevice.XInputButton && flag.HasValue) {
                 if (flag.Value == FIPGamepadButtonflags.LeftThumb) {
                     ElementViewModel.SelectedSide = Side.Left;
-                    OFFDetect();
+                    StopDetecting();
                     return;
                 } else if (flag.Value == FIPGamepadButtonflags.RightThumb) {
                     ElementViewModel.SelectedSide = Side.Right;
-                    OFFDetect();
+                    StopDetecting();
                     return;
                 }
             }
@@ -31,7 +31,7 @@ namespace FancyInput.Views.Elements {
             // running.
             if (args.Device == InputDevice.XInputStick && side.HasValue) {
                 ElementViewModel.SelectedSide = side.Value;
-                OFFDetect();
+                StopDetecting();
             }
         }
     }

@@ -2,7 +2,7 @@
  * Base window for element editors: it edits a copy of the given view model, runs the shared image
  * slot actions, background colour and stopwatch controls, and checks the images on close.
  * Detection attaches DetectInputHandler to the InputParser's GetInput event and forwards inputs to
- * the GetInputWhenDetecting event that subclasses handle, until OFFDetect detaches it, at the
+ * the GetInputWhenDetecting event that subclasses handle, until StopDetecting detaches it, at the
  * latest when the window closes. SaveConfig and CloseWindow set CloseType before calling Close,
  * and OnClosing reads it to choose between discarding and running the image checks that set
  * DialogResult.
@@ -53,7 +53,7 @@ namespace FancyInput.Views.Elements {
             DataContext = ElementViewModel;
             Loaded += ElementBase_Loaded;
             // Whichever way the window closes, detection stops with it.
-            Closed += (s, e) => OFFDetect();
+            Closed += (s, e) => StopDetecting();
         }
 
         private void ElementBase_Loaded(object sender, RoutedEventArgs e) {
@@ -174,7 +174,7 @@ namespace FancyInput.Views.Elements {
             }
         }
 
-        protected void ONDetect() {
+        protected void StartDetecting() {
             ElementViewModel.IsDetectingInput = true;
             if (_inputParser is null) return;
             // Removing a handler that is not attached does nothing, so the first switch-on needs
@@ -183,7 +183,7 @@ namespace FancyInput.Views.Elements {
             _inputParser.GetInput += DetectInputHandler;
         }
 
-        protected void OFFDetect() {
+        protected void StopDetecting() {
             ElementViewModel.IsDetectingInput = false;
             if (_inputParser is null) return;
             _inputParser.GetInput -= DetectInputHandler;
@@ -192,10 +192,10 @@ namespace FancyInput.Views.Elements {
 
         protected void DetectInput(object sender, RoutedEventArgs e) {
             if (ElementViewModel.IsDetectingInput) {
-                OFFDetect();
+                StopDetecting();
                 return;
             }
-            ONDetect();
+            StartDetecting();
         }   
 
 

@@ -53,7 +53,7 @@ namespace FancyInput.Views.Elements
                 }
                 // Detection ends even when neither Flag nor Side is set, which leaves the
                 // selection unchanged.
-                OFFDetect();
+                StopDetecting();
             }
         }
     }

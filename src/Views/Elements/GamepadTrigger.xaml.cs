@@ -26,7 +26,7 @@ namespace FancyInput.Views.Elements
             if (args.Side != null)
             {
                 ElementViewModel.SelectedSide = args.Side.Value;
-                OFFDetect();
+                StopDetecting();
             }
         }
         private void ComboBox_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)

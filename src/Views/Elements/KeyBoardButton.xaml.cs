@@ -47,7 +47,7 @@ namespace FancyInput.Views.Elements
                         {
                             AppMessageBox.Show("无法将检测到的按键转换为 KeyBoardCodeType。", "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
                         }
-                        OFFDetect();
+                        StopDetecting();
                     }
                     break;
                 case KeyBoardMappingType.BIOS:
@@ -65,7 +65,7 @@ namespace FancyInput.Views.Elements
                         {
                             AppMessageBox.Show("无法将检测到的按键转换为 KeyBoardCodeType。", "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
                         }
-                        OFFDetect();
+                        StopDetecting();
                     }
                     break;
 

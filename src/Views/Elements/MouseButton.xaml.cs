@@ -41,7 +41,7 @@ namespace FancyInput.Views.Elements
                 }
                 // Detection ends for any mouse-button input, even one without a MouseButton value,
                 // which leaves the selection unchanged.
-                OFFDetect();
+                StopDetecting();
             }
             
         }
