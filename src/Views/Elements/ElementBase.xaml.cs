@@ -3,7 +3,7 @@
  * slot actions, background colour and stopwatch controls, and checks the images on close.
  * Detection attaches DetectInputHandler to the InputParser's GetInput event and forwards inputs to
  * the GetInputWhenDetecting event that subclasses handle, until StopDetecting detaches it, at the
- * latest when the window closes. SaveConfig and CloseWindow set CloseType before calling Close,
+ * latest when the window closes. SaveConfig and CloseWindow set _closeType before calling Close,
  * and OnClosing reads it to choose between discarding and running the image checks that set
  * DialogResult.
  */
@@ -41,7 +41,7 @@ namespace FancyInput.Views.Elements {
         protected XImage? ClipboardImage { get; set; }
 
         // 用于自定义窗口关闭逻辑
-        private WindowCloseType CloseType = WindowCloseType.Discard;
+        private WindowCloseType _closeType = WindowCloseType.Discard;
 
 
         public Color ImageBackGround { get; set; } = Colors.Black;
@@ -211,11 +211,11 @@ namespace FancyInput.Views.Elements {
         /// On discard the detection handler is detached and DialogResult is false. On save the
         /// checks run in order: trigger rules, GIF sizes, missing images, then differing sizes. A
         /// Yes or No answer accepts with DialogResult true, while Cancel also cancels the close,
-        /// keeping the window open with CloseType still Save.
+        /// keeping the window open with _closeType still Save.
         /// </summary>
         protected override void OnClosing(System.ComponentModel.CancelEventArgs e) {
             base.OnClosing(e);
-            if (CloseType == WindowCloseType.Discard) {
+            if (_closeType == WindowCloseType.Discard) {
                 // 取消输入监听
                 if (_inputParser is not null) {
                     _inputParser.GetInput -= DetectInputHandler;
@@ -223,9 +223,9 @@ namespace FancyInput.Views.Elements {
                 DialogResult = false;
                 return;
             }
-            // Without an owner no check runs, and the close continues with CloseType back at
+            // Without an owner no check runs, and the close continues with _closeType back at
             // Discard.
-            if (Owner is null) { CloseType = WindowCloseType.Discard; return; }
+            if (Owner is null) { _closeType = WindowCloseType.Discard; return; }
 
             bool isMain = ElementViewModel.IsMainImageLoaded;
             bool isLoad = ElementViewModel.IsImagesLoaded;
@@ -309,7 +309,7 @@ namespace FancyInput.Views.Elements {
                     return;
                 }
             }
-            // All checks passed: the close is accepted, detection input stops, and CloseType
+            // All checks passed: the close is accepted, detection input stops, and _closeType
             // returns to Discard.
             DialogResult = true;
             if (_inputParser is not null) {
@@ -318,19 +318,19 @@ namespace FancyInput.Views.Elements {
 
             if (DialogResult is null) throw new Exception("无法确定对话框结果状态");
 
-            CloseType = WindowCloseType.Discard;
+            _closeType = WindowCloseType.Discard;
         }
 
         /// <summary>
         /// Marks the close as a save so OnClosing runs the image checks, which may cancel it.
         /// </summary>
         protected void SaveConfig(object sender, RoutedEventArgs e) {
-            CloseType = WindowCloseType.Save;
+            _closeType = WindowCloseType.Save;
             Close();
         }
 
         protected void CloseWindow(object sender, RoutedEventArgs e) {
-            CloseType = WindowCloseType.Discard;
+            _closeType = WindowCloseType.Discard;
             Close();
         }
 
