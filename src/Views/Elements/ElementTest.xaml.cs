@@ -269,7 +269,7 @@ namespace FancyInput.Views.Elements
             ElementViewModel?.SyncSelectedSegmentState();
         }
 
-        private void RemoveLockedSelectedElements()
+        private void RemoveLockedSelectedSegments()
         {
             ElementViewModel?.RemoveLockedSelectedSegments();
         }
@@ -338,7 +338,7 @@ namespace FancyInput.Views.Elements
             if (e.OriginalSource is Canvas)
             {
                 CancelRectSelection(canvas);
-                RemoveLockedSelectedElements();
+                RemoveLockedSelectedSegments();
 
                 _isRectSelecting = true;
 
@@ -474,7 +474,7 @@ namespace FancyInput.Views.Elements
         {
             if (sender is Border b && b.DataContext is ElementSegmentViewModel vm)
             {
-                RemoveLockedSelectedElements();
+                RemoveLockedSelectedSegments();
 
                 if (vm.IsLocked)
                 {
@@ -527,7 +527,7 @@ namespace FancyInput.Views.Elements
                 return;
 
             CancelRectSelection();
-            RemoveLockedSelectedElements();
+            RemoveLockedSelectedSegments();
 
             // A press on a locked segment cancels any drag in progress and releases its capture.
             if (vm.IsLocked)
@@ -586,7 +586,7 @@ namespace FancyInput.Views.Elements
             if (sender is not FrameworkElement element || element.DataContext is not ElementSegmentViewModel vm)
                 return;
 
-            RemoveLockedSelectedElements();
+            RemoveLockedSelectedSegments();
 
             if (vm.IsLocked)
             {
@@ -680,7 +680,7 @@ namespace FancyInput.Views.Elements
             if (e.Key != Key.Up && e.Key != Key.Down && e.Key != Key.Left && e.Key != Key.Right)
                 return;
 
-            RemoveLockedSelectedElements();
+            RemoveLockedSelectedSegments();
 
             if (SelectedSegmentViewModels.Count == 0)
                 return;
