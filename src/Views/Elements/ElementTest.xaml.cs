@@ -675,7 +675,7 @@ namespace FancyInput.Views.Elements
         /// Arrow keys nudge every selected, unlocked segment by 1 unit, or by 10 with Shift held.
         /// Other keys pass through unhandled.
         /// </summary>
-        private void MoveSelectedElement(object sender, KeyEventArgs e)
+        private void MoveSelectedSegments(object sender, KeyEventArgs e)
         {
             if (e.Key != Key.Up && e.Key != Key.Down && e.Key != Key.Left && e.Key != Key.Right)
                 return;
