@@ -1147,8 +1147,8 @@ namespace FancyInput.Views.Elements
 
         /// <summary>
         /// Ctrl+wheel scales the segment by 1.08, or 1.2 with Shift. Working in logs is the same as
-        /// `LocalScale * base^direction`: for example, 1.0 becomes 1.08 and then 1.1664. This form
-        /// needs a positive scale, because a zero scale stays zero. The event is not marked
+        /// `LocalScale * stepBase^direction`: for example, 1.0 becomes 1.08 and then 1.1664. This
+        /// form needs a positive scale, because a zero scale stays zero. The event is not marked
         /// handled.
         /// </summary>
         private void Grid_MouseWheel(object sender, MouseWheelEventArgs e)
@@ -1156,7 +1156,7 @@ namespace FancyInput.Views.Elements
             if (sender is not Grid grid || grid.DataContext is not ElementSegmentViewModel vm)
                 return;
 
-            double scale = Math.Log(vm.LocalScale);
+            double logScale = Math.Log(vm.LocalScale);
 
             var ctrl = Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl);
 
@@ -1164,13 +1164,11 @@ namespace FancyInput.Views.Elements
 
             var shift = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
 
-            var baseB = shift ? 1.2 : 1.08;
+            var stepBase = shift ? 1.2 : 1.08;
 
             var direction = e.Delta > 0 ? 1 : -1;
 
-            var factor = Math.Exp(scale + direction * Math.Log(baseB));
-
-            vm.LocalScale = factor;
+            vm.LocalScale = Math.Exp(logScale + direction * Math.Log(stepBase));
         }
 
         /// <summary>
