@@ -110,8 +110,7 @@ namespace FancyInput.Views.Elements {
             if (dlg.ShowDialog() == true) {
                 try {
                     var image = new XImage(dlg.FileName);
-                    int index = e.Index;
-                    ElementViewModel[index] = image;
+                    ElementViewModel[e.Index] = image;
                 } catch (Exception ex) {
                     AppMessageBox.Show("加载图片失败：" + ex.Message);
                 }
@@ -142,8 +141,7 @@ namespace FancyInput.Views.Elements {
 
 
         protected void CopyImage(object sender, ImageActionEventArgs e) {
-            int index = e.Index;
-            var image = ElementViewModel[index];
+            var image = ElementViewModel[e.Index];
             if (image is null) {
                 AppMessageBox.Show("请先加载图片！");
                 return;
@@ -156,9 +154,8 @@ namespace FancyInput.Views.Elements {
                 AppMessageBox.Show("剪贴板中没有图片！");
                 return;
             }
-            int index = e.Index;
             // Each paste writes a fresh Copy(), so one held image can fill several slots.
-            ElementViewModel[index] = ClipboardImage.Copy();
+            ElementViewModel[e.Index] = ClipboardImage.Copy();
         }
 
         protected void BackGroundBorder_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) {
