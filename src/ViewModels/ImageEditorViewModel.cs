@@ -733,23 +733,23 @@ namespace FancyInput.ViewModels
         /// Throws if the mask length no longer matches the image size, instead of writing at wrong
         /// offsets.
         /// </summary>
-        public void FillCroppedMask(int X, int Y, int W, int H, bool fill)
+        public void FillCroppedMask(int left, int top, int width, int height, bool fill)
         {
             if (MaskBytes.Length != OriginalH * OriginalW)
             {
                 throw new ArgumentException("Fatal Error:蒙版尺寸不正确!");
             }
             // The box is clipped to the image and made at least one pixel each way: in a
-            // 100-pixel-wide image, X 90 with W 50 fills columns 90 to 99, and W 0 fills one
-            // column.
-            X = Math.Clamp(X, 0, OriginalW - 1);
-            Y = Math.Clamp(Y, 0, OriginalH - 1);
-            W = Math.Clamp(W, 1, OriginalW - X);
-            H = Math.Clamp(H, 1, OriginalH - Y);
-            for (int y = Y; y < Y + H; y++)
+            // 100-pixel-wide image, left 90 with width 50 fills columns 90 to 99, and width 0
+            // fills one column.
+            left = Math.Clamp(left, 0, OriginalW - 1);
+            top = Math.Clamp(top, 0, OriginalH - 1);
+            width = Math.Clamp(width, 1, OriginalW - left);
+            height = Math.Clamp(height, 1, OriginalH - top);
+            for (int y = top; y < top + height; y++)
             {
                 int rowStart = y * OriginalW;
-                for (int x = X; x < X + W; x++)
+                for (int x = left; x < left + width; x++)
                 {
                     MaskBytes[rowStart + x] = fill;
                 }
@@ -769,31 +769,31 @@ namespace FancyInput.ViewModels
             FillCroppedMask(MaskBorderX, MaskBorderY, MaskBorderW, MaskBorderH, false);
         }
 
-        public void FillBrushMask(int X, int Y, double CircleRadius, bool fill)
+        public void FillBrushMask(int centerX, int centerY, double radius, bool fill)
         {
             if (MaskBytes.Length != OriginalH * OriginalW)
             {
                 throw new ArgumentException("Fatal Error:蒙版尺寸不正确!");
             }
 
-            X = Math.Clamp(X, 0, OriginalW - 1);
-            Y = Math.Clamp(Y, 0, OriginalH - 1);
+            centerX = Math.Clamp(centerX, 0, OriginalW - 1);
+            centerY = Math.Clamp(centerY, 0, OriginalH - 1);
 
             // The bounding box is clamped to the image and truncated to whole pixels before the
             // distance test.
-            int minX = (int)Math.Clamp(X - CircleRadius, 0, OriginalW - 1);
-            int maxX = (int)Math.Clamp(X + CircleRadius, 0, OriginalW - 1);
-            int minY = (int)Math.Clamp(Y - CircleRadius, 0, OriginalH - 1);
-            int maxY = (int)Math.Clamp(Y + CircleRadius, 0, OriginalH - 1);
-            double radiusSquared = CircleRadius * CircleRadius;
+            int minX = (int)Math.Clamp(centerX - radius, 0, OriginalW - 1);
+            int maxX = (int)Math.Clamp(centerX + radius, 0, OriginalW - 1);
+            int minY = (int)Math.Clamp(centerY - radius, 0, OriginalH - 1);
+            int maxY = (int)Math.Clamp(centerY + radius, 0, OriginalH - 1);
+            double radiusSquared = radius * radius;
 
             for (int y = minY; y <= maxY; y++)
             {
                 int rowStart = y * OriginalW;
                 for (int x = minX; x <= maxX; x++)
                 {
-                    double dx = x - X;
-                    double dy = y - Y;
+                    double dx = x - centerX;
+                    double dy = y - centerY;
                     // Pixels are tested at their integer coordinates: radius 1.0 marks the centre
                     // and its four neighbours, while radius 0.4 marks only the centre.
                     if (dx * dx + dy * dy <= radiusSquared)
