@@ -514,10 +514,9 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
         {
             // A saved index that is null, negative or past the end is ignored, and the element
             // keeps whatever anchor it already has.
-            if (element.OffsetAnchorSavedIdx is int tmpidx && tmpidx >= 0 && tmpidx < _elementViewModels.Count)
+            if (element.OffsetAnchorSavedIdx is int savedIdx && savedIdx >= 0 && savedIdx < _elementViewModels.Count)
             {
-                var anchor = _elementViewModels[tmpidx];
-                element.OffsetAnchorViewModel = anchor;
+                element.OffsetAnchorViewModel = _elementViewModels[savedIdx];
             }
         }
         // Removing first prevents a second subscription when Initialize runs more than once on an
