@@ -760,12 +760,12 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
             _elementViewModels[i].Idx = i;// 先重设idx
             var t = _elementViewModels[i].ElementType;
             XImage? image = null;
-            var tmp = new List<XImage>();
+            var stateImages = new List<XImage>();
             // 必须的量
             var img0 = _elementViewModels[i][0];
-            XImage? tmpimg = null;
+            XImage? stateImage = null;
             if (img0 != null)
-                tmp.Add(img0);
+                stateImages.Add(img0);
             else
             {
                 AppMessageBox.Show($"元素{i},Id:{_elementViewModels[i].Id}缺少图片，无法生成图集！");
@@ -785,15 +785,15 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
                 case ElementType.MouseButton:
                 case ElementType.AnalogStick:
                 case ElementType.GamepadTrigger:
-                    tmpimg = _elementViewModels[i][1];
-                    if (tmpimg != null)
-                        tmp.Add(tmpimg);
+                    stateImage = _elementViewModels[i][1];
+                    if (stateImage != null)
+                        stateImages.Add(stateImage);
                     else
                     {
-                        tmp.Add(img0.Copy());
+                        stateImages.Add(img0.Copy());
                         ElementWarningEvent?.Invoke(_elementViewModels[i], "缺少按下状态图片，已使用默认图片代替！");
                     }
-                    image = XImage.ConcatImages(tmp, 3, 0);// 横纵2种分别拼接为列向量
+                    image = XImage.ConcatImages(stateImages, 3, 0);// 横纵2种分别拼接为列向量
 
                     break;
                 // MouseWheel uses states 1 to 3, giving four images with the default. DPad below
@@ -802,44 +802,44 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
                 case ElementType.MouseWheel:
                     for (int j = 1; j < 4; j++)
                     {
-                        tmpimg = _elementViewModels[i][j];
-                        if (tmpimg != null)
-                            tmp.Add(tmpimg);
+                        stateImage = _elementViewModels[i][j];
+                        if (stateImage != null)
+                            stateImages.Add(stateImage);
                         else
                         {
-                            tmp.Add(img0.Copy());
+                            stateImages.Add(img0.Copy());
                             ElementWarningEvent?.Invoke(_elementViewModels[i], $"缺少状态{j}图片，已使用默认图片代替！");
                         }
                     }
-                    image = XImage.ConcatImages(tmp, 3, 1);// 横纵分别拼接为列向量
+                    image = XImage.ConcatImages(stateImages, 3, 1);// 横纵分别拼接为列向量
                     break;
                 case ElementType.DPad:
                     for (int j = 1; j < 9; j++)
                     {
-                        tmpimg = _elementViewModels[i][j];
-                        if (tmpimg != null)
-                            tmp.Add(tmpimg);
+                        stateImage = _elementViewModels[i][j];
+                        if (stateImage != null)
+                            stateImages.Add(stateImage);
                         else
                         {
-                            tmp.Add(img0.Copy());
+                            stateImages.Add(img0.Copy());
                             ElementWarningEvent?.Invoke(_elementViewModels[i], $"缺少状态{j}图片，已使用默认图片代替！");
                         }
                     }
-                    image = XImage.ConcatImages(tmp, 3, 1);// 横纵分别拼接为列向量
+                    image = XImage.ConcatImages(stateImages, 3, 1);// 横纵分别拼接为列向量
                     break;
                 case ElementType.GamepadPlayerId:
                     for (int j = 1; j < 5; j++)
                     {
-                        tmpimg = _elementViewModels[i][j];
-                        if (tmpimg != null)
-                            tmp.Add(tmpimg);
+                        stateImage = _elementViewModels[i][j];
+                        if (stateImage != null)
+                            stateImages.Add(stateImage);
                         else
                         {
-                            tmp.Add(img0.Copy());
+                            stateImages.Add(img0.Copy());
                             ElementWarningEvent?.Invoke(_elementViewModels[i], $"缺少状态{j}图片，已使用默认图片代替！");
                         }
                     }
-                    image = XImage.ConcatImages(tmp, 3, 1);// 横纵分别拼接为列向量
+                    image = XImage.ConcatImages(stateImages, 3, 1);// 横纵分别拼接为列向量
                     break;
                 // MouseMovement contributes only a copy of its default image, and a warning is
                 // raised for it.
