@@ -793,7 +793,7 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
                         stateImages.Add(img0.Copy());
                         ElementWarningEvent?.Invoke(_elementViewModels[i], "缺少按下状态图片，已使用默认图片代替！");
                     }
-                    image = XImage.ConcatImages(stateImages, 3, 0);// 横纵2种分别拼接为列向量
+                    image = XImage.ConcatImages(stateImages, ElementViewModel.SPACE_BETWEEN_IMAGES, 0);// 横纵2种分别拼接为列向量
 
                     break;
                 // MouseWheel uses states 1 to 3, giving four images with the default. DPad below
@@ -811,7 +811,7 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
                             ElementWarningEvent?.Invoke(_elementViewModels[i], $"缺少状态{j}图片，已使用默认图片代替！");
                         }
                     }
-                    image = XImage.ConcatImages(stateImages, 3, 1);// 横纵分别拼接为列向量
+                    image = XImage.ConcatImages(stateImages, ElementViewModel.SPACE_BETWEEN_IMAGES, 1);// 横纵分别拼接为列向量
                     break;
                 case ElementType.DPad:
                     for (int j = 1; j < 9; j++)
@@ -825,7 +825,7 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
                             ElementWarningEvent?.Invoke(_elementViewModels[i], $"缺少状态{j}图片，已使用默认图片代替！");
                         }
                     }
-                    image = XImage.ConcatImages(stateImages, 3, 1);// 横纵分别拼接为列向量
+                    image = XImage.ConcatImages(stateImages, ElementViewModel.SPACE_BETWEEN_IMAGES, 1);// 横纵分别拼接为列向量
                     break;
                 case ElementType.GamepadPlayerId:
                     for (int j = 1; j < 5; j++)
@@ -839,7 +839,7 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
                             ElementWarningEvent?.Invoke(_elementViewModels[i], $"缺少状态{j}图片，已使用默认图片代替！");
                         }
                     }
-                    image = XImage.ConcatImages(stateImages, 3, 1);// 横纵分别拼接为列向量
+                    image = XImage.ConcatImages(stateImages, ElementViewModel.SPACE_BETWEEN_IMAGES, 1);// 横纵分别拼接为列向量
                     break;
                 // MouseMovement contributes only a copy of its default image, and a warning is
                 // raised for it.
