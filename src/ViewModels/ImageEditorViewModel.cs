@@ -260,7 +260,7 @@ namespace FancyInput.ViewModels
 
         bool _isEditingCutBorder;
         /// <summary>
-        /// DetectingString and DetectingColor below are derived from the same field.
+        /// EditingCutBorderString and EditingCutBorderColor below are derived from the same field.
         /// </summary>
         public bool IsEditingCutBorder
         {
@@ -268,14 +268,14 @@ namespace FancyInput.ViewModels
             set
             {
                 SetProperty(ref _isEditingCutBorder, value);
-                OnPropertyChanged(nameof(DetectingString));
-                OnPropertyChanged(nameof(DetectingColor));
+                OnPropertyChanged(nameof(EditingCutBorderString));
+                OnPropertyChanged(nameof(EditingCutBorderColor));
             }
         }
 
-        public string DetectingString => _isEditingCutBorder ? "绘制中..." : "手动";
+        public string EditingCutBorderString => _isEditingCutBorder ? "绘制中..." : "手动";
 
-        public SolidColorBrush DetectingColor => _isEditingCutBorder
+        public SolidColorBrush EditingCutBorderColor => _isEditingCutBorder
             ? new SolidColorBrush(Colors.Red)
             : new SolidColorBrush(Color.FromArgb(255, 101, 31, 101));
 
