@@ -663,13 +663,13 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
             foreach (var s in selected)
                 s.SetPrivateOffsetAnchor(vm);
             // 检测是否有闭链
-            foreach (var vv in ElementViewModels)
+            foreach (var start in ElementViewModels)
             {
                 // Each start element gets its own visited set, and the start is not added to it,
                 // so a cycle shows up one step later. Example: with A anchored to B and B tested
                 // against A, starting at A visits B, then A, then B again, and returns true.
                 var seen = new HashSet<ElementViewModel>();
-                var node = vv.OffsetAnchorViewModel;
+                var node = start.OffsetAnchorViewModel;
                 while (node != null)
                 {
                     if (!seen.Add(node))        // 重复访问 ⇒ 成环
