@@ -192,7 +192,7 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
     /// computed tight size.
     /// </summary>
     public const double MIN_CANVAS_WIDTH = 800;
-    public const double MIN_CANVAS_Height = 600;
+    public const double MIN_CANVAS_HEIGHT = 600;
     public const int MIN_TIGHT_CANVAS = 100;
     #region 元素选中项显示绑定属性
     #region 框选一组元素属性
@@ -393,7 +393,7 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
         get
         {
             if (_elementViewModels.Count == 0)
-                return MIN_CANVAS_Height;
+                return MIN_CANVAS_HEIGHT;
             // 当前实际高：右下角 Y + Height
             var yMax = ElementViewModels.Max(ev => ev.PosY + ev.MaxHeight * ev.Scale);
             // 光标半径（UserRadius * Scale）全局取一次
@@ -514,10 +514,9 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
         {
             // A saved index that is null, negative or past the end is ignored, and the element
             // keeps whatever anchor it already has.
-            if (element.OffsetAnchorSavedIdx is int tmpidx && tmpidx >= 0 && tmpidx < _elementViewModels.Count)
+            if (element.OffsetAnchorSavedIdx is int savedIdx && savedIdx >= 0 && savedIdx < _elementViewModels.Count)
             {
-                var anchor = _elementViewModels[tmpidx];
-                element.OffsetAnchorViewModel = anchor;
+                element.OffsetAnchorViewModel = _elementViewModels[savedIdx];
             }
         }
         // Removing first prevents a second subscription when Initialize runs more than once on an
@@ -664,13 +663,13 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
             foreach (var s in selected)
                 s.SetPrivateOffsetAnchor(vm);
             // 检测是否有闭链
-            foreach (var vv in ElementViewModels)
+            foreach (var start in ElementViewModels)
             {
                 // Each start element gets its own visited set, and the start is not added to it,
                 // so a cycle shows up one step later. Example: with A anchored to B and B tested
                 // against A, starting at A visits B, then A, then B again, and returns true.
                 var seen = new HashSet<ElementViewModel>();
-                var node = vv.OffsetAnchorViewModel;
+                var node = start.OffsetAnchorViewModel;
                 while (node != null)
                 {
                     if (!seen.Add(node))        // 重复访问 ⇒ 成环
@@ -761,12 +760,12 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
             _elementViewModels[i].Idx = i;// 先重设idx
             var t = _elementViewModels[i].ElementType;
             XImage? image = null;
-            var tmp = new List<XImage>();
+            var stateImages = new List<XImage>();
             // 必须的量
             var img0 = _elementViewModels[i][0];
-            XImage? tmpimg = null;
+            XImage? stateImage = null;
             if (img0 != null)
-                tmp.Add(img0);
+                stateImages.Add(img0);
             else
             {
                 AppMessageBox.Show($"元素{i},Id:{_elementViewModels[i].Id}缺少图片，无法生成图集！");
@@ -780,21 +779,21 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
                     break;
                 // Button-like kinds combine two states, default and state 1. A missing state 1 is
                 // replaced by a copy of the default image and reported through
-                // ElementWARNingEvent.
+                // ElementWarningEvent.
                 case ElementType.KeyboardButton:
                 case ElementType.GamepadButton:
                 case ElementType.MouseButton:
                 case ElementType.AnalogStick:
                 case ElementType.GamepadTrigger:
-                    tmpimg = _elementViewModels[i][1];
-                    if (tmpimg != null)
-                        tmp.Add(tmpimg);
+                    stateImage = _elementViewModels[i][1];
+                    if (stateImage != null)
+                        stateImages.Add(stateImage);
                     else
                     {
-                        tmp.Add(img0.Copy());
-                        ElementWARNingEvent?.Invoke(_elementViewModels[i], "缺少按下状态图片，已使用默认图片代替！");
+                        stateImages.Add(img0.Copy());
+                        ElementWarningEvent?.Invoke(_elementViewModels[i], "缺少按下状态图片，已使用默认图片代替！");
                     }
-                    image = XImage.ConcatImages(tmp, 3, 0);// 横纵2种分别拼接为列向量
+                    image = XImage.ConcatImages(stateImages, ElementViewModel.SPACE_BETWEEN_IMAGES, 0);// 横纵2种分别拼接为列向量
 
                     break;
                 // MouseWheel uses states 1 to 3, giving four images with the default. DPad below
@@ -803,51 +802,51 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
                 case ElementType.MouseWheel:
                     for (int j = 1; j < 4; j++)
                     {
-                        tmpimg = _elementViewModels[i][j];
-                        if (tmpimg != null)
-                            tmp.Add(tmpimg);
+                        stateImage = _elementViewModels[i][j];
+                        if (stateImage != null)
+                            stateImages.Add(stateImage);
                         else
                         {
-                            tmp.Add(img0.Copy());
-                            ElementWARNingEvent?.Invoke(_elementViewModels[i], $"缺少状态{j}图片，已使用默认图片代替！");
+                            stateImages.Add(img0.Copy());
+                            ElementWarningEvent?.Invoke(_elementViewModels[i], $"缺少状态{j}图片，已使用默认图片代替！");
                         }
                     }
-                    image = XImage.ConcatImages(tmp, 3, 1);// 横纵分别拼接为列向量
+                    image = XImage.ConcatImages(stateImages, ElementViewModel.SPACE_BETWEEN_IMAGES, 1);// 横纵分别拼接为列向量
                     break;
                 case ElementType.DPad:
                     for (int j = 1; j < 9; j++)
                     {
-                        tmpimg = _elementViewModels[i][j];
-                        if (tmpimg != null)
-                            tmp.Add(tmpimg);
+                        stateImage = _elementViewModels[i][j];
+                        if (stateImage != null)
+                            stateImages.Add(stateImage);
                         else
                         {
-                            tmp.Add(img0.Copy());
-                            ElementWARNingEvent?.Invoke(_elementViewModels[i], $"缺少状态{j}图片，已使用默认图片代替！");
+                            stateImages.Add(img0.Copy());
+                            ElementWarningEvent?.Invoke(_elementViewModels[i], $"缺少状态{j}图片，已使用默认图片代替！");
                         }
                     }
-                    image = XImage.ConcatImages(tmp, 3, 1);// 横纵分别拼接为列向量
+                    image = XImage.ConcatImages(stateImages, ElementViewModel.SPACE_BETWEEN_IMAGES, 1);// 横纵分别拼接为列向量
                     break;
                 case ElementType.GamepadPlayerId:
                     for (int j = 1; j < 5; j++)
                     {
-                        tmpimg = _elementViewModels[i][j];
-                        if (tmpimg != null)
-                            tmp.Add(tmpimg);
+                        stateImage = _elementViewModels[i][j];
+                        if (stateImage != null)
+                            stateImages.Add(stateImage);
                         else
                         {
-                            tmp.Add(img0.Copy());
-                            ElementWARNingEvent?.Invoke(_elementViewModels[i], $"缺少状态{j}图片，已使用默认图片代替！");
+                            stateImages.Add(img0.Copy());
+                            ElementWarningEvent?.Invoke(_elementViewModels[i], $"缺少状态{j}图片，已使用默认图片代替！");
                         }
                     }
-                    image = XImage.ConcatImages(tmp, 3, 1);// 横纵分别拼接为列向量
+                    image = XImage.ConcatImages(stateImages, ElementViewModel.SPACE_BETWEEN_IMAGES, 1);// 横纵分别拼接为列向量
                     break;
                 // MouseMovement contributes only a copy of its default image, and a warning is
                 // raised for it.
                 case ElementType.MouseMovement:
                     // 鼠标移动类型不支持图集
                     image = img0.Copy();
-                    ElementWARNingEvent?.Invoke(_elementViewModels[i], "该元素类型不支持生成图集！");
+                    ElementWarningEvent?.Invoke(_elementViewModels[i], "该元素类型不支持生成图集！");
                     break;
                 default:
                     // An unrecognised kind throws and aborts the whole generation, leaving Atlas
@@ -872,10 +871,9 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
             // stays as it was.
             if (placedImage==null)
             {
-                ElementWARNingEvent?.Invoke(_elementViewModels[i], "图集打包失败，元素位置未更新！");
+                ElementWarningEvent?.Invoke(_elementViewModels[i], "图集打包失败，元素位置未更新！");
                 continue;
             }
-            var image2 = placedImage.Image;
             var index = placedImage.Index;
             var x = placedImage.X;
             var y = placedImage.Y;
@@ -893,7 +891,7 @@ public class ElementTreeViewModel : INotifyPropertyChanged, IDisposable
     /// Raised with the element and a message for problems that do not stop generation; having no
     /// handler is allowed.
     /// </summary>
-    public event Action<ElementViewModel, string>? ElementWARNingEvent;
+    public event Action<ElementViewModel, string>? ElementWarningEvent;
     /// <summary>
     /// The background color is stored as four bytes in A, R, G, B order, and the elements keep
     /// their collection order.

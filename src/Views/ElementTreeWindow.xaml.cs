@@ -16,7 +16,6 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Markup;
 using System.Windows.Threading;
 using FancyInput.Models;
 using FancyInput.ViewModels;
@@ -25,7 +24,7 @@ using FancyInput.Views.Windows;
 
 namespace FancyInput.Views;
 
-public partial class ElementTreeWindow : Window, IComponentConnector, IStyleConnector
+public partial class ElementTreeWindow : Window
 {
     //拖拽
     private AnimatedImage? draggingImage;
@@ -405,13 +404,11 @@ public partial class ElementTreeWindow : Window, IComponentConnector, IStyleConn
         // The same handler serves a list button and a context menu item. Both read the element's
         // Idx and pass it to the view model, which performs the reorder.
         if (sender is Button button && button.DataContext is ElementViewModel vm) {
-            var idx = vm.Idx;
-            ElementTreeViewModel.UpMoveAt(idx);
+            ElementTreeViewModel.UpMoveAt(vm.Idx);
         }
         if(sender is MenuItem menuItem && menuItem.DataContext is ElementViewModel vm2)
         {
-            var idx = vm2.Idx;
-            ElementTreeViewModel.UpMoveAt(idx);
+            ElementTreeViewModel.UpMoveAt(vm2.Idx);
         }
     }
 
@@ -420,13 +417,11 @@ public partial class ElementTreeWindow : Window, IComponentConnector, IStyleConn
     /// </summary>
     private void DownMove(object sender, RoutedEventArgs e) {
         if (sender is Button button && button.DataContext is ElementViewModel vm) {
-            var idx = vm.Idx;
-            ElementTreeViewModel.DownMoveAt(idx);
+            ElementTreeViewModel.DownMoveAt(vm.Idx);
         }
         if(sender is MenuItem menuItem && menuItem.DataContext is ElementViewModel vm2)
         {
-            var idx = vm2.Idx;
-            ElementTreeViewModel.DownMoveAt(idx);
+            ElementTreeViewModel.DownMoveAt(vm2.Idx);
         }
     }
 
@@ -437,8 +432,7 @@ public partial class ElementTreeWindow : Window, IComponentConnector, IStyleConn
         // Only the context menu offers sending to the bottom, so only MenuItem senders are
         // handled.
         if (sender is MenuItem menuItem && menuItem.DataContext is ElementViewModel vm) {
-            var idx = vm.Idx;
-            ElementTreeViewModel.BottomMoveAt(idx);
+            ElementTreeViewModel.BottomMoveAt(vm.Idx);
         }
     }
     
@@ -447,8 +441,7 @@ public partial class ElementTreeWindow : Window, IComponentConnector, IStyleConn
     /// </summary>
     private void TopMove(object sender, RoutedEventArgs e) {
         if (sender is MenuItem menuItem && menuItem.DataContext is ElementViewModel vm) {
-            var idx = vm.Idx;
-            ElementTreeViewModel.TopMoveAt(idx);
+            ElementTreeViewModel.TopMoveAt(vm.Idx);
         }
     }
 
@@ -459,13 +452,11 @@ public partial class ElementTreeWindow : Window, IComponentConnector, IStyleConn
         // Deletion goes through the view model by Idx, for both the list button and the context
         // menu.
         if (sender is Button button && button.DataContext is ElementViewModel vm) {
-            var idx = vm.Idx;
-            ElementTreeViewModel.RemoveAt(idx);
+            ElementTreeViewModel.RemoveAt(vm.Idx);
         }
         if(sender is MenuItem menuItem && menuItem.DataContext is ElementViewModel vm2)
         {
-            var idx = vm2.Idx;
-            ElementTreeViewModel.RemoveAt(idx);
+            ElementTreeViewModel.RemoveAt(vm2.Idx);
         }
     }
 
@@ -545,7 +536,7 @@ public partial class ElementTreeWindow : Window, IComponentConnector, IStyleConn
     private void AddElement(object sender, RoutedEventArgs e) {
         if(sender is not MenuItem menuItem){ return; }
         // A menu item whose Tag is not an ElementType falls back to the enum value 0.
-        ElementType vmType = (ElementType)(menuItem.Tag is ElementType type ? type : 0);
+        ElementType vmType = menuItem.Tag is ElementType type ? type : 0;
         
         ElementViewModel vm = new ElementViewModel();
         vm.ElementType = vmType;
@@ -564,8 +555,8 @@ public partial class ElementTreeWindow : Window, IComponentConnector, IStyleConn
     {
         try {
             if(sender is not MenuItem menuItem){ return; }
-            ExportType vmType = (ExportType)(menuItem.Tag is ExportType type ? type : 0);
-            ElementTreeViewModel.Export(vmType);
+            ExportType exportType = menuItem.Tag is ExportType type ? type : 0;
+            ElementTreeViewModel.Export(exportType);
             // The fingerprint is refreshed only after Export returns without throwing. A failed
             // export therefore leaves the window counting as unsaved, and closing will still
             // prompt.

@@ -2,8 +2,8 @@
  * Base window for element editors: it edits a copy of the given view model, runs the shared image
  * slot actions, background colour and stopwatch controls, and checks the images on close.
  * Detection attaches DetectInputHandler to the InputParser's GetInput event and forwards inputs to
- * the GetInputWhenDetecting event that subclasses handle, until OFFDetect detaches it, at the
- * latest when the window closes. SaveConfig and CloseWindow set CloseType before calling Close,
+ * the GetInputWhenDetecting event that subclasses handle, until StopDetecting detaches it, at the
+ * latest when the window closes. SaveConfig and CloseWindow set _closeType before calling Close,
  * and OnClosing reads it to choose between discarding and running the image checks that set
  * DialogResult.
  */
@@ -41,7 +41,7 @@ namespace FancyInput.Views.Elements {
         protected XImage? ClipboardImage { get; set; }
 
         // 用于自定义窗口关闭逻辑
-        private WindowCloseType CloseType = WindowCloseType.Discard;
+        private WindowCloseType _closeType = WindowCloseType.Discard;
 
 
         public Color ImageBackGround { get; set; } = Colors.Black;
@@ -53,7 +53,7 @@ namespace FancyInput.Views.Elements {
             DataContext = ElementViewModel;
             Loaded += ElementBase_Loaded;
             // Whichever way the window closes, detection stops with it.
-            Closed += (s, e) => OFFDetect();
+            Closed += (s, e) => StopDetecting();
         }
 
         private void ElementBase_Loaded(object sender, RoutedEventArgs e) {
@@ -110,8 +110,7 @@ namespace FancyInput.Views.Elements {
             if (dlg.ShowDialog() == true) {
                 try {
                     var image = new XImage(dlg.FileName);
-                    int index = e.Index;
-                    ElementViewModel[index] = image;
+                    ElementViewModel[e.Index] = image;
                 } catch (Exception ex) {
                     AppMessageBox.Show("加载图片失败：" + ex.Message);
                 }
@@ -142,8 +141,7 @@ namespace FancyInput.Views.Elements {
 
 
         protected void CopyImage(object sender, ImageActionEventArgs e) {
-            int index = e.Index;
-            var image = ElementViewModel[index];
+            var image = ElementViewModel[e.Index];
             if (image is null) {
                 AppMessageBox.Show("请先加载图片！");
                 return;
@@ -156,9 +154,8 @@ namespace FancyInput.Views.Elements {
                 AppMessageBox.Show("剪贴板中没有图片！");
                 return;
             }
-            int index = e.Index;
             // Each paste writes a fresh Copy(), so one held image can fill several slots.
-            ElementViewModel[index] = ClipboardImage.Copy();
+            ElementViewModel[e.Index] = ClipboardImage.Copy();
         }
 
         protected void BackGroundBorder_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) {
@@ -174,7 +171,7 @@ namespace FancyInput.Views.Elements {
             }
         }
 
-        protected void ONDetect() {
+        protected void StartDetecting() {
             ElementViewModel.IsDetectingInput = true;
             if (_inputParser is null) return;
             // Removing a handler that is not attached does nothing, so the first switch-on needs
@@ -183,7 +180,7 @@ namespace FancyInput.Views.Elements {
             _inputParser.GetInput += DetectInputHandler;
         }
 
-        protected void OFFDetect() {
+        protected void StopDetecting() {
             ElementViewModel.IsDetectingInput = false;
             if (_inputParser is null) return;
             _inputParser.GetInput -= DetectInputHandler;
@@ -192,10 +189,10 @@ namespace FancyInput.Views.Elements {
 
         protected void DetectInput(object sender, RoutedEventArgs e) {
             if (ElementViewModel.IsDetectingInput) {
-                OFFDetect();
+                StopDetecting();
                 return;
             }
-            ONDetect();
+            StartDetecting();
         }   
 
 
@@ -211,11 +208,11 @@ namespace FancyInput.Views.Elements {
         /// On discard the detection handler is detached and DialogResult is false. On save the
         /// checks run in order: trigger rules, GIF sizes, missing images, then differing sizes. A
         /// Yes or No answer accepts with DialogResult true, while Cancel also cancels the close,
-        /// keeping the window open with CloseType still Save.
+        /// keeping the window open with _closeType still Save.
         /// </summary>
         protected override void OnClosing(System.ComponentModel.CancelEventArgs e) {
             base.OnClosing(e);
-            if (CloseType == WindowCloseType.Discard) {
+            if (_closeType == WindowCloseType.Discard) {
                 // 取消输入监听
                 if (_inputParser is not null) {
                     _inputParser.GetInput -= DetectInputHandler;
@@ -223,9 +220,9 @@ namespace FancyInput.Views.Elements {
                 DialogResult = false;
                 return;
             }
-            // Without an owner no check runs, and the close continues with CloseType back at
+            // Without an owner no check runs, and the close continues with _closeType back at
             // Discard.
-            if (Owner is null) { CloseType = WindowCloseType.Discard; return; }
+            if (Owner is null) { _closeType = WindowCloseType.Discard; return; }
 
             bool isMain = ElementViewModel.IsMainImageLoaded;
             bool isLoad = ElementViewModel.IsImagesLoaded;
@@ -309,7 +306,7 @@ namespace FancyInput.Views.Elements {
                     return;
                 }
             }
-            // All checks passed: the close is accepted, detection input stops, and CloseType
+            // All checks passed: the close is accepted, detection input stops, and _closeType
             // returns to Discard.
             DialogResult = true;
             if (_inputParser is not null) {
@@ -318,19 +315,19 @@ namespace FancyInput.Views.Elements {
 
             if (DialogResult is null) throw new Exception("无法确定对话框结果状态");
 
-            CloseType = WindowCloseType.Discard;
+            _closeType = WindowCloseType.Discard;
         }
 
         /// <summary>
         /// Marks the close as a save so OnClosing runs the image checks, which may cancel it.
         /// </summary>
         protected void SaveConfig(object sender, RoutedEventArgs e) {
-            CloseType = WindowCloseType.Save;
+            _closeType = WindowCloseType.Save;
             Close();
         }
 
         protected void CloseWindow(object sender, RoutedEventArgs e) {
-            CloseType = WindowCloseType.Discard;
+            _closeType = WindowCloseType.Discard;
             Close();
         }
 
