@@ -133,16 +133,16 @@ namespace FancyInput.ViewModels
             set
             {
                 SetProperty(ref _isSelected, value);
-                OnPropertyChanged(nameof(SelectColor1));
-                OnPropertyChanged(nameof(SelectColor2));
+                OnPropertyChanged(nameof(SelectionBorderBrush));
+                OnPropertyChanged(nameof(SelectionBackgroundBrush));
             }
         }
         /// <summary>
-        /// Both getters build a new brush on each read; only SelectColor2 depends on the selection
-        /// state, which gives a light tint when the layer is selected.
+        /// Both getters build a new brush on each read; only SelectionBackgroundBrush depends on the
+        /// selection state, which gives a light tint when the layer is selected.
         /// </summary>
-        public Brush SelectColor1 { get => new SolidColorBrush(Colors.Gray); }
-        public Brush SelectColor2 { get => new SolidColorBrush(_isSelected ? Color.FromRgb(255, 242, 255) : Colors.White); }
+        public Brush SelectionBorderBrush { get => new SolidColorBrush(Colors.Gray); }
+        public Brush SelectionBackgroundBrush { get => new SolidColorBrush(_isSelected ? Color.FromRgb(255, 242, 255) : Colors.White); }
         /// <summary>
         /// These range and step properties have private setters, so only RecalculateEditorRanges
         /// changes them; their notifications let bound sliders follow the new limits.

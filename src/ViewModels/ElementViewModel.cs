@@ -110,18 +110,18 @@ namespace FancyInput.ViewModels
             get => _isSelected;
             set
             {
-                // SelectColor1 and SelectColor2 both depend on this flag and build new brushes, so
-                // both are re-announced.
+                // SelectionBorderBrush and SelectionBackgroundBrush both depend on this flag and
+                // build new brushes, so both are re-announced.
                 SetProperty(ref _isSelected,value);
-                OnPropertyChanged(nameof(SelectColor1));
-                OnPropertyChanged(nameof(SelectColor2));
+                OnPropertyChanged(nameof(SelectionBorderBrush));
+                OnPropertyChanged(nameof(SelectionBackgroundBrush));
             }
         }
 
-        public SolidColorBrush SelectColor1 => new SolidColorBrush(
+        public SolidColorBrush SelectionBorderBrush => new SolidColorBrush(
             _isSelected ? Color.FromArgb(255, 101, 31, 101) : Colors.Gray);
         
-        public SolidColorBrush SelectColor2 => new SolidColorBrush(
+        public SolidColorBrush SelectionBackgroundBrush => new SolidColorBrush(
             _isSelected ? Color.FromArgb(0xAA, 101, 31, 101) : Color.FromArgb(0x33, 61, 60, 62));
 
         private string _id = string.Empty;
